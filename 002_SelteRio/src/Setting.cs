@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+
+namespace SelteRio
+{
+    public class Setting
+    {
+        private static string jsonPath = Path.Combine(wLibrary.wCommon.baseDirectory, "SelteRio.json");
+
+        public string _serverId;
+
+        private static ReaderWriterLock rwLock = new ReaderWriterLock();
+        private static object saveLock = new object();
+
+        public void load()
+        {
+            try
+            {
+                var s = JsonConvert.DeserializeObject<Setting>(File.ReadAllText(jsonPath));
+
+                if (s != null)
+                {
+                    // The server id is kept uppercase so later comparisons do not depend on the
+                    // case stored in the file.
+                    s._serverId = s._serverId?.ToUpperInvariant();
+
+                    App.setting = s;
+                    // Saving right after load rewrites the file in the current format, with fields
+                    // the file lacked written at their defaults.
+                    App.setting.save();
+                }
+            }
+            catch { }
+        }
+
+        public void save()
+        {
+            // Serialization runs under the reader lock and file writing under a separate lock, so
+            // saves never interleave on the file.
+            rwLock.AcquireReaderLock(int.MaxValue);
+            var json = JsonConvert.SerializeObject(App.setting, Formatting.Indented);
+            rwLock.ReleaseReaderLock();
+
+            try
+            {
+                lock (saveLock)
+                {
+                    File.WriteAllText(jsonPath, json, Encoding.UTF8);
+                }
+            }
+            catch { }
+        }
+    }
+}
