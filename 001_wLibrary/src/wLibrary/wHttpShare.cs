@@ -28,6 +28,9 @@ namespace wLibrary {
             public override string ToString() { return string.Format( "{0} ({1} B) {2}", name, size, hashStr ); }
         }
 
+        // Where find asks; the limited broadcast reaches every sharer on the local segments.
+        public static IPAddress findIpAddress = IPAddress.Broadcast;
+
         /// <summary>
         /// Broadcasts the wanted files and gathers peers that answer within 500 ms; each FileInfo's
         /// peer set is replaced, so earlier results are lost.
@@ -82,7 +85,7 @@ namespace wLibrary {
                         // each datagram small; a false flag ends each list.
                         if( packet.stream.Position > 1200 ) {
                             packet.writeBool( false );
-                            sender.sendTo( null, new IPEndPoint( IPAddress.Broadcast, port ), packet.getBytes() );
+                            sender.sendTo( null, new IPEndPoint( findIpAddress, port ), packet.getBytes() );
 
                             c = 0;
                         }
@@ -90,7 +93,7 @@ namespace wLibrary {
 
                     if( c > 0 ) {
                         packet.writeBool( false );
-                        sender.sendTo( null, new IPEndPoint( IPAddress.Broadcast, port ), packet.getBytes() );
+                        sender.sendTo( null, new IPEndPoint( findIpAddress, port ), packet.getBytes() );
 
                         c = 0;
                     }

@@ -23,6 +23,8 @@ namespace wLibrary {
 		private int receiveFromCount;
 		private int bufferSize;
 		public uint runCount;
+		// Where sendWakeOnLan sends the magic packet; the limited broadcast reaches the local segments.
+		public IPEndPoint wakeOnLanIpEndPoint = new IPEndPoint(IPAddress.Broadcast, 9);
 
 		public void forEachSocket(Action<BroadcastSocket> action) {
 			foreach (var broadcastSocket in this.broadcastSocketMap.Values) {
@@ -136,7 +138,7 @@ namespace wLibrary {
 			}
 
 			// Port 9 is the customary discard port used for wake-on-LAN.
-			this.sendTo(null, new IPEndPoint(IPAddress.Broadcast, 9), buffer);
+			this.sendTo(null, this.wakeOnLanIpEndPoint, buffer);
 			return true;
 		}
 
@@ -149,7 +151,8 @@ namespace wLibrary {
 				NetworkInterface[] networkInterfaceList = NetworkInterface.GetAllNetworkInterfaces();
 
 				foreach (NetworkInterface networkInterface in networkInterfaceList) {
-					if (networkInterface.OperationalStatus != OperationalStatus.Up) {
+					// Mono reports the loopback interface, which Windows reports Up, as Unknown.
+					if (networkInterface.OperationalStatus != OperationalStatus.Up && networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback) {
 						continue;
 					}
 
