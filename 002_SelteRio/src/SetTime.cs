@@ -41,7 +41,7 @@ namespace SelteRio
                 return;
 
             // Runs at most once per hour; the timeout is keyed by the "SetTime" name.
-            if (!wCommon.isTimedout("SetTime", 60 * 60 * 1000))
+            if (!ObvaZa.Common.isTimedout("SetTime", 60 * 60 * 1000))
                 return;
 
             isSetting = true;

@@ -39,7 +39,7 @@ namespace EvriVex
             }
 
             // 1秒に1回動作させる
-            if (wCommon.isTimedout("Autorun", 1000) == false)
+            if (ObvaZa.Common.isTimedout("Autorun", 1000) == false)
             {
                 return;
             }

@@ -154,7 +154,7 @@ namespace ObvaZa
     {
       // Drives are rescanned every 5 seconds while counters refresh every 500 ms. Any exception
       // abandons the scan until the next 5-second pass.
-      if (wCommon.isTimedout("DiskPerfGet", 5000))
+      if (Common.isTimedout("DiskPerfGet", 5000))
       {
         try
         {
@@ -236,7 +236,7 @@ namespace ObvaZa
         }
       }
 
-      if (wCommon.isTimedout("DiskPerfRefresh", 500))
+      if (Common.isTimedout("DiskPerfRefresh", 500))
       {
         foreach (var diskPerf in map.Values)
         {
