@@ -253,12 +253,12 @@ public class NetTests {
 			var list = wHasher.get("NetTests").get(false, false);
 			Assert.Equal(new[] { "Updater.exe", "b.txt", "sub/a.txt" }, list.Select(i => i.name));
 			Assert.Equal(2, list[1].size);
-			Assert.Equal("9a900f538965a426994e1e90600920aff0b4e8d2", list[1].hash); // SHA-1 of "bb"
+			Assert.Equal("9A900F538965A426994E1E90600920AFF0B4E8D2", list[1].hash); // SHA-1 of "bb"
 
 			Assert.Equal(new[] { "b.txt", "sub/a.txt" }, wHasher.get("NetTests").get(true, false).Select(i => i.name));
 
 			File.WriteAllText(Path.Combine(dir, "b.txt"), "ccc");
-			Assert.Equal("f36b4825e5db2cf7dd2d2593b3f5c24c0311d8b2", wHasher.get("NetTests").get(false, false)[1].hash); // SHA-1 of "ccc"
+			Assert.Equal("F36B4825E5DB2CF7DD2D2593B3F5C24C0311D8B2", wHasher.get("NetTests").get(false, false)[1].hash); // SHA-1 of "ccc"
 		} finally {
 			Directory.Delete(dir, true);
 		}

@@ -78,7 +78,7 @@ namespace wLibrary {
 								cached = new CachedHash {
 									size = fileInfo.Length,
 									lastWriteTimeUtc = fileInfo.LastWriteTimeUtc,
-									hash = BitConverter.ToString(sha1.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(),
+									hash = wCommon.bytesToHexString(sha1.ComputeHash(stream)),
 								};
 							}
 							this.hashMap[filePath] = cached;

@@ -78,7 +78,7 @@ namespace wLibrary {
 			var totalSize = response.Content.Headers.ContentLength;
 			var buffer = new byte[1024 * 1024];
 			long downloadedSize = 0;
-			var lastCallbackTime = Environment.TickCount;
+			var lastCallbackTime = wCommon.getTimerMs();
 
 			using (var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
 			using (var target = new FileStream(context.downloadFileName, FileMode.Create, FileAccess.Write, FileShare.Read)) {
@@ -90,8 +90,8 @@ namespace wLibrary {
 					}
 
 					// Called every interval while data flows, and once more at the end.
-					if (context.progressCallback != null && (length == 0 || Environment.TickCount - lastCallbackTime >= context.progressCallbackInterval)) {
-						lastCallbackTime = Environment.TickCount;
+					if (context.progressCallback != null && (length == 0 || wCommon.getTimerMs() - lastCallbackTime >= context.progressCallbackInterval)) {
+						lastCallbackTime = wCommon.getTimerMs();
 						if (!context.progressCallback(context, downloadedSize, totalSize)) {
 							context.responseException = new OperationCanceledException("download stopped by the progress callback");
 							throw context.responseException;
