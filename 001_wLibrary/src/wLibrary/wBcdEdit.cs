@@ -661,35 +661,9 @@ namespace wLibrary
 		private static void setPrivilege()
 		{
 
-			var TokenHandle = (uint)0;
-
 			// Any failure here returns quietly, so callers cannot tell whether the privileges were
-			// enabled.
-			if (!OpenProcessToken(GetCurrentProcess(), 32 | 8, ref TokenHandle)) { return; }
-
-			var SeBackupLuid = new LUID();
-
-			if (!LookupPrivilegeValueW(null, "SeBackupPrivilege", ref SeBackupLuid)) { return; }
-
-			var SeRestoreLuid = new LUID();
-
-			if (!LookupPrivilegeValueW(null, "SeRestorePrivilege", ref SeRestoreLuid)) { return; }
-
-			var NewState = new TOKEN_PRIVILEGES();
-
-			// Each call enables a single privilege, so backup and restore are enabled in two
-			// separate calls reusing the same structure. If the first call fails, the second is
-			// not tried.
-			NewState.privilegeCount = 1;
-			NewState.attributes = 2;
-			NewState.luid = SeBackupLuid;
-			if (!AdjustTokenPrivileges(TokenHandle, false, ref NewState, Marshal.SizeOf(NewState), IntPtr.Zero, IntPtr.Zero))
-			{ return; }
-
-			NewState.privilegeCount = 1;
-			NewState.attributes = 2;
-			NewState.luid = SeRestoreLuid;
-			AdjustTokenPrivileges(TokenHandle, false, ref NewState, Marshal.SizeOf(NewState), IntPtr.Zero, IntPtr.Zero);
+			// enabled. If backup cannot be enabled, restore is not tried.
+			if (wPrivilege.enable("SeBackupPrivilege")) { wPrivilege.enable("SeRestorePrivilege"); }
 
 		}
 

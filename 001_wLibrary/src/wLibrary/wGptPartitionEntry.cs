@@ -46,5 +46,9 @@ namespace wLibrary {
             get { return bytes.Skip(index + 56).Take(72).ToArray(); }
             set { Array.Copy(new byte[72], 0, bytes, index + 56, 72); Array.Copy(value, 0, bytes, index + 56, Math.Min(72, value.Length)); }
         }
+        /// <summary>
+        /// The name as text: UTF-16LE, up to the first null.
+        /// </summary>
+        public string partitionNameStr => System.Text.Encoding.Unicode.GetString(partitionName).Split('\0')[0];
     }
 }
