@@ -91,3 +91,21 @@ public class WindowsLayerTests
 		}
 	}
 }
+
+public class NetworkInterfaceTests
+{
+	[Fact]
+	public void listsThisMachinesInterfacesFilteredByFamily()
+	{
+		var all = wNetworkInterface.get();
+		Assert.Equal(System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Count(i => i.GetPhysicalAddress() != null), all.Count);
+
+		var ipv4 = wNetworkInterface.get(false, System.Net.Sockets.AddressFamily.InterNetwork);
+		var loopback = ipv4.Single(i => i.networkInterface.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback);
+		Assert.Equal("127.0.0.1", loopback.unicastIpsStr);
+		Assert.All(ipv4.SelectMany(i => i.unicastIps), a => Assert.Equal(System.Net.Sockets.AddressFamily.InterNetwork, a.Address.AddressFamily));
+
+		var ipv6 = wNetworkInterface.get(false, System.Net.Sockets.AddressFamily.InterNetworkV6);
+		Assert.All(ipv6.SelectMany(i => i.unicastIps), a => Assert.Equal(System.Net.Sockets.AddressFamily.InterNetworkV6, a.Address.AddressFamily));
+	}
+}
