@@ -28,11 +28,13 @@ namespace ObvaZa
 
 			/// <summary>
 			/// What the server published, null until it has: disk file and writeback file names
-			/// with their last-write ticks, and per client number its sync-and-apply message.
+			/// with their last-write ticks, and per client number its sync-and-apply message and
+			/// whether the client is online there.
 			/// </summary>
 			public Dictionary<string, long> diskFileTimeMap;
 			public Dictionary<string, long> writebackFileTimeMap;
 			public Dictionary<int, string> syncAndApplyMessageMap;
+			public Dictionary<int, bool> clientOnlineMap;
 			public wWmscId socketId;
 		}
 

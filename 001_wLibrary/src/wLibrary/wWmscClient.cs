@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using ObvaZa;
 
 namespace wLibrary
 {
@@ -96,7 +95,6 @@ namespace wLibrary
 					break;
 
 				case wWmscMessage.Type.KeepAlive:
-				case wWmscMessage.Type.SharedData:
 					break;
 
 				default:

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -54,7 +53,8 @@ namespace wLibrary
 			tcpListener.Start();
 			this.localIpEndPoint = (IPEndPoint)tcpListener.LocalEndpoint;
 			new Thread(acceptThread) { IsBackground = true, Name = $"wWmscServer accept {this.localIpEndPoint}" }.Start();
-			socketBroadcaster.start();
+			// Wake-on-LAN goes out on the addresses the link listens on.
+			socketBroadcaster.start(new IPEndPoint(localIpEndPoint.Address, 0));
 			start($"wWmscServer {this.localIpEndPoint}", true);
 		}
 
@@ -118,7 +118,7 @@ namespace wLibrary
 			var store = getStore();
 			foreach(var i in socketMap.Keys)
 			{
-				assignSocketId(store, i);
+				assignSocketId(store, i, true);
 			}
 			foreach(var server in store?.servers ?? new List<Server>())
 			{
@@ -269,17 +269,21 @@ namespace wLibrary
 			return store?.clients?.FirstOrDefault(i => id.Equals(wWmscId.fromMac(i.macBytes)));
 		}
 
-		static void assignSocketId(Store store, wWmscId id)
+		/// <summary>
+		/// Sets the socketId of the store's server or client with this id: the id while it is
+		/// connected, null after.
+		/// </summary>
+		static void assignSocketId(Store store, wWmscId id, bool isConnected)
 		{
 			if(id.type == wWmscSocketType.Server)
 			{
 				var server = findServer(store, id.key);
-				if(server != null) server.socketId = id;
+				if(server != null) server.socketId = isConnected ? id : null;
 			}
 			else
 			{
 				var client = findClient(store, id);
-				if(client != null) client.socketId = id;
+				if(client != null) client.socketId = isConnected ? id : null;
 			}
 		}
 
@@ -402,7 +406,7 @@ namespace wLibrary
 			var oldSocket = socketMap.TryGetValue(peerId, out var i) ? i : null;
 			socketMap[peerId] = socket;
 			oldSocket?.close();
-			assignSocketId(store, peerId);
+			assignSocketId(store, peerId, true);
 
 			if(!socket.helloSent)
 			{
@@ -431,13 +435,15 @@ namespace wLibrary
 			sockets.TryRemove(socket, out _);
 			if(socket.id == null || !((ICollection<KeyValuePair<wWmscId, wWmscSocket>>)socketMap).Remove(new KeyValuePair<wWmscId, wWmscSocket>(socket.id, socket))) return;
 
+			var store = getStore();
+			assignSocketId(store, socket.id, false);
 			if(socket.id.type == wWmscSocketType.Server)
 			{
 				lock(sharedDataMap)
 				{
 					sharedDataMap.Remove(socket.id.key);
 				}
-				var server = findServer(getStore(), socket.id.key);
+				var server = findServer(store, socket.id.key);
 				if(server != null) applySharedData(server);
 			}
 		}
