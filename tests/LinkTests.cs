@@ -86,11 +86,11 @@ public class LinkTests : IDisposable
 		Assert.Equal(IPAddress.Loopback, serverA.getSocketRemoteIpEndPoint(peerB.socketId).Address);
 
 		serverA.sendRebootRequest(new List<wWmscId>() { storeA.clients[0].socketId }, 2);
-		Assert.True(waitFor(() => received1.Any(i => i.type == wWmscMessage.Type.RebootRequest && i.value == 2)));
+		Assert.True(waitFor(() => received1.Any(i => i.type == wWmscMessage.MessageType.RebootRequest && i.value == 2)));
 
 		client2.sendPayloadToClient(storeA.clients[0].socketId, new byte[] { 1, 2, 3 }, true);
-		Assert.True(waitFor(() => received1.Any(i => i.type == wWmscMessage.Type.Payload)));
-		var payload = received1.First(i => i.type == wWmscMessage.Type.Payload);
+		Assert.True(waitFor(() => received1.Any(i => i.type == wWmscMessage.MessageType.Payload)));
+		var payload = received1.First(i => i.type == wWmscMessage.MessageType.Payload);
 		Assert.Equal(new byte[] { 1, 2, 3 }, payload.data);
 		Assert.True(payload.flag);
 		Assert.Equal(storeA.clients[1].socketId, payload.from);
@@ -110,8 +110,7 @@ public class LinkTests : IDisposable
 	{
 		var id = storeA.clients[0].socketId;
 		client1.stop();
-		Assert.True(waitFor(() => serverA.getSocket(id) == null));
-		Assert.True(storeA.clients[0].socketId == null);
+		Assert.True(waitFor(() => serverA.getSocket(id) == null && storeA.clients[0].socketId == null));
 	}
 
 	[Fact]

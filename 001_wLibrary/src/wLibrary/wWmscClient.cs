@@ -51,7 +51,7 @@ namespace wLibrary
 
 		public void sendPayloadToServer(wWmscId id, byte[] payload)
 		{
-			send(new wWmscMessage { type = wWmscMessage.Type.Payload, to = id, data = payload });
+			send(new wWmscMessage { type = wWmscMessage.MessageType.Payload, to = id, data = payload });
 		}
 
 		/// <summary>
@@ -60,12 +60,12 @@ namespace wLibrary
 		/// </summary>
 		public void sendPayloadToClient(wWmscId id, byte[] payload, bool flag)
 		{
-			send(new wWmscMessage { type = wWmscMessage.Type.Payload, to = id, flag = flag, data = payload });
+			send(new wWmscMessage { type = wWmscMessage.MessageType.Payload, to = id, flag = flag, data = payload });
 		}
 
 		public void sendPowerSaving(int value)
 		{
-			send(new wWmscMessage { type = wWmscMessage.Type.PowerSaving, value = value });
+			send(new wWmscMessage { type = wWmscMessage.MessageType.PowerSaving, value = value });
 		}
 
 		/// <summary>
@@ -90,11 +90,11 @@ namespace wLibrary
 		{
 			switch(message.type)
 			{
-				case wWmscMessage.Type.Hello:
+				case wWmscMessage.MessageType.Hello:
 					socket.id = message.from;
 					break;
 
-				case wWmscMessage.Type.KeepAlive:
+				case wWmscMessage.MessageType.KeepAlive:
 					break;
 
 				default:
@@ -115,7 +115,7 @@ namespace wLibrary
 				}
 				else
 				{
-					socket.send(new wWmscMessage { type = wWmscMessage.Type.KeepAlive });
+					socket.send(new wWmscMessage { type = wWmscMessage.MessageType.KeepAlive });
 				}
 			}
 			else
@@ -128,7 +128,7 @@ namespace wLibrary
 						socket = new wWmscSocket(tcpClient, onReceived, (_) => { });
 						socket.helloSent = true;
 						socket.start();
-						socket.send(new wWmscMessage { type = wWmscMessage.Type.Hello, from = id });
+						socket.send(new wWmscMessage { type = wWmscMessage.MessageType.Hello, from = id });
 						this.socket = socket;
 					}
 					else

@@ -10,7 +10,7 @@ namespace wLibrary
 	{
 		public const byte version = 1;
 
-		public enum Type : byte
+		public enum MessageType : byte
 		{
 			Hello = 1, // from: the sender's own id
 			KeepAlive,
@@ -20,7 +20,7 @@ namespace wLibrary
 			PowerSaving, // value
 		}
 
-		public Type type;
+		public MessageType type;
 		public wWmscId from;
 		public wWmscId to;
 		public string key;
@@ -48,7 +48,7 @@ namespace wLibrary
 
 		public static wWmscMessage fromPacket(wPacket packet)
 		{
-			var message = new wWmscMessage { type = (Type)packet.id };
+			var message = new wWmscMessage { type = (MessageType)packet.id };
 			message.from = readId(packet);
 			message.to = readId(packet);
 			message.key = packet.readStringByteLength();

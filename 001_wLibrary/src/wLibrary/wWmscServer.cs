@@ -32,7 +32,7 @@ namespace wLibrary
 		ConcurrentDictionary<wWmscSocket, bool> sockets = new ConcurrentDictionary<wWmscSocket, bool>();
 		ConcurrentDictionary<wWmscId, wWmscSocket> socketMap = new ConcurrentDictionary<wWmscId, wWmscSocket>();
 		ConcurrentDictionary<string, bool> connectingServerIds = new ConcurrentDictionary<string, bool>();
-		HashSet<wWmscId> clientIds = new HashSet<wWmscId>();
+		volatile HashSet<wWmscId> clientIds = new HashSet<wWmscId>();
 		wSocketBroadcaster socketBroadcaster = new wSocketBroadcaster();
 
 		/// <summary>
@@ -84,13 +84,18 @@ namespace wLibrary
 		/// </summary>
 		public void setSharedData(string key, byte[] data)
 		{
-			putSharedData(id.key, key, data);
-			var message = new wWmscMessage { type = wWmscMessage.Type.SharedData, key = key, data = data };
-			foreach(var socket in socketMap.Values)
+			var message = new wWmscMessage { type = wWmscMessage.MessageType.SharedData, key = key, data = data };
+			// Under the lock, so a peer that says hello meanwhile gets either this data or the
+			// older data followed by this.
+			lock(sharedDataMap)
 			{
-				if(socket.id.type == wWmscSocketType.Server)
+				putSharedData(id.key, key, data);
+				foreach(var socket in socketMap.Values)
 				{
-					socket.send(message);
+					if(socket.id.type == wWmscSocketType.Server)
+					{
+						socket.send(message);
+					}
 				}
 			}
 		}
@@ -103,10 +108,7 @@ namespace wLibrary
 		public void setClientMacs(IEnumerable<byte[]> macs)
 		{
 			var ids = new HashSet<wWmscId>(macs.Select(wWmscId.fromMac).Where(i => i != null));
-			lock(clientIds)
-			{
-				clientIds = ids;
-			}
+			clientIds = ids;
 			foreach(var socket in socketMap.Values)
 			{
 				if(socket.id.type == wWmscSocketType.Client && !ids.Contains(socket.id))
@@ -136,7 +138,7 @@ namespace wLibrary
 
 		public void sendRebootRequest(List<wWmscId> socketIds, int reason)
 		{
-			var message = new wWmscMessage { type = wWmscMessage.Type.RebootRequest, from = id, value = reason };
+			var message = new wWmscMessage { type = wWmscMessage.MessageType.RebootRequest, from = id, value = reason };
 			foreach(var socketId in socketIds)
 			{
 				getSocket(socketId)?.send(message);
@@ -322,7 +324,7 @@ namespace wLibrary
 				}
 				var socket = add(tcpClient);
 				socket.helloSent = true;
-				socket.send(new wWmscMessage { type = wWmscMessage.Type.Hello, from = id });
+				socket.send(new wWmscMessage { type = wWmscMessage.MessageType.Hello, from = id });
 			}
 			catch
 			{
@@ -335,7 +337,7 @@ namespace wLibrary
 
 		void onReceived(wWmscSocket socket, wWmscMessage message)
 		{
-			if(message.type == wWmscMessage.Type.Hello)
+			if(message.type == wWmscMessage.MessageType.Hello)
 			{
 				onHello(socket, message.from);
 				return;
@@ -353,7 +355,7 @@ namespace wLibrary
 
 			switch(message.type)
 			{
-				case wWmscMessage.Type.SharedData:
+				case wWmscMessage.MessageType.SharedData:
 					if(socket.id.type != wWmscSocketType.Server) break;
 					putSharedData(socket.id.key, message.key, message.data);
 					var server = findServer(getStore(), socket.id.key);
@@ -365,7 +367,7 @@ namespace wLibrary
 					}
 					break;
 
-				case wWmscMessage.Type.Payload:
+				case wWmscMessage.MessageType.Payload:
 					// A payload for another peer is passed on to it; one for this server (or no one)
 					// goes to the program.
 					if(message.to != null && !message.to.Equals(id))
@@ -376,7 +378,7 @@ namespace wLibrary
 					receivedCallback?.Invoke(message);
 					break;
 
-				case wWmscMessage.Type.PowerSaving:
+				case wWmscMessage.MessageType.PowerSaving:
 					receivedCallback?.Invoke(message);
 					break;
 			}
@@ -391,11 +393,7 @@ namespace wLibrary
 			if(socket.id != null || peerId == null || peerId.Equals(id)) return;
 
 			var store = getStore();
-			bool isAccepted;
-			lock(clientIds)
-			{
-				isAccepted = peerId.type == wWmscSocketType.Server ? findServer(store, peerId.key) != null : clientIds.Contains(peerId);
-			}
+			var isAccepted = peerId.type == wWmscSocketType.Server ? findServer(store, peerId.key) != null : clientIds.Contains(peerId);
 			if(!isAccepted)
 			{
 				socket.close();
@@ -407,22 +405,26 @@ namespace wLibrary
 			socketMap[peerId] = socket;
 			oldSocket?.close();
 			assignSocketId(store, peerId, true);
+			if(!socket.isOpen)
+			{
+				// Closed before it was registered: take it out again.
+				onClosed(socket);
+				return;
+			}
 
 			if(!socket.helloSent)
 			{
 				socket.helloSent = true;
-				socket.send(new wWmscMessage { type = wWmscMessage.Type.Hello, from = id });
+				socket.send(new wWmscMessage { type = wWmscMessage.MessageType.Hello, from = id });
 			}
 			if(peerId.type == wWmscSocketType.Server)
 			{
-				List<KeyValuePair<string, byte[]>> ownData;
 				lock(sharedDataMap)
 				{
-					ownData = sharedDataMap.TryGetValue(id.key, out var map) ? map.ToList() : new List<KeyValuePair<string, byte[]>>();
-				}
-				foreach(var data in ownData)
-				{
-					socket.send(new wWmscMessage { type = wWmscMessage.Type.SharedData, key = data.Key, data = data.Value });
+					foreach(var data in sharedDataMap.TryGetValue(id.key, out var map) ? map : new Dictionary<string, byte[]>())
+					{
+						socket.send(new wWmscMessage { type = wWmscMessage.MessageType.SharedData, key = data.Key, data = data.Value });
+					}
 				}
 			}
 		}
@@ -463,7 +465,7 @@ namespace wLibrary
 				}
 				else if(socket.id != null)
 				{
-					socket.send(new wWmscMessage { type = wWmscMessage.Type.KeepAlive });
+					socket.send(new wWmscMessage { type = wWmscMessage.MessageType.KeepAlive });
 				}
 			}
 
