@@ -42,6 +42,32 @@ namespace wLibrary {
             // Boot signature in the last two bytes of block 0; requires blockSize of at least 512.
             Array.Copy(new byte[] { 0x55, 0xAA }, 0, data, 510, 2);
 
+            // Primary header in block 1, one basic data partition over the usable blocks in block
+            // 2, and the backup header in the extra last block (written behind the entry copy at
+            // lastBlocks). GUIDs come from randomSeed.
+            Random random = new Random((int)randomSeed);
+            byte[] guid = new byte[16];
+            wGptHeader header = new wGptHeader(data, (int)blockSize) {
+                signature = System.Text.Encoding.ASCII.GetBytes("EFI PART"), revision = 0x00010000, headerSize = 92,
+                myLBA = 1, alternateLBA = blocks.lastBlocks.number + ALTERNATIVE_2_BLOCK_COUNT - 1,
+                firstUsableLBA = ALTERNATIVE_BLOCK_COUNT, lastUsableLBA = ALTERNATIVE_BLOCK_COUNT + blockCount - 1,
+                partitionEntryLBA = 2, numberOfPartitionEntries = 128, sizeOfPartitionEntry = 128
+            };
+            random.NextBytes(guid);
+            header.diskGUID = guid;
+            wGptPartitionEntry entry = new wGptPartitionEntry(data, 2 * (int)blockSize) {
+                partitionTypeGUID = PARTITION_TYPE_BASIC_DATA_PARTITION, startingLBA = header.firstUsableLBA, endingLBA = header.lastUsableLBA
+            };
+            random.NextBytes(guid);
+            entry.uniquePartitionGUID = guid;
+            header.partitionEntryArrayCRC32 = wGptHeader.crc32(data, 2 * (int)blockSize, 128 * 128);
+            header.headerCRC32 = header.calcHeaderCRC32();
+
+            int backupIndex = (2 + (int)PARTITION_ENTRY_ARRAY_BLOCK_COUNT) * (int)blockSize;
+            Array.Copy(data, (int)blockSize, data, backupIndex, 92);
+            wGptHeader backup = new wGptHeader(data, backupIndex) { myLBA = header.alternateLBA, alternateLBA = 1, partitionEntryLBA = blocks.lastBlocks.number };
+            backup.headerCRC32 = backup.calcHeaderCRC32();
+
             return blocks;
         }
 

@@ -54,5 +54,26 @@ namespace wLibrary {
         public uint numberOfPartitionEntries { get { return BitConverter.ToUInt32(bytes, index + 0x50); } set { var v = BitConverter.GetBytes(value); Array.Copy(v, 0, bytes, index + 0x50, 4); } }
         public uint sizeOfPartitionEntry { get { return BitConverter.ToUInt32(bytes, index + 0x54); } set { var v = BitConverter.GetBytes(value); Array.Copy(v, 0, bytes, index + 0x54, 4); } }
         public uint partitionEntryArrayCRC32 { get { return BitConverter.ToUInt32(bytes, index + 0x58); } set { var v = BitConverter.GetBytes(value); Array.Copy(v, 0, bytes, index + 0x58, 4); } }
+
+        /// <summary>
+        /// CRC32 of the headerSize bytes with the headerCRC32 field taken as zero.
+        /// </summary>
+        public uint calcHeaderCRC32() {
+            byte[] b = bytes.Skip(index).Take((int)headerSize).ToArray();
+            Array.Clear(b, 0x10, 4);
+            return crc32(b, 0, b.Length);
+        }
+
+        /// <summary>
+        /// The CRC32 of zip and UEFI (reflected polynomial 0xEDB88320); "123456789" gives 0xCBF43926.
+        /// </summary>
+        public static uint crc32(byte[] bytes, int index, int count) {
+            uint crc = 0xFFFFFFFF;
+            for (int i = index; i < index + count; i++) {
+                crc ^= bytes[i];
+                for (int k = 0; k < 8; k++) { crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1)); }
+            }
+            return ~crc;
+        }
     }
 }
