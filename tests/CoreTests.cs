@@ -140,6 +140,9 @@ public class CoreTests
 		Assert.Equal("2 KB/s", speed.ToString());
 		speed.setLimit(5000);
 		Assert.Equal(5000 - 2048 * 9 / 10 - 100, speed.getRemain());
+		Thread.Sleep(1050);
+		speed.update(0);
+		Assert.True(speed.getSpeed() <= 100); // the 2048 slot has left the one-second window
 		speed.reset();
 		Assert.Equal(0, speed.getSpeed());
 	}
