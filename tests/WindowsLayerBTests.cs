@@ -62,6 +62,7 @@ public class WindowsLayerBTests
 		// wGpt lays out the protective MBR; the header goes in block 1 and the entries from block 2.
 		const uint blockSize = 4096;
 		var blocks = wGpt.createBlocks(1000, blockSize, 1);
+		Array.Clear(blocks.data, (int)blockSize * 2, 128); // drop the entry createBlocks writes
 		var header = new wGptHeader(blocks.data, (int)blockSize) { signature = Encoding.ASCII.GetBytes("EFI PART"), partitionEntryLBA = 2, numberOfPartitionEntries = 128, sizeOfPartitionEntry = 128 };
 		var entry = new wGptPartitionEntry(blocks.data, (int)blockSize * 2 + 128 * 3)
 		{
@@ -111,7 +112,9 @@ public class WindowsLayerBTests
 		// No 55 AA boot signature.
 		Assert.NotNull(diskPartition.parse(new MemoryStream(new byte[1024]), 512));
 		// A protective MBR whose block 1 holds no "EFI PART" header.
-		Assert.NotNull(diskPartition.parse(new MemoryStream(wGpt.createBlocks(1000, 512, 1).data), 512));
+		var mbrOnly = wGpt.createBlocks(1000, 512, 1).data;
+		Array.Clear(mbrOnly, 512, 512);
+		Assert.NotNull(diskPartition.parse(new MemoryStream(mbrOnly), 512));
 		Assert.Equal(wDiskPartition.Type.Unknown, diskPartition.partitionType);
 		Assert.Empty(diskPartition.partitionTableEntries);
 		// A drive shorter than one block.
