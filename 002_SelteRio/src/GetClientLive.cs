@@ -94,6 +94,7 @@ namespace SelteRio
 											{
 												Import.writeLog(string.Format("Client #{0} auto reboot. (100 mbps)", client.number));
 												App.wmscServer?.sendRebootRequest(new List<wWmscId>() { client.socketId }, 2); // auto reboot.
+												ControllerThread.setClientRebootPending(client.number, 2);
 											}
 										}
 										break;

@@ -11,6 +11,12 @@ namespace SelteRio
         private static string jsonPath = Path.Combine(wLibrary.wCommon.baseDirectory, "SelteRio.json");
 
         public string _serverId;
+        /// <summary>
+        /// The management server, as "host" or "host:port", tried in order, and the password its
+        /// replies are encrypted with (see EncDec).
+        /// </summary>
+        public string[] managementServerDomains = { "127.0.0.1" };
+        public string managementServerPassword = "";
 
         private static ReaderWriterLock rwLock = new ReaderWriterLock();
         private static object saveLock = new object();
