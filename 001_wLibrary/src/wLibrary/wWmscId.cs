@@ -1,19 +1,45 @@
-namespace wLibrary {
-	/// <summary>
-	/// The id of one connection of the server link. Two ids are equal when their values are equal,
-	/// so an id received again finds the same connection.
-	/// </summary>
-	public class wWmscId {
-		public readonly long value;
+using System;
 
-		public wWmscId(long value) {
-			this.value = value;
+namespace wLibrary
+{
+	/// <summary>
+	/// Names one peer of the link: a server by its _id, a client by its MAC as 12 hex digits. Two ids
+	/// with the same type and key are equal, so an id made on either end finds the same connection.
+	/// </summary>
+	public class wWmscId
+	{
+		public wWmscSocketType type;
+		public string key;
+
+		public wWmscId(wWmscSocketType type, string key)
+		{
+			this.type = type;
+			this.key = key;
 		}
 
-		public override bool Equals(object obj) => obj is wWmscId id && id.value == this.value;
+		public static wWmscId fromServerId(string serverId)
+		{
+			return serverId == null ? null : new wWmscId(wWmscSocketType.Server, serverId);
+		}
 
-		public override int GetHashCode() => this.value.GetHashCode();
+		public static wWmscId fromMac(byte[] mac)
+		{
+			return mac == null ? null : new wWmscId(wWmscSocketType.Client, BitConverter.ToString(mac).Replace("-", ""));
+		}
 
-		public override string ToString() => this.value.ToString("X16");
+		public override bool Equals(object obj)
+		{
+			return obj is wWmscId id && id.type == type && string.Equals(id.key, key, StringComparison.OrdinalIgnoreCase);
+		}
+
+		public override int GetHashCode()
+		{
+			return (int)type ^ StringComparer.OrdinalIgnoreCase.GetHashCode(key ?? "");
+		}
+
+		public override string ToString()
+		{
+			return $"{type} {key}";
+		}
 	}
 }
