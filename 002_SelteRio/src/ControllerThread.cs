@@ -36,6 +36,12 @@ namespace SelteRio
 		private static ConcurrentDictionary<int, int> rebootPendingMap = new ConcurrentDictionary<int, int>();
 
 		/// <summary>
+		/// Per client number, the timer milliseconds of the last payload the client sent this
+		/// server over the link: its VHD file requests (VhdFileDownloadThread).
+		/// </summary>
+		private static ConcurrentDictionary<int, long> payloadTimeMap = new ConcurrentDictionary<int, long>();
+
+		/// <summary>
 		/// The folders that HttpServer serves to clients that update themselves (/Core/GetHashes).
 		/// </summary>
 		private static readonly string[] hashedFolders = { "EvriVex", "EvriVex_Debug", "PXE" };
@@ -53,7 +59,7 @@ namespace SelteRio
 			Import.GetClientOnlineCount getClientOnlineCount = serverId => App.store?.clients?.Count(i => isClientOnlineAt(serverId, i.number)) ?? 0;
 			Import.IsClientOnline isClientOnline = isClientOnlineAt;
 			Import.IsClientRebootPending isClientRebootPending = clientKey => rebootPendingMap.TryGetValue(clientKey, out var reason) ? reason : 0;
-			Import.IsClientVhdTransfering isClientVhdTransfering = clientKey => App.wmscServer?.isVhdTransfering(App.store?.getClientByNumber(clientKey)?.socketId) ?? false;
+			Import.IsClientVhdTransfering isClientVhdTransfering = clientKey => payloadTimeMap.TryGetValue(clientKey, out var time) && wCommon.getTimerMsLong() - time < 10000;
 			Import.IsServerOnline isServerOnline = ControllerThread.isServerOnline;
 			Import.PushMessagePost pushMessagePost = ControllerThread.pushMessagePost;
 			Import.RegisterClient registerClient = (mac, clientKey, localIp) => post("/Server/ClientRegister", $"mac={HttpUtility.UrlEncode(mac)}&number={clientKey}&localIp={ipUIntToString(localIp)}", "GetInfo");
@@ -66,9 +72,8 @@ namespace SelteRio
 			httpServer = new HttpServer();
 			httpServer.start(new IPEndPoint(IPAddress.Any, PacketCommon.portNumberForServerHttp));
 
-			App.wmscServer = new wWmscServer();
-			App.wmscServer.onWritebackApplyRequest = (randomKey, clientNumber) => WritebackFiles.syncAndApply(randomKey, clientNumber);
-			App.wmscServer.start(IPAddress.Any, PacketCommon.portNumberForServerDisk);
+			App.wmscServer = new wWmscServer(App.setting._serverId, () => App.store) { receivedCallback = onWmscReceived };
+			App.wmscServer.start(new IPEndPoint(IPAddress.Any, PacketCommon.portNumberForServerDisk), PacketCommon.portNumberForServerDisk);
 
 			foreach (var folder in hashedFolders)
 				wHasher.add(folder, Path.Combine(wCommon.baseDirectory, folder));
@@ -142,6 +147,44 @@ namespace SelteRio
 				}
 
 				wakeEvent.WaitOne(500);
+			}
+		}
+
+		/// <summary>
+		/// What the link hands the program. A client's power-saving notice (PowerCfg) marks it for
+		/// AutoWol, and its payloads are VHD transfers. A server's payload is an app packet; a
+		/// writeback apply request in it holds the random key and the client number.
+		/// </summary>
+		private static void onWmscReceived(wWmscMessage message)
+		{
+			var client = message.from?.type == wWmscSocketType.Client ? App.store?.clients?.Find(i => message.from.Equals(i.socketId)) : null;
+			switch (message.type)
+			{
+				case wWmscMessage.MessageType.PowerSaving:
+					if (client != null) DbClient.get(client.number).isPowerSaving = true;
+					break;
+				case wWmscMessage.MessageType.Payload:
+					if (client != null)
+					{
+						payloadTimeMap[client.number] = wCommon.getTimerMsLong();
+						break;
+					}
+					try
+					{
+						using (var packet = wPacket.createFromBytes(PacketCommon.signForApp, message.data ?? new byte[0]))
+						{
+							if (packet?.id == (byte)PacketCommon.Id.WritebackApplyRequest)
+							{
+								var randomKey = packet.readInt();
+								WritebackFiles.syncAndApply(randomKey, packet.readInt());
+							}
+						}
+					}
+					catch (Exception e)
+					{
+						Import.writeLog(e, "Invalid payload from " + message.from);
+					}
+					break;
 			}
 		}
 

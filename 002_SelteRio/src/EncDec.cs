@@ -30,7 +30,9 @@ namespace SelteRio
 					aes.Mode = CipherMode.CBC;
 					aes.Padding = PaddingMode.PKCS7;
 					aes.Key = sha256.ComputeHash(Encoding.UTF8.GetBytes(password ?? ""));
-					aes.IV = new ArraySegment<byte>(data, 0, 16).ToArray();
+					var iv = new byte[16];
+					Buffer.BlockCopy(data, 0, iv, 0, 16);
+					aes.IV = iv;
 
 					byte[] compressed;
 					using (var decryptor = aes.CreateDecryptor())
