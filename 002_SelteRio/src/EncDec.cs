@@ -46,8 +46,10 @@ namespace SelteRio
 					}
 				}
 			}
-			catch (CryptographicException) { return null; }
-			catch (InvalidDataException) { return null; }
+			catch
+			{
+				return null;
+			}
 		}
 	}
 }
