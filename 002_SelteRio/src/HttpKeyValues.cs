@@ -23,9 +23,10 @@ namespace SelteRio
 
 			if (request.HasEntityBody && request.ContentType?.StartsWith("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase) == true)
 			{
-				using (var reader = new StreamReader(request.InputStream, Encoding.ASCII))
+				// The body and its percent escapes are read as UTF-8, as browsers and HttpClient send
+				// them.
+				using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
 				{
-					// Percent escapes are read as UTF-8, as browsers and HttpClient send them.
 					add(HttpUtility.ParseQueryString(reader.ReadToEnd(), Encoding.UTF8));
 				}
 			}
