@@ -245,10 +245,10 @@ namespace EvriVex
                         DiskLib.logger(message = $"[{context.firmwareType}] 디스크 초기화 실패! (0x{ex1.HResult:X8}) {ex1.GetType()} {ex1.Message}");
                         return false;
                     }
-                    var ex2 = DiskLib.setDiskMbrDiskSignature(out var setDisk, physicalDrive.index, 0x524D534Eu);
-                    if (ex2 != null)
+                    var exSignature = DiskLib.setDiskMbrDiskSignature(out var setDisk, physicalDrive.index, 0x524D534Eu);
+                    if (exSignature != null)
                     {
-                        DiskLib.logger(message = $"[{context.firmwareType}] 디스크 시그시쳐 변경 실패! (0x{ex2.HResult:X8}) {ex2.GetType()} {ex2.Message}");
+                        DiskLib.logger(message = $"[{context.firmwareType}] 디스크 시그시쳐 변경 실패! (0x{exSignature.HResult:X8}) {exSignature.GetType()} {exSignature.Message}");
                         return false;
                     }
 
