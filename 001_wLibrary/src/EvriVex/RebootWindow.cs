@@ -12,7 +12,7 @@ namespace EvriVex
     /// </summary>
     public static class RebootWindow
     {
-        private static Window window;
+        private static volatile Window window;
 
         public static void show()
         {
@@ -40,6 +40,11 @@ namespace EvriVex
 
         public static void hide()
         {
+            // Nothing shown, nothing to do: no dispatcher is started for it.
+            if (window == null)
+            {
+                return;
+            }
             invoke(() =>
             {
                 window?.Close();

@@ -12,7 +12,7 @@ namespace EvriVex
     /// </summary>
     public static class TransferWindow
     {
-        private static Window window;
+        private static volatile Window window;
         private static DispatcherTimer timer;
 
         public static void show()
@@ -61,6 +61,11 @@ namespace EvriVex
 
         public static void hide()
         {
+            // Nothing shown, nothing to do: no dispatcher is started for it.
+            if (window == null)
+            {
+                return;
+            }
             RebootWindow.invoke(() =>
             {
                 window?.Close();

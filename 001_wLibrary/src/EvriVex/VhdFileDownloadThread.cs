@@ -114,7 +114,15 @@ namespace EvriVex
                 requestedDisk = disk;
                 requestedEnd = disk.downloadedSize + length;
                 lastTimeMs = nowMs;
-                send(packet.getBytes());
+                try
+                {
+                    send(packet.getBytes());
+                }
+                catch (Exception ex)
+                {
+                    // Asked again after timeoutMs.
+                    wLogger.log(ex, "Failed to request a VHD file.");
+                }
             }
         }
 
