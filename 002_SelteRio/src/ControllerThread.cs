@@ -62,7 +62,7 @@ namespace SelteRio
 			Import.IsClientVhdTransfering isClientVhdTransfering = clientKey => payloadTimeMap.TryGetValue(clientKey, out var time) && wCommon.getTimerMsLong() - time < 10000;
 			Import.IsServerOnline isServerOnline = ControllerThread.isServerOnline;
 			Import.PushMessagePost pushMessagePost = ControllerThread.pushMessagePost;
-			Import.RegisterClient registerClient = (mac, clientKey, localIp) => post("/Server/ClientRegister", $"mac={HttpUtility.UrlEncode(mac)}&number={clientKey}&localIp={ipUIntToString(localIp)}", "GetInfo");
+			Import.RegisterClient registerClient = (mac, clientKey, localIp) => post("/Server/ClientRegister", $"mac={HttpUtility.UrlEncode(mac)}&number={clientKey}&localIp={wCommon.ipUIntToIpAddress(localIp)}", "GetInfo");
 			Import.ResetTimeout resetTimeout = Common.resetTimeout;
 			Import.SetIsPowerSaving setIsPowerSaving = (clientKey, isPowerSaving) => DbClient.get(clientKey).isPowerSaving = isPowerSaving;
 			Import.SetParentKeys setParentKeys = str => post("/Server/SetParentKeys", "parentKeys=" + HttpUtility.UrlEncode(str), "GetInfo");
@@ -261,14 +261,6 @@ namespace SelteRio
 					setEvent();
 				}
 			});
-		}
-
-		/// <summary>
-		/// The module's IPv4 number in the order of wCommon.ipAddressToIpUInt: first byte highest.
-		/// </summary>
-		private static string ipUIntToString(uint ip)
-		{
-			return new IPAddress(new[] { (byte)(ip >> 24), (byte)(ip >> 16), (byte)(ip >> 8), (byte)ip }).ToString();
 		}
 	}
 }
