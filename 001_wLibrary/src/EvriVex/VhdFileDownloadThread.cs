@@ -21,7 +21,7 @@ namespace EvriVex
 
         public const int windowSize = 16 << 20;
         public const int chunkSize = 256 << 10;
-        public const int timeoutMs = 5000;
+        public const int timeoutMs = 2000;
 
         private readonly string directory;
         private readonly Disk[] diskFiles;
