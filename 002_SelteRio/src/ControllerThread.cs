@@ -152,7 +152,8 @@ namespace SelteRio
 
 		/// <summary>
 		/// What the link hands the program. A client's power-saving notice (PowerCfg) marks it for
-		/// AutoWol, and its payloads are VHD transfers. A server's payload is an app packet; a
+		/// AutoWol, and its payloads are VHD transfers: a request for a window of one of the store's
+		/// VHD files is answered from this server's copy. A server's payload is an app packet; a
 		/// writeback apply request in it holds the random key and the client number.
 		/// </summary>
 		private static void onWmscReceived(wWmscMessage message)
@@ -167,6 +168,8 @@ namespace SelteRio
 					if (client != null)
 					{
 						payloadTimeMap[client.number] = wCommon.getTimerMsLong();
+						EvriVex.VhdFileDownloadThread.answer(message, name => App.store?.disks?.Find(i => i.type == Disk.Type.File && string.Equals(Path.GetFileName(i.filePath), name, StringComparison.OrdinalIgnoreCase))?.path,
+							payload => App.wmscServer?.getSocket(message.from)?.send(new wWmscMessage { type = wWmscMessage.MessageType.Payload, from = App.wmscServer.id, to = message.from, data = payload }));
 						break;
 					}
 					try
