@@ -209,15 +209,14 @@ namespace SelteRio
 		}
 
 		/// <summary>
-		/// A client counts for the server it is assigned to, or for this server when it has none,
-		/// while that server is online.
+		/// Online at this server as it sees the client; at a peer as the peer last published it
+		/// (ClientLive), while the peer is connected.
 		/// </summary>
 		private static bool isClientOnlineAt(string serverId, int clientNumber)
 		{
-			var client = App.store?.getClientByNumber(clientNumber);
-			if (client == null || !client.live.isOnline) return false;
-			var primaryServerId = string.IsNullOrEmpty(client._primaryServerId) ? App.setting._serverId : client._primaryServerId;
-			return string.Equals(primaryServerId, serverId, StringComparison.OrdinalIgnoreCase) && isServerOnline(serverId);
+			if (string.Equals(serverId, App.setting._serverId, StringComparison.OrdinalIgnoreCase)) return isClientOnline(clientNumber);
+			var clientOnlineMap = isServerOnline(serverId) ? App.serverGet(serverId)?.live.clientOnlineMap : null;
+			return clientOnlineMap != null && clientOnlineMap.TryGetValue(clientNumber, out var isOnline) && isOnline;
 		}
 
 		/// <summary>
