@@ -102,6 +102,7 @@ public class NetTests {
 		var dir = tempDir();
 		var content = Encoding.ASCII.GetBytes("shared file content");
 		File.WriteAllBytes(Path.Combine(dir, "a.bin"), content);
+		File.WriteAllBytes(Path.Combine(dir, "c.bin"), content);
 		File.WriteAllText(dir + "2.txt", "sibling");
 		var port = freePort();
 		var share = new wHttpShare();
@@ -128,6 +129,7 @@ public class NetTests {
 			var wanted = new[] {
 				new wHttpShare.FileInfo { name = "a.bin", hash = hash, size = content.Length },
 				new wHttpShare.FileInfo { name = "b.bin", hash = hash, size = content.Length },
+				new wHttpShare.FileInfo { name = "c.bin" }, // no hash or size: any copy matches
 			};
 			try {
 				wHttpShare.find(port, wanted);
@@ -136,6 +138,9 @@ public class NetTests {
 			}
 			Assert.Contains(wanted[0].peerIpEndPointSet, i => i.Address.Equals(IPAddress.Loopback) && i.Port == port);
 			Assert.Empty(wanted[1].peerIpEndPointSet);
+			Assert.Single(wanted[2].peerIpEndPointSet);
+			Assert.Equal(hash, wanted[2].hash);
+			Assert.Equal(content.Length, wanted[2].size);
 		} finally {
 			share.stop();
 			Directory.Delete(dir, true);

@@ -184,7 +184,7 @@ namespace wLibrary
 
 		public string readStringByteLength()
 		{
-			return Encoding.UTF8.GetString(readBytesByteLength());
+			return Encoding.UTF8.GetString(readBytes(readByte()));
 		}
 
 		public string readStringUShortLength()
@@ -203,9 +203,11 @@ namespace wLibrary
 			return values;
 		}
 
+		// A null written by writeBytesByteLength reads back as null.
 		public byte[] readBytesByteLength()
 		{
-			return readBytes(readByte());
+			var length = readByte();
+			return length == 0 ? null : readBytes(length);
 		}
 
 		void writeBigEndian(ulong value, int size)
