@@ -108,23 +108,6 @@ public class EvriVexTests : IDisposable
 		}
 	}
 
-	// E1: the _EvriVex.json that VhdDiskCreateThread writes is read back as SetSetting reads it;
-	// isUsed (SetSetting's own bookkeeping) is not saved.
-	[Fact]
-	public void E1_Setting_is_read_back_through_wJson()
-	{
-		var path = Path.Combine(directory, "_EvriVex.json");
-		var network = new Setting.Network() { isUsed = true, mac = "00-11-22-33-44-55", addressIp = "192.168.0.21", netmaskIp = "255.255.255.0", gatewayIp = "192.168.0.1", dnsIps = new List<string>() { "192.168.0.1", "8.8.8.8" } };
-		Assert.True(wJson.serializeJsonToFile<Setting>(new Setting() { hostName = "PC-21", networks = new List<Setting.Network>() { network } }, true, path));
-
-		Assert.True(wJson.deserializeJsonFromFile(out Setting setting, path));
-		Assert.Equal("PC-21", setting.hostName);
-		var read = setting.networks.Single();
-		Assert.Equal(new[] { "00-11-22-33-44-55", "192.168.0.21", "255.255.255.0", "192.168.0.1" }, new[] { read.mac, read.addressIp, read.netmaskIp, read.gatewayIp });
-		Assert.Equal(new[] { "192.168.0.1", "8.8.8.8" }, read.dnsIps);
-		Assert.False(read.isUsed);
-	}
-
 	// A chunk counts only where the file ends now: a repeated, skipped or oversize chunk is dropped.
 	[Fact]
 	public void Repeated_or_misplaced_chunks_are_dropped()

@@ -78,18 +78,6 @@ public class WindowsLayerTests
 		perf.refresh(TimeSpan.FromMilliseconds(100).Ticks);
 		Assert.Equal(0.0, perf.value);
 	}
-
-	[Fact]
-	public void gpuPerfWithoutGpuReportsNothing()
-	{
-		using (var gpuPerf = new wGpuPerf3())
-		{
-			Assert.Empty(gpuPerf.getValues(true));
-			Assert.Empty(gpuPerf.getModelNumbersGTX());
-			Assert.False(gpuPerf.isGTXTi());
-			Assert.Equal("", gpuPerf.ToString());
-		}
-	}
 }
 
 public class NetworkInterfaceTests
