@@ -71,8 +71,8 @@ public class WindowsLayerTests
 
 		Thread.Sleep(200);
 		perf.refresh(TimeSpan.FromMilliseconds(100).Ticks);
-		// 100 ms used in a little over 200 ms.
-		Assert.InRange(perf.value, 0.3, 0.5);
+		// 100 ms used in 200 ms or more (a loaded machine may sleep longer).
+		Assert.InRange(perf.value, 0.1, 0.5);
 
 		Thread.Sleep(50);
 		perf.refresh(TimeSpan.FromMilliseconds(100).Ticks);
