@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 
@@ -128,7 +129,9 @@ namespace wLibrary
 						socket = new wWmscSocket(tcpClient, onReceived, (_) => { });
 						socket.helloSent = true;
 						socket.start();
-						socket.send(new wWmscMessage { type = wWmscMessage.MessageType.Hello, from = id });
+						// The hello carries the link speed (Mbit/s) of this PC's adapter, for the server's auto reboot.
+						var speed = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(i => id.Equals(wWmscId.fromMac(i.GetPhysicalAddress()?.GetAddressBytes())))?.Speed ?? 0;
+						socket.send(new wWmscMessage { type = wWmscMessage.MessageType.Hello, from = id, value = (int)(speed / 1000000) });
 						this.socket = socket;
 					}
 					else

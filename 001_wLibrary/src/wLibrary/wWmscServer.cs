@@ -275,7 +275,7 @@ namespace wLibrary
 		/// Sets the socketId of the store's server or client with this id: the id while it is
 		/// connected, null after.
 		/// </summary>
-		static void assignSocketId(Store store, wWmscId id, bool isConnected)
+		void assignSocketId(Store store, wWmscId id, bool isConnected)
 		{
 			if(id.type == wWmscSocketType.Server)
 			{
@@ -286,6 +286,7 @@ namespace wLibrary
 			{
 				var client = findClient(store, id);
 				if(client != null) client.socketId = isConnected ? id : null;
+				if(client != null) client.linkSpeed = isConnected && socketMap.TryGetValue(id, out var socket) ? socket.linkSpeed : 0;
 			}
 		}
 
@@ -339,6 +340,7 @@ namespace wLibrary
 		{
 			if(message.type == wWmscMessage.MessageType.Hello)
 			{
+				socket.linkSpeed = message.value * 1000000L;
 				onHello(socket, message.from);
 				return;
 			}

@@ -20,6 +20,8 @@ namespace wLibrary
 		public IPEndPoint remoteIpEndPoint;
 		public long lastReceivedTimeMs;
 		public bool helloSent;
+		// A client's link speed in bit/s, as its hello gave it (in Mbit/s); 0 when unknown.
+		public long linkSpeed;
 		TcpClient tcpClient;
 		NetworkStream stream;
 		Action<wWmscSocket, wWmscMessage> onReceived;
