@@ -636,7 +636,7 @@ namespace wLibrary
 
 		[DllImport("advapi32.dll", SetLastError = true)]
 		public static extern bool AdjustTokenPrivileges(
-			uint TokenHandle,
+			IntPtr TokenHandle,
 			bool DisableAllPrivileges,
 			[MarshalAs(UnmanagedType.Struct)] ref TOKEN_PRIVILEGES NewState,
 			int BufferLength,
@@ -644,7 +644,7 @@ namespace wLibrary
 			IntPtr ReturnLength);
 
 		[DllImport("kernel32.dll", SetLastError = true)]
-		public static extern uint GetCurrentProcess();
+		public static extern IntPtr GetCurrentProcess();
 
 		[DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true)]
 		public static extern bool LookupPrivilegeValueW(
@@ -654,9 +654,9 @@ namespace wLibrary
 
 		[DllImport("advapi32.dll", SetLastError = true)]
 		public static extern bool OpenProcessToken(
-			uint ProcessHandle,
+			IntPtr ProcessHandle,
 			uint DesiredAccess,
-			ref uint TokenHandle);
+			ref IntPtr TokenHandle);
 
 		private static void setPrivilege()
 		{

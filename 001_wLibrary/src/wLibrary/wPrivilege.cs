@@ -12,14 +12,14 @@ namespace wLibrary
 	{
 
 		[DllImport("kernel32.dll", SetLastError = true)]
-		private static extern bool CloseHandle(uint hObject);
+		private static extern bool CloseHandle(IntPtr hObject);
 
 		/// <summary>
 		/// True only when the privilege is held by the token and now enabled.
 		/// </summary>
 		public static bool enable(string name)
 		{
-			var tokenHandle = (uint)0;
+			var tokenHandle = IntPtr.Zero;
 			// TOKEN_ADJUST_PRIVILEGES (32) | TOKEN_QUERY (8)
 			if (!wBcdEdit.OpenProcessToken(wBcdEdit.GetCurrentProcess(), 32 | 8, ref tokenHandle)) { return false; }
 			try
