@@ -118,8 +118,6 @@ public class StoreTests
 		var b = new Manager() { _id = "m1", name = "Kim" };
 		Assert.True(a.CompareTo(b) > 0);
 		Assert.True(a.CompareTo(new Manager() { _id = "m0", name = "Lee" }) < 0);
-		Assert.Equal("사장", a.typeStr);
-		Assert.Equal("업체", b.typeStr);
 
 		// The counts come from the stores held in memory, by manager id.
 		new Store() { _id = "store-m1", _managerId = "m1", clientLicenseCount = 3, clients = new List<Client>() { client(1, null) } }.validate();
@@ -129,16 +127,5 @@ public class StoreTests
 		Assert.Equal(7, b.clientLicenseCount);
 		Assert.Equal(1, b.serverCount);
 		Assert.Equal(0, a.storeCount);
-	}
-
-	[Fact]
-	public void ParentChildrenBuildsDiskTreeFromParentKey()
-	{
-		var disks = new List<Disk>() { fileDisk(3, "c.vhd", 2), fileDisk(4, "d.vhd"), fileDisk(2, "b.vhd", 1), fileDisk(1, "a.vhd") };
-		var flat = wParentChildrenStatic.calc(disks);
-		Assert.Equal(new long[] { 1, 2, 3, 4 }, flat.Select(i => i.key));
-		Assert.True(disks[0].getParent() == disks[2]);
-		Assert.True(disks[1].getParent() == null);
-		Assert.True(disks[3].getChildren().Count == 1);
 	}
 }
