@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Threading;
 using ObvaZa;
 using wLibrary;
@@ -120,5 +121,18 @@ public class LinkTests : IDisposable
 		serverA.setClientMacs(new[] { storeA.clients[0].macBytes });
 		Assert.True(waitFor(() => serverA.getSocket(id) == null && client2.getServerSocketId() == null));
 		Assert.True(serverA.getSocket(storeA.clients[0].socketId) != null);
+	}
+
+	// S8: the hello of a client carries its adapter's link speed, which the server sets on the store's client.
+	[Fact]
+	public void Client_hello_gives_the_link_speed()
+	{
+		var adapter = NetworkInterface.GetAllNetworkInterfaces().First(i => i.GetPhysicalAddress().GetAddressBytes().Length == 6 && i.Speed > 0);
+		storeA.clients[1].mac = adapter.GetPhysicalAddress().ToString();
+		serverA.setClientMacs(storeA.clients.Select(i => i.macBytes));
+		var client3 = new wWmscClient(storeA.clients[1].macBytes);
+		client3.start(serverA.localIpEndPoint);
+		Assert.True(waitFor(() => client3.id.Equals(storeA.clients[1].socketId) && storeA.clients[1].linkSpeed == adapter.Speed / 1000000 * 1000000));
+		client3.stop();
 	}
 }
