@@ -180,7 +180,7 @@ namespace ObvaZa
 				var hex = new string((this.mac ?? "").Where(Uri.IsHexDigit).ToArray());
 				if (hex.Length != 12)
 					return null;
-				return Enumerable.Range(0, 6).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+				return wCommon.hexStringToBytes(hex);
 			}
 		}
 		/// <summary>

@@ -24,7 +24,7 @@ namespace wLibrary
 
 		public static wWmscId fromMac(byte[] mac)
 		{
-			return mac == null ? null : new wWmscId(wWmscSocketType.Client, BitConverter.ToString(mac).Replace("-", ""));
+			return mac == null ? null : new wWmscId(wWmscSocketType.Client, wCommon.bytesToHexString(mac));
 		}
 
 		public override bool Equals(object obj)
