@@ -59,7 +59,7 @@ public class EvriVexTests : IDisposable
 
 	// E10: the client before this one in the chain sends the VHDs over the link (through the
 	// server on 127.0.0.1); they are written into the folder, dated and marked downloaded, in more
-	// than one window, and Dispose closes the link with that peer.
+	// than one window, a restarted disk whole, and Dispose closes the link with that peer.
 	[Fact]
 	public void E10_VhdFileDownloadThread_writes_the_files_a_peer_sends_over_the_link()
 	{
@@ -82,6 +82,8 @@ public class EvriVexTests : IDisposable
 		{
 			Assert.True(waitFor(() => store.clients.All(i => i.socketId != null) && me.getServerSocketId() != null && front.getServerSocketId() != null));
 			var diskFiles = new[] { vhd("base.vhd", VhdFileDownloadThread.windowSize + 300000, 638000000000000000), vhd("child.vhd", 1000, 638000000000000010), vhd("empty.vhd", 0, 638000000000000020) };
+			// child.vhd keeps the downloadedSize of an earlier run, but its local file is gone.
+			diskFiles[1].downloadedSize = 500;
 			var closed = new List<wWmscId>();
 			App.wmscClient = me;
 			var download = new VhdFileDownloadThread(Path.Combine(directory, "to"), diskFiles, closed.Add);

@@ -111,7 +111,8 @@ namespace EvriVex
         }
 
         /// <summary>
-        /// Empty when none is attached, or when the list cannot be had (logged).
+        /// Empty when none is attached, or when the list cannot be had (logged). An attached file
+        /// that cannot be opened is left out.
         /// </summary>
         public static List<VirtualDisk> getVirtualDisks()
         {
@@ -129,10 +130,27 @@ namespace EvriVex
                 wLibrary.wLogger.log($"GetAllAttachedVirtualDiskPhysicalPaths failed. ({new Win32Exception(error).Message})");
                 return virtualDisks;
             }
-            // A list of strings, each ending in a null character.
+            // A list of the attached VHD files, each ending in a null character; each file gives
+            // the physical path of its disk.
             foreach (var path in new string(buffer, 0, (int)Math.Min(size / 2, (uint)buffer.Length)).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                virtualDisks.Add(new VirtualDisk { physicalDiskPath = path });
+                if (open(path, VIRTUAL_DISK_ACCESS_GET_INFO, out var handle) != 0)
+                {
+                    continue;
+                }
+                try
+                {
+                    var diskPathSize = 1024u;
+                    var diskPath = new char[diskPathSize / 2];
+                    if (GetVirtualDiskPhysicalPath(handle, ref diskPathSize, diskPath) == 0)
+                    {
+                        virtualDisks.Add(new VirtualDisk { physicalDiskPath = new string(diskPath).TrimEnd('\0') });
+                    }
+                }
+                finally
+                {
+                    CloseHandle(handle);
+                }
             }
             return virtualDisks;
         }

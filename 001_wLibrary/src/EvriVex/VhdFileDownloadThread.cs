@@ -47,6 +47,12 @@ namespace EvriVex
             this.directory = directory;
             this.diskFiles = diskFiles;
             this.closeSocket = closeSocket;
+            // A disk may keep the downloadedSize of an earlier run; it goes on from its local file.
+            foreach (var disk in diskFiles.Where(i => !i.isDownloaded))
+            {
+                var path = Path.Combine(directory, fileName(disk));
+                disk.downloadedSize = File.Exists(path) ? new FileInfo(path).Length : 0;
+            }
             wmscClient = App.wmscClient;
             if (wmscClient != null)
             {
