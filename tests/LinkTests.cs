@@ -19,14 +19,15 @@ public class LinkTests : IDisposable
 	wWmscClient client1, client2;
 	ConcurrentQueue<wWmscMessage> received1 = new ConcurrentQueue<wWmscMessage>();
 
-	// A sorts before B, so A connects to B; both clients connect to A.
+	// A sorts before B, so A connects to B; both clients connect to A. The stores list the ids in
+	// lower case, each server has its own upper-cased, as Setting.load gives the key.
 	public LinkTests()
 	{
 		storeA = store();
 		storeB = store();
-		serverB = new wWmscServer(idB, () => storeB);
+		serverB = new wWmscServer(idB.ToUpperInvariant(), () => storeB);
 		serverB.start(new IPEndPoint(IPAddress.Loopback, 0), 0);
-		serverA = new wWmscServer(idA, () => storeA);
+		serverA = new wWmscServer(idA.ToUpperInvariant(), () => storeA);
 		serverA.start(new IPEndPoint(IPAddress.Loopback, 0), serverB.localIpEndPoint.Port);
 		serverA.setClientMacs(storeA.clients.Select(i => i.macBytes));
 		client1 = new wWmscClient(storeA.clients[0].macBytes) { receivedCallback = received1.Enqueue };

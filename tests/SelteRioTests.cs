@@ -54,7 +54,7 @@ public class SelteRioTests
 				"HKR,,Count,0x10001,5",
 				"[Strings]",
 				"Mfg=\"Test Maker\"",
-				"Dev.Desc=\"Test Device\"",
+				"Dev.Desc=\"Test \"\"Device\"\" (a=b)\"",
 				"Svc.Desc=\"Test Service\""));
 
 			var inf = new wInf();
@@ -107,7 +107,7 @@ public class SelteRioTests
 				"\"Manufacturer\"=\"%mfg%\"",
 				"",
 				$"[{package}\\Strings]",
-				"\"dev.desc\"=\"Test Device\"",
+				"\"dev.desc\"=\"Test \\\"Device\\\" (a=b)\"",
 				"\"mfg\"=\"Test Maker\"",
 				"\"svc.desc\"=\"Test Service\"",
 				"",

@@ -44,7 +44,7 @@ public class StoreTests
 		Assert.True(store.getDisk(2)?.name == "E");
 		Assert.True(store.getDisk(9) == null);
 		Assert.Equal(@"D:\Writeback\", store.getWritebackPath());
-		Assert.Equal(new[] { "disk" }, store.serversDisk.Select(i => i._id));
+		Assert.Equal(new[] { "DISK" }, store.serversDisk.Select(i => i._id));
 
 		var settings = store.getClientByNumber(1).diskSettings;
 		Assert.Equal("win10", settings[0].diskName);

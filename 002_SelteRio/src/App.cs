@@ -42,12 +42,13 @@ namespace SelteRio
 			if (args.Length > 0 && args[0].Equals("service", StringComparison.OrdinalIgnoreCase))
 			{
 				// ServiceBase.Run returns when the service has stopped, or at once when the
-				// service manager did not start this process; either way the application ends.
+				// service manager did not start this process; either way the application ends. A
+				// foreground thread, so the process ends only after the stop has been reported.
 				new Thread(() =>
 				{
 					ServiceBase.Run(new AppService());
 					app.Dispatcher.BeginInvoke(new Action(() => app.Shutdown()));
-				}) { IsBackground = true, Name = "ServiceBase" }.Start();
+				}) { Name = "ServiceBase" }.Start();
 				app.Run();
 			}
 			else

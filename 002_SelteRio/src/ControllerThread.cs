@@ -89,16 +89,17 @@ namespace SelteRio
 			thread?.Join();
 			thread = null;
 
-			Import.stop();
-			Import.deinitialize();
-			Import.unload();
-			callbacks = null;
-
 			httpServer?.stop();
 			httpServer = null;
 
 			App.wmscServer?.stop();
 			App.wmscServer = null;
+
+			// Last: nothing that calls into the module may run once it is unloaded.
+			Import.stop();
+			Import.deinitialize();
+			Import.unload();
+			callbacks = null;
 		}
 
 		/// <summary>

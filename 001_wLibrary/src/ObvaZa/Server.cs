@@ -52,5 +52,7 @@ namespace ObvaZa
 		/// The link connection to this server, null while it is not connected.
 		/// </summary>
 		public wWmscId socketId { get => this.live.socketId; set => this.live.socketId = value; }
+
+		public override string ToString() => this._id;
 	}
 }

@@ -77,14 +77,18 @@ namespace ObvaZa
 
 		// MARK: Method
 		/// <summary>
-		/// Fills missing lists with empty ones, gives every disk, client and disk setting this
-		/// store, links the disks to their parents by parentKey and registers the store.
+		/// Fills missing lists with empty ones, upper-cases the server ids as the server key is,
+		/// gives every disk, client and disk setting this store, links the disks to their parents
+		/// by parentKey and registers the store.
 		/// </summary>
 		public void validate()
 		{
 			this.clients ??= new List<Client>();
 			this.disks ??= new List<Disk>();
 			this.servers ??= new List<Server>();
+
+			foreach (var server in this.servers)
+				server._id = server._id?.ToUpperInvariant();
 
 			foreach (var disk in this.disks)
 				disk.store = this;

@@ -695,9 +695,9 @@ namespace wLibrary
 			//----- [DRIVER_PACKAGES\Strings]
 			stringBuilder.AppendLine(Environment.NewLine + "[" + DRIVER_PACKAGES + "\\Strings]");
 			foreach (var kv in stringMap) {
-				// Backslashes are doubled because a quoted .reg string treats backslash as an
-				// escape.
-				stringBuilder.AppendLine("\"" + kv.Key.ToLowerInvariant() + "\"=\"" + kv.Value.Replace("\\", "\\\\") + "\"");
+				// In a quoted .reg string a backslash escapes, so backslashes are doubled and
+				// quotes escaped.
+				stringBuilder.AppendLine("\"" + kv.Key.ToLowerInvariant() + "\"=\"" + kv.Value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
 			}
 
 			//----- [SERVICES]

@@ -15,7 +15,7 @@ namespace wLibrary
 		{
 			/// <summary>
 			/// Values of each "key = value" line in file order; a key given twice has two values.
-			/// Keys and values are trimmed, and a value wholly in quotes loses them.
+			/// Keys and values are trimmed, and a value wholly in quotes loses them ("" in it is ").
 			/// </summary>
 			public Dictionary<string, List<string>> keyValues;
 			/// <summary>
@@ -96,7 +96,9 @@ namespace wLibrary
 
 		static string unquote(string str)
 		{
-			return str.Length >= 2 && str[0] == '"' && str.IndexOf('"', 1) == str.Length - 1 ? str.Substring(1, str.Length - 2) : str;
+			if (str.Length < 2 || str[0] != '"' || str[str.Length - 1] != '"') return str;
+			var inner = str.Substring(1, str.Length - 2);
+			return inner.Replace("\"\"", "").Contains("\"") ? str : inner.Replace("\"\"", "\"");
 		}
 	}
 }
