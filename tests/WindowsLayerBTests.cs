@@ -88,20 +88,32 @@ public class WindowsLayerBTests
 	[Fact]
 	public void mbrTableIsReadFromBlock0()
 	{
-		var data = new byte[512 * 4];
-		// Entry 1: bootable NTFS (0x07) from block 2048, 4096 blocks; entry 2 unused; entry 3: 0x0C.
-		data[446] = 0x80; data[446 + 4] = 0x07;
-		BitConverter.GetBytes(2048u).CopyTo(data, 446 + 8); BitConverter.GetBytes(4096u).CopyTo(data, 446 + 12);
-		data[478 + 4] = 0x0C;
-		BitConverter.GetBytes(8192u).CopyTo(data, 478 + 8); BitConverter.GetBytes(10u).CopyTo(data, 478 + 12);
-		data[510] = 0x55; data[511] = 0xAA;
+		var data = new byte[512 * 8];
+		void entry(int offset, byte type, uint firstLBA, uint count)
+		{
+			data[offset + 4] = type;
+			BitConverter.GetBytes(firstLBA).CopyTo(data, offset + 8); BitConverter.GetBytes(count).CopyTo(data, offset + 12);
+			data[offset / 512 * 512 + 510] = 0x55; data[offset / 512 * 512 + 511] = 0xAA;
+		}
+		// Entry 1: bootable NTFS (0x07) from block 2048, 4096 blocks; entry 2 unused; entry 3: 0x0C;
+		// entry 4: the extended partition (0x0F) from block 4, whose records in blocks 4 and 6 each
+		// hold a logical NTFS one block after the record.
+		data[446] = 0x80;
+		entry(446, 0x07, 2048, 4096);
+		entry(478, 0x0C, 8192, 10);
+		entry(494, 0x0F, 4, 4);
+		entry(512 * 4 + 446, 0x07, 1, 1);
+		entry(512 * 4 + 462, 0x05, 2, 2);
+		entry(512 * 6 + 446, 0x07, 1, 1);
 
 		var diskPartition = new wDiskPartition();
 		Assert.Null(diskPartition.parse(new MemoryStream(data), 512));
 
 		Assert.Equal(wDiskPartition.Type.MBR, diskPartition.partitionType);
-		Assert.Equal(new ulong[] { 4096, 10 }, diskPartition.partitionTableEntries.Select(i => i.logicalBlockCount).ToArray());
-		Assert.Equal(new byte[] { 0x80, 0x00 }, diskPartition.partitionTableEntries.Select(i => i.mbrPartitionTableEntry.bootableFlag).ToArray());
+		// The container is left out; the logical partitions follow at their absolute start.
+		Assert.Equal(new ulong[] { 2048, 8192, 5, 7 }, diskPartition.partitionTableEntries.Select(i => i.firstLogicalBlock).ToArray());
+		Assert.Equal(new ulong[] { 4096, 10, 1, 1 }, diskPartition.partitionTableEntries.Select(i => i.logicalBlockCount).ToArray());
+		Assert.Equal(new byte[] { 0x80, 0x00, 0x00, 0x00 }, diskPartition.partitionTableEntries.Select(i => i.mbrPartitionTableEntry.bootableFlag).ToArray());
 		Assert.All(diskPartition.partitionTableEntries, i => Assert.Null(i.gptPartitionTableEntry));
 	}
 

@@ -18,7 +18,7 @@ class Program
 		var vhd = wVhd.parse(parentPath);
 		if(vhd == null)
 		{
-			Console.WriteLine($"{parentPath}: not a valid VHD (bad cookie or checksum)");
+			Console.WriteLine($"{parentPath}: not readable as a dynamic or differencing VHD (the only kinds wVhd reads)");
 			return 1;
 		}
 

@@ -11,9 +11,9 @@ namespace wLibrary
 {
 
 	/// <summary>
-	/// The partition table of a drive, read straight from its first blocks: the primary entries
-	/// of an MBR, or the entries of a GPT behind its protective MBR. Logical partitions inside an
-	/// MBR extended partition are not followed.
+	/// The partition table of a drive, read straight from its blocks: the primary entries of an
+	/// MBR and the logical partitions in its extended partition, or the entries of a GPT behind
+	/// its protective MBR.
 	/// </summary>
 	public class wDiskPartition
 	{
@@ -98,13 +98,7 @@ namespace wLibrary
 			var mbrEntries = new List<MbrPartitionTableEntry>();
 			for (var offset = 446; offset < 510; offset += 16)
 			{
-				var entry = new MbrPartitionTableEntry()
-				{
-					bootableFlag = mbr[offset],
-					partitionType = mbr[offset + 4],
-					firstLBA = BitConverter.ToUInt32(mbr, offset + 8),
-					sectorCount = BitConverter.ToUInt32(mbr, offset + 12),
-				};
+				var entry = mbrEntry(mbr, offset);
 				// Type 0 marks an unused entry.
 				if (entry.partitionType != 0) { mbrEntries.Add(entry); }
 			}
@@ -112,6 +106,23 @@ namespace wLibrary
 			if (!mbrEntries.Any(i => i.partitionType == 0xEE))
 			{
 				partitionType = Type.MBR;
+				// The extended partition is only a container, as Windows numbers the partitions:
+				// the logical partitions in it follow the primary ones.
+				var extended = mbrEntries.FirstOrDefault(isExtended);
+				mbrEntries.RemoveAll(isExtended);
+				// Each extended boot record holds a logical partition, from the record's block,
+				// and the next record, from the extended partition's start.
+				for (var ebrLBA = extended?.firstLBA ?? 0; ebrLBA != 0;)
+				{
+					var ebr = readBlocks(stream, ebrLBA, 1);
+					if (ebr == null || ebr[510] != 0x55 || ebr[511] != 0xAA) { break; }
+					var logical = mbrEntry(ebr, 446);
+					logical.firstLBA += ebrLBA;
+					if (logical.partitionType != 0) { mbrEntries.Add(logical); }
+					var next = mbrEntry(ebr, 462);
+					// The chain only goes on towards the end of the drive.
+					ebrLBA = isExtended(next) && extended.firstLBA + next.firstLBA > ebrLBA ? extended.firstLBA + next.firstLBA : 0;
+				}
 				partitionTableEntries.AddRange(mbrEntries.Select(i => new PartitionTableEntry() { firstLogicalBlock = i.firstLBA, logicalBlockCount = i.sectorCount, mbrPartitionTableEntry = i }));
 				return null;
 			}
@@ -133,6 +144,19 @@ namespace wLibrary
 			}
 			return null;
 		}
+
+		private static MbrPartitionTableEntry mbrEntry(byte[] block, int offset)
+		{
+			return new MbrPartitionTableEntry()
+			{
+				bootableFlag = block[offset],
+				partitionType = block[offset + 4],
+				firstLBA = BitConverter.ToUInt32(block, offset + 8),
+				sectorCount = BitConverter.ToUInt32(block, offset + 12),
+			};
+		}
+
+		private static bool isExtended(MbrPartitionTableEntry entry) => entry.partitionType == 0x05 || entry.partitionType == 0x0F;
 
 		/// <summary>
 		/// Null when the stream ends before count whole blocks are read.
