@@ -264,6 +264,8 @@ public class NetTests {
 
 			File.WriteAllText(Path.Combine(dir, "b.txt"), "ccc");
 			Assert.Equal("F36B4825E5DB2CF7DD2D2593B3F5C24C0311D8B2", wHasher.get("NetTests").get(false, false)[1].hash); // SHA-1 of "ccc"
+			wHasher.add("NetTests absent", Path.Combine(dir, "absent"));
+			Assert.Throws<DirectoryNotFoundException>(() => wHasher.get("NetTests absent").get(false, false));
 		} finally {
 			Directory.Delete(dir, true);
 		}

@@ -324,8 +324,8 @@ namespace SelteRio
 			// The management server's ETW Release Task can process the wrong data within the miliseconds (that is, does restore a wrong backup file).
 			Import.vhdReset(unchecked((uint)context.diskKey));
 			{
-				// File.Move fails if the target still exists; that exception reaches the caller's
-				// catch and the .tmp file is left behind.
+				// The old local copy is deleted, so the synced file replaces it.
+				File.Delete(context.fileName);
 				File.Move(httpRequestContext.downloadFileName, context.fileName);
 			}
 

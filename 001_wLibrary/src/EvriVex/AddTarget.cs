@@ -77,9 +77,8 @@ namespace EvriVex
                                 {
                                     break;
                                 }
-                                // Z itself is never tried, because the check runs before the
-                                // increment, so only P through Y are used.
-                                if (volumeMountName >= 'Z')
+                                // Stops after Z, so P through Z are tried.
+                                if (volumeMountName > 'Z')
                                 {
                                     break;
                                 }

@@ -93,12 +93,11 @@ namespace wLibrary {
 
                 var infos = new Info[ gpuHardwares.Count ];
                 var ii = 0;
-                // Declared outside the loop, so a GPU without a "GPU Core" sensor reports the
-                // previous GPU's readings.
-                var temperature = 0f;
-                var usage = 0f;
 
                 foreach( var h in gpuHardwares ) {
+                    var temperature = 0f;
+                    var usage = 0f;
+
                     // A failing update is ignored and the sensors keep their last values.
                     try {
                         h.Update();

@@ -50,14 +50,10 @@ namespace wLibrary {
 
 		/// <summary>
 		/// Every file under the folder, sorted by name. A hash is kept while the file's size and
-		/// write time stay the same, unless isRehash asks for all files to be read again. Returns
-		/// null when the folder is missing; a file that cannot be read is left out.
+		/// write time stay the same, unless isRehash asks for all files to be read again. Throws
+		/// DirectoryNotFoundException when the folder is missing; a file that cannot be read is left out.
 		/// </summary>
 		public List<Entry> get(bool isFromUpdater, bool isRehash) {
-			if (!Directory.Exists(this.directory)) {
-				return null;
-			}
-
 			var baseLength = this.directory.TrimEnd(Path.DirectorySeparatorChar).Length + 1;
 			var entries = new List<Entry>();
 
