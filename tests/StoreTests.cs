@@ -118,6 +118,9 @@ public class StoreTests
 		var b = new Manager() { _id = "m1", name = "Kim" };
 		Assert.True(a.CompareTo(b) > 0);
 		Assert.True(a.CompareTo(new Manager() { _id = "m0", name = "Lee" }) < 0);
+		Assert.True(new Manager() { _id = "m3" }.CompareTo(b) < 0);
+		// A Nic whose registry values are absent still goes into a set.
+		Assert.Single(new HashSet<Nic>() { new Nic() { description = "a" }, new Nic() { description = "a" } });
 
 		// The counts come from the stores held in memory, by manager id.
 		new Store() { _id = "store-m1", _managerId = "m1", clientLicenseCount = 3, clients = new List<Client>() { client(1, null) } }.validate();

@@ -23,7 +23,9 @@ namespace EvriVex
             Task.Run(() =>
             {
                 // サービスが存在するかつ、RUNNINGならば削除する
-                if (wService.getState("inpoutx64") == wService.ServiceState.Running)
+                // After the restart below, the disabled service is stopped and its driver file is deleted then.
+                var state = wService.getState("inpoutx64");
+                if (state == wService.ServiceState.Running || (state == wService.ServiceState.Stopped && File.Exists(@"C:\\Windows\\System32\\Drivers\\inpoutx64.sys")))
                 {
                     int win32Error = wService.stop("inpoutx64", true);
                     if (win32Error != 0)

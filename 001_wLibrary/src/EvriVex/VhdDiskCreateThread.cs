@@ -716,10 +716,8 @@ namespace EvriVex
 
                 DiskLib.logger(message = $"[{context.firmwareType}] VHD 해시값 확인 중...");
                 App.diskFilesHash = null;
-                // This blocks until another component sets the hash. It keeps polling each second
-                // even after a stop is requested, because the stop check comes only after the
-                // loop.
-                while (App.diskFilesHash == null)
+                // This blocks until another component sets the hash or a stop is requested.
+                while (App.diskFilesHash == null && !isStopPending())
                 {
                     ObvaZa.Common.resetTimeout("RefreshDiskFilesHash");
                     waitEvent(true, 1000);

@@ -67,10 +67,11 @@ namespace ObvaZa
         {
           return false;
         }
+        // Of callers racing on one key, only the one whose update lands gets true.
+        return timedoutMap.TryUpdate(key, nowMs, timedMs);
       }
 
-      timedoutMap[key] = nowMs;
-      return true;
+      return timedoutMap.TryAdd(key, nowMs);
 
     }
 

@@ -178,7 +178,7 @@ namespace ObvaZa
                 {
                   indexToInterfaceName = wDiskPerf3.getDiskIndexToInterfaceNameMap();
                   if (indexToInterfaceName == null)
-                    break;
+                    continue;
                 }
 
                 var extents = wDiskPerf3.getDiskExtents(drive);

@@ -163,7 +163,8 @@ namespace ObvaZa
 			if (this == manager)
 				return 0;
 
-			int result = name.CompareTo(manager.name);
+			// A record with no name sorts first, as it does in the search.
+			int result = string.Compare(name, manager.name);
 			if (result != 0)
 				return result;
 

@@ -49,6 +49,7 @@ namespace ObvaZa
 					{
 						description = row.Description.Trim(),
 						physicalAddress = physicalAddress,
+						pnpDeviceId = pnpDeviceId,
 						speed = (long)row.ReceiveLinkSpeed,
 					};
 

@@ -24,8 +24,8 @@ namespace ObvaZa
 		public override int GetHashCode()
 		{
 			// speed is left out of the hash. Equal objects still hash alike because Equals
-			// compares a superset of these fields.
-			return (description.GetHashCode() ^ hardwareId.GetHashCode() ^ physicalAddress.GetHashCode());
+			// compares a superset of these fields. A field left unset (null) hashes as 0.
+			return ((description?.GetHashCode() ?? 0) ^ (hardwareId?.GetHashCode() ?? 0) ^ (physicalAddress?.GetHashCode() ?? 0));
 		}
 
 		[BsonIgnore]

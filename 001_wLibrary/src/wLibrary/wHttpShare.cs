@@ -371,9 +371,9 @@ namespace wLibrary {
                 logger?.Invoke( string.Format( "wHttpShare HTTP {0} {1}", context.Request.RemoteEndPoint, context.Request.Url ) );
 
                 // Strips the listener prefix, turns URL slashes into Windows separators and
-                // decodes escapes, then drops leading separators so Combine does not treat the
-                // path as rooted.
-                var relativePath = HttpUtility.UrlDecode( context.Request.Url.AbsolutePath.Substring( this.path.Length ).Replace( '/', '\\' ) );
+                // decodes escapes (a plus sign stays a plus), then drops leading separators so
+                // Combine does not treat the path as rooted.
+                var relativePath = Uri.UnescapeDataString( context.Request.Url.AbsolutePath.Substring( this.path.Length ).Replace( '/', '\\' ) );
                 while( relativePath.StartsWith( "\\" ) ) relativePath = relativePath.Substring( 1 );
 
                 var filePath = Path.GetFullPath( Path.Combine( baseDirectory, relativePath ) );
@@ -417,7 +417,7 @@ namespace wLibrary {
 
                             context.Response.AddHeader( "Content-Type", "application/octet-stream" );
 
-                            context.Response.OutputStream.WriteAsync( bytes, 0, length );
+                            context.Response.OutputStream.Write( bytes, 0, length );
                             context.Response.Close();
                         }
             

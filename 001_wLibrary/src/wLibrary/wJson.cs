@@ -127,7 +127,7 @@ namespace wLibrary
 
 			try
 			{
-				return new JavaScriptSerializer().DeserializeObject(str);
+				return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(str);
 			}
 			catch
 			{

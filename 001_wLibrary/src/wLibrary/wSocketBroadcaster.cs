@@ -82,7 +82,7 @@ namespace wLibrary {
 		/// </summary>
 		public void sendTo(IPEndPoint localIpEndPoint, IPEndPoint remoteIpEndPoint, byte[] buffer, int offset = 0, int length = -1) {
 			if (localIpEndPoint == null) {
-				if (remoteIpEndPoint.Address == IPAddress.Broadcast) {
+				if (remoteIpEndPoint.Address.Equals(IPAddress.Broadcast)) {
 					foreach (BroadcastSocket broadcastSocket in this.broadcastSocketMap.Values) {
 						broadcastSocket.beginSendTo(remoteIpEndPoint, buffer, offset, length, null);
 					}
@@ -198,6 +198,8 @@ namespace wLibrary {
 					}
 				}
 			} catch {
+				// A scan cut short leaves unvisited addresses in the set; their sockets are kept.
+				removedBroadcastSocketMap.Clear();
 			}
 
 			foreach (IPAddress removedBroadcastSocket in removedBroadcastSocketMap) {
@@ -274,7 +276,8 @@ namespace wLibrary {
 			}
 
 			protected override void onClosed() {
-				this.socketBroadcaster.broadcastSocketMap.TryRemove(this.unicastAddress, out _);
+				// Only this socket's own entry goes; a replacement stored under the address stays.
+				((ICollection<KeyValuePair<IPAddress, BroadcastSocket>>)this.socketBroadcaster.broadcastSocketMap).Remove(new KeyValuePair<IPAddress, BroadcastSocket>(this.unicastAddress, this));
 			}
 
 			protected override void onReceivedFrom(UdpContext udpContext) {

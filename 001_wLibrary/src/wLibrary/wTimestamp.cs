@@ -41,11 +41,8 @@ namespace wLibrary {
 			ulong current = (ulong)this.stopwatch.ElapsedTicks;
 
 			Time time;
-			// Ticks times multiplier before the division keeps sub-unit precision, e.g. 15000
-			// ticks at 10 MHz times 1000000 / 10000000 = 1500 us. The product overflows ulong
-			// after long uptimes.
-			time.currentTime = (current - this.initCount) * multiplier / this.frequency;
-			time.deltaTime = (current - this.lastCount) * multiplier / this.frequency;
+			time.currentTime = this.toUnits(current - this.initCount, multiplier);
+			time.deltaTime = this.toUnits(current - this.lastCount, multiplier);
 			time.multiplier = multiplier;
 
 			// Only the delta calls advance lastCount; getCurrent leaves it alone.
@@ -55,17 +52,24 @@ namespace wLibrary {
 		}
 
 		private ulong getCurrent(uint multiplier) {
-			return (ulong)(this.stopwatch.ElapsedTicks - (long)this.initCount) * multiplier / this.frequency;
+			return this.toUnits((ulong)(this.stopwatch.ElapsedTicks - (long)this.initCount), multiplier);
 		}
 
 		private ulong getDelta(uint multiplier) {
 			ulong current = (ulong)this.stopwatch.ElapsedTicks;
 
-			ulong delta = (current - this.lastCount) * multiplier / this.frequency;
+			ulong delta = this.toUnits(current - this.lastCount, multiplier);
 
 			this.lastCount = current;
 
 			return delta;
+		}
+
+		private ulong toUnits(ulong ticks, uint multiplier) {
+			// Whole seconds and the remaining ticks are scaled apart, so the product cannot overflow
+			// ulong after long uptimes; the remainder keeps sub-unit precision, e.g. 15000 ticks at
+			// 10 MHz give 1500 us.
+			return ticks / this.frequency * multiplier + ticks % this.frequency * multiplier / this.frequency;
 		}
 		
 		public struct Time {
