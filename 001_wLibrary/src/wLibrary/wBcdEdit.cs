@@ -265,7 +265,7 @@ namespace wLibrary
 				for (int i = 0; i < 10; i++)
 				{
 					setPrivilege();
-					if (wBcdEdit.RegUnLoadKeyW(2147483650, "BCD00000000") == 0) { break; }
+					if (wBcdEdit.RegUnLoadKeyW(new IntPtr(unchecked((int)0x80000002)), "BCD00000000") == 0) { break; }
 					else { Thread.Sleep(100); }
 				}
 				// Runs after the unload attempts whether or not any of them succeeded; after ten
@@ -280,7 +280,7 @@ namespace wLibrary
 				// The new id is appended to the end of the boot manager's display order. If the
 				// order cannot be read, getIds returns null and the list starts empty, so the
 				// order is replaced by the new id alone.
-				setIds((new List<String>(getIds(storeFilePath)) { newId }).ToArray(), storeFilePath);
+				setIds((new List<String>(getIds(storeFilePath) ?? new String[0]) { newId }).ToArray(), storeFilePath);
 			}
 			catch
 			{
@@ -303,7 +303,7 @@ namespace wLibrary
 				newId = bcdObject.id;
 				// The entry is added to the display order before its description is set, so a
 				// failure in the description step still leaves a listed entry with no description.
-				setIds((new List<String>(getIds(storeFilePath)) { newId }).ToArray(), storeFilePath);
+				setIds((new List<String>(getIds(storeFilePath) ?? new String[0]) { newId }).ToArray(), storeFilePath);
 				// Reopens the entry by id in this store; the object returned by createObject is
 				// only used to read the id.
 				bcdObject = new wBcdObject(impersonationScope, newId, storeFilePath);
@@ -667,7 +667,7 @@ namespace wLibrary
 
 		}
 
-		[DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true)] public static extern int RegUnLoadKeyW(uint hKey, String lpSubKey);
+		[DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true)] public static extern int RegUnLoadKeyW(IntPtr hKey, String lpSubKey);
 
 		public static bool setTimeout(int timeout, String storeFilePath = "")
 		{
@@ -829,7 +829,7 @@ namespace wLibrary
 						(pair.Value is UInt64[] ? wCommon.arrayConcatenate((UInt64[])pair.Value, ", ", v => ("0x" + v.ToString("X"))) :
 						(pair.Value is uint[] ? wCommon.arrayConcatenate((uint[])pair.Value, ", ", v => ("0x" + v.ToString("X"))) :
 						(pair.Value is UInt64 || pair.Value is uint) ? String.Format("0x{0:X}", pair.Value) :
-						(pair.Value.ToString()))));
+						(pair.Value?.ToString()))));
 					builder.AppendLine(pair.Key + ": " + valueString);
 				}
 				return builder.ToString();

@@ -266,6 +266,7 @@ namespace wLibrary
     public void Dispose()
     {
       wDirFileEnumerator.FindClose(this.handle);
+      this.handle = IntPtr.Zero;
     }
 
     public bool MoveNext()
@@ -315,7 +316,13 @@ namespace wLibrary
         {
           // Next iteration
           if ( !wDirFileEnumerator.FindNextFile(this.handle, this.current) )
+          {
+            int error = Marshal.GetLastWin32Error();
+            // No more files (0x12) ends the enumeration.
+            if ( error != 0x0012 && this.throwException )
+              throw new Win32Exception(error);
             return false;
+          }
         }
       }
       while ( this.current.isDirectory && ((this.current.cFileName == @".") || (this.current.cFileName == @"..")) );

@@ -609,6 +609,7 @@ namespace wLibrary
             }
 
             // Get physical drive and partition with direct IOCTL.
+            if ( volume.deviceName != null )
             {
               // Create handle for volume.
               IntPtr hVolume = CreateFileW(volume.deviceName.Replace(@"\Device\", @"\\.\"), 0, 0, IntPtr.Zero, /*OPEN_EXISTING*/ 3, 0, IntPtr.Zero);

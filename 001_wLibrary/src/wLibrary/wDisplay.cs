@@ -136,7 +136,7 @@ namespace wLibrary {
                 deviceName = dd.DeviceName,
                 deviceString = dd.DeviceString,
                 devModes = new List<wImport.DEVMODE>(),
-                index = index,
+                index = monitorIndex,
                 stateFlags = dd.StateFlags
               };
               adapter.monitors.Add(monitor);

@@ -236,7 +236,7 @@ namespace wLibrary {
                         break;
                       case BootInfo.FILE_PATH_DEVICE_PATH:
                         devicePath = new BootInfo.FilePathDevicePath {
-                          filePath = bytesToStringW(bootXXXX, devicePathesBeginOffset + 2)
+                          filePath = bytesToStringW(bootXXXX, devicePathesBeginOffset + 4)
                         };
                         break;
                       case BootInfo.PIWG_FILE_DEVICE_PATH:
@@ -501,7 +501,7 @@ namespace wLibrary {
         public byte partitionType;
 
         public override string ToString() {
-          return $"{base.ToString()} HardDrive (num=0x{partitionNumber:X2}, start=0x{partitionStart}, size=0x{partitionSize:X2})";
+          return $"{base.ToString()} HardDrive (num=0x{partitionNumber:X2}, start=0x{partitionStart:X2}, size=0x{partitionSize:X2})";
         }
       }
 

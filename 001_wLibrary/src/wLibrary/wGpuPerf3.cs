@@ -106,13 +106,11 @@ namespace wLibrary {
                     foreach( var s in h.Sensors ) {
                         switch( s.SensorType ) {
                             case SensorType.Temperature:
-                                // Value is nullable; .Value throws if the sensor has no reading
-                                // yet, which aborts the whole refresh.
-                                if( s.Name == "GPU Core" ) temperature = s.Value.Value;
+                                if( s.Name == "GPU Core" ) temperature = s.Value ?? 0;
                                 break;
 
                             case SensorType.Load:
-                                if( s.Name == "GPU Core" ) usage = s.Value.Value;
+                                if( s.Name == "GPU Core" ) usage = s.Value ?? 0;
                                 break;
                         }
                     }
@@ -155,9 +153,10 @@ namespace wLibrary {
 
         public override string ToString() {
             var sb = new StringBuilder( 256 );
+            var values = lastValues;
 
-            for( var ii = 0; ii < lastValues.Length; ii++ ) {
-                sb.Append( string.Format( "{0} ({1:0.0}% {2:0}°c) ", lastValues[ ii ].name, lastValues[ ii ].usage, lastValues[ ii ].temperature ) );
+            for( var ii = 0; ii < values.Length; ii++ ) {
+                sb.Append( string.Format( "{0} ({1:0.0}% {2:0}°c) ", values[ ii ].name, values[ ii ].usage, values[ ii ].temperature ) );
             }
 
             return sb.ToString().Trim();

@@ -96,7 +96,7 @@ namespace wLibrary
                     // When the shortcut has only an index and no file, its target is tried next.
                     if (!string.IsNullOrWhiteSpace(iconPath))
                     {
-                        return iconPath;
+                        return Environment.ExpandEnvironmentVariables(iconPath);
                     }
                     var targetPath = shortcut.TargetPath;
                     // The target is returned only when it exists as a file or folder; in every

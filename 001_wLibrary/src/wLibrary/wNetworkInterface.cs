@@ -382,9 +382,9 @@ namespace wLibrary
 				var structSize = Marshal.SizeOf(typeof(MIB_IPNET_ROW2));
 				for(int i = 0; i < mibIpNetTable2.NumEntries; i++)
 				{
-					// Rows start one pointer size after the table start, since the count field is
-					// padded to pointer alignment.
-					mibIpNetTable2.Table[i] = (MIB_IPNET_ROW2)Marshal.PtrToStructure(new IntPtr(intPtr.ToInt64() + (long)IntPtr.Size + (i * structSize)), typeof(MIB_IPNET_ROW2));
+					// Rows start 8 bytes after the table start, in 32-bit and 64-bit processes alike,
+					// since the count field is padded to the rows' 8-byte alignment (InterfaceLuid).
+					mibIpNetTable2.Table[i] = (MIB_IPNET_ROW2)Marshal.PtrToStructure(new IntPtr(intPtr.ToInt64() + 8 + (i * structSize)), typeof(MIB_IPNET_ROW2));
 				}
 
 				return mibIpNetTable2;
