@@ -17,7 +17,9 @@ public class SelteRioTests
 	static string hex(string str) => string.Join(",", str.SelectMany(c => new[] { (c & 255).ToString("X2"), (c >> 8).ToString("X2") })) + ",00,00";
 
 	// S13: a driver INF written here parses into its manufacturer, models, install, AddReg and
-	// service sections, and toRegistry1 writes the driver database and service keys for it.
+	// service sections, and toRegistry1 writes the driver database and service keys for it. A
+	// service section without ServiceType is reported and skipped, and an AddReg line that only
+	// names a key writes no value.
 	[Fact]
 	public void InfParsesAndWritesRegistryText()
 	{
@@ -42,6 +44,9 @@ public class SelteRioTests
 				"AddReg=Inst.Reg",
 				"[Inst.Services]",
 				"AddService=testsvc, 2, Svc.Inst",
+				"AddService=othersvc, 2, Other.Inst",
+				"[Other.Inst]",
+				"ServiceBinary=%12%\\other.sys",
 				"[Svc.Inst]",
 				"DisplayName=%Svc.Desc%",
 				"ServiceType=1",
@@ -52,6 +57,7 @@ public class SelteRioTests
 				"HKR,,Speed,0,\"100\" ; default speed",
 				"HKR,Ndi,Service,0,\"testsvc\"",
 				"HKR,,Count,0x10001,5",
+				"HKR,Ndi\\Params",
 				"[Strings]",
 				"Mfg=\"Test Maker\"",
 				"Dev.Desc=\"Test \"\"Device\"\" (a=b)\"",
@@ -59,7 +65,7 @@ public class SelteRioTests
 
 			var inf = new wInf();
 			var errors = inf.parse(infPath, "{4D36E972-E325-11CE-BFC1-08002BE10318}");
-			Assert.Empty(errors);
+			Assert.Equal(new[] { "[Other.Inst] ServiceInstall section error. (ServiceType)" }, errors);
 			Assert.Equal(new[] { 10, 1, 1, 8 }, inf.version.driverVerNumbers);
 
 			var db = "HKEY_LOCAL_MACHINE\\SYSTEM\\DriverDatabase";
@@ -77,7 +83,7 @@ public class SelteRioTests
 				"",
 				$"[-{db}\\DriverInfFiles\\test.inf]",
 				$"[{db}\\DriverInfFiles\\test.inf]",
-				"@=hex(7):" + hex("test.inf_abc"),
+				"@=hex(7):" + hex("test.inf_abc") + ",00,00",
 				"\"Active\"=\"test.inf_abc\"",
 				"\"Configurations\"=hex(7):" + hex("Inst") + ",00,00",
 				"",

@@ -35,7 +35,7 @@ namespace SelteRio
                         // Disabled peers are never reported. An alert needs 30 s offline and is
                         // repeated at most once every 60 s per server.
                         if(diffMs >= 30000 && ObvaZa.Common.isTimedout("ServerOffline_" + server._id, 60000))
-                            ControllerThread.pushMessagePost("오프라인 (" + diffMs / 1000 + "초 지남)");
+                            ControllerThread.pushMessagePost(server._id + " 오프라인 (" + diffMs / 1000 + "초 지남)");
                     }
                 }
             }

@@ -33,7 +33,7 @@ namespace SelteRio
 
                 Import.writeLog(String.Format("HTTP server is started! {0}", localIpEndPoint));
             }
-            catch { }
+            catch (Exception ex) { Import.writeLog(ex, String.Format("HTTP server failed to start! {0}", localIpEndPoint)); }
         }
 
         public void stop()
@@ -140,6 +140,8 @@ namespace SelteRio
         private void onAccepted_FileRequest(HttpListenerContext context)
         {
             var url = context.Request.Url.AbsolutePath;
+            // The route's folder, e.g. "EvriVex/"; /Dump serves from the base directory itself.
+            var folder = url.StartsWith("/Dump") ? "" : url.Substring(1, url.IndexOf('/', 1));
 
             if (url.StartsWith("/Dump"))
             {
@@ -162,8 +164,8 @@ namespace SelteRio
             Import.writeLog(String.Format("HTTP Request {0} {1} ({2})", context.Request.RemoteEndPoint, context.Request.HttpMethod, filePath));
 
             // Checked before the boot.ipxe branch, so the generated script is only served for
-            // paths inside the base directory.
-            if (!isInsideBaseDirectory(filePath))
+            // paths inside the route's folder.
+            if (!isInsideBaseDirectory(filePath, folder))
             {
                 context.Response.StatusCode = 404; // Not Found
                 context.Response.Close();
@@ -458,17 +460,17 @@ namespace SelteRio
             }
         }
 
-        private static bool isInsideBaseDirectory(string path)
+        private static bool isInsideBaseDirectory(string path, string folder)
         {
             try
             {
                 // An empty base directory falls back to the current directory, so the comparison
                 // always has a full path.
-                var basePath = Path.GetFullPath(String.IsNullOrEmpty(wCommon.baseDirectory) ? "." + Path.DirectorySeparatorChar : wCommon.baseDirectory);
+                var basePath = Path.GetFullPath((String.IsNullOrEmpty(wCommon.baseDirectory) ? "." + Path.DirectorySeparatorChar : wCommon.baseDirectory) + folder);
                 var fullPath = Path.GetFullPath(path);
 
-                // This is a plain prefix test, so a sibling folder whose name begins with the base
-                // folder name also passes.
+                // basePath ends in a separator, so a sibling folder whose name begins with the
+                // same name does not pass.
                 return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
             }
             catch
@@ -483,7 +485,8 @@ namespace SelteRio
 
             context.Response.StatusCode = 200; // OK
             context.Response.ContentLength64 = textByte.Length;
-            context.Response.AddHeader("Content-Type", "text/plain; charset=utf-8");
+            if (context.Response.Headers["Content-Type"] == null)
+                context.Response.AddHeader("Content-Type", "text/plain; charset=utf-8");
 
             context.Response.OutputStream.Write(textByte, 0, textByte.Length);
             context.Response.Close();

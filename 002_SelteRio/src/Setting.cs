@@ -44,20 +44,20 @@ namespace SelteRio
 
         public void save()
         {
-            // Serialization runs under the reader lock and file writing under a separate lock, so
-            // saves never interleave on the file.
-            rwLock.AcquireReaderLock(int.MaxValue);
-            var json = JsonConvert.SerializeObject(App.setting, Formatting.Indented);
-            rwLock.ReleaseReaderLock();
-
-            try
+            // Serialization (under the reader lock) and file writing both run under the save lock,
+            // so saves never interleave and an older state is never written after a newer one.
+            lock (saveLock)
             {
-                lock (saveLock)
+                rwLock.AcquireReaderLock(int.MaxValue);
+                var json = JsonConvert.SerializeObject(App.setting, Formatting.Indented);
+                rwLock.ReleaseReaderLock();
+
+                try
                 {
                     File.WriteAllText(jsonPath, json, Encoding.UTF8);
                 }
+                catch { }
             }
-            catch { }
         }
     }
 }

@@ -421,19 +421,19 @@ namespace wLibrary
 					serviceInstall.security = section.getFirst("Security");
 					// A service install section must have ServiceType, StartType, ErrorControl and
 					// ServiceBinary, or it is reported and left out of serviceInstallMap.
-					if (serviceInstall.serviceType.Length == 0) {
+					if (string.IsNullOrEmpty(serviceInstall.serviceType)) {
 						errors.Add("[" + kv.Key + "] ServiceInstall section error. (ServiceType)");
 						continue;
 					}
-					if (serviceInstall.startType.Length == 0) {
+					if (string.IsNullOrEmpty(serviceInstall.startType)) {
 						errors.Add("[" + kv.Key + "] ServiceInstall section error. (StartType)");
 						continue;
 					}
-					if (serviceInstall.errorControl.Length == 0) {
+					if (string.IsNullOrEmpty(serviceInstall.errorControl)) {
 						errors.Add("[" + kv.Key + "] ServiceInstall section error. (ErrorControl)");
 						continue;
 					}
-					if (serviceInstall.serviceBinary.Length == 0) {
+					if (string.IsNullOrEmpty(serviceInstall.serviceBinary)) {
 						errors.Add("[" + kv.Key + "] ServiceInstall section error. (ServiceBinary)");
 						continue;
 					}
@@ -599,8 +599,9 @@ namespace wLibrary
 			//----- [DRIVER_INF_FILES]
 			stringBuilder.AppendLine(Environment.NewLine + "[-" + DRIVER_INF_FILES + "\\" + infFileName + "]");
 			stringBuilder.AppendLine("[" + DRIVER_INF_FILES + "\\" + infFileName + "]");
-			// Written as hex(7), a multi-string whose bytes are UTF-16LE with a terminating null.
-			stringBuilder.AppendLine("@=hex(7):" + stringToBytesString(deviceInfName));
+			// Written as hex(7), a multi-string whose bytes are UTF-16LE; the extra ",00,00" ends
+			// the list of one entry, as for Owners.
+			stringBuilder.AppendLine("@=hex(7):" + stringToBytesString(deviceInfName) + ",00,00");
 			stringBuilder.AppendLine("\"Active\"=\"" + deviceInfName + "\"");
 			stringBuilder.Append("\"Configurations\"=hex(7):");
 			appendStringBytesStrings(stringBuilder, configNames);
@@ -1013,7 +1014,7 @@ namespace wLibrary
 							continue;
 						}
 						key = expendString(addReg.valueEntryName);
-						defaultValueCheck = createDefaults && key.Equals("default", StringComparison.InvariantCultureIgnoreCase);
+						defaultValueCheck = createDefaults && key?.Equals("default", StringComparison.InvariantCultureIgnoreCase) == true;
 
 						// Flags are matched exactly: 0 is written as a string and 0x10001 as a
 						// dword. Any other flag, including extra bits such as 0x00000002, writes
