@@ -159,7 +159,7 @@ namespace SelteRio
 
             // The decoded path is joined to the base directory; it can still hold ".." segments,
             // which is why the containment check follows.
-            var filePath = wCommon.baseDirectory + HttpUtility.UrlDecode(url.Substring(1).Replace('/', '\\'));
+            var filePath = wCommon.baseDirectory + Uri.UnescapeDataString(url.Substring(1).Replace('/', '\\'));
 
             Import.writeLog(String.Format("HTTP Request {0} {1} ({2})", context.Request.RemoteEndPoint, context.Request.HttpMethod, filePath));
 
@@ -408,7 +408,7 @@ namespace SelteRio
 
             // Path.GetFileName keeps only the last segment, so the URL cannot name a directory
             // outside the two searched below.
-            var fileName = Path.GetFileName(HttpUtility.UrlDecode(context.Request.Url.AbsolutePath.Substring(1).Replace('/', '\\')));
+            var fileName = Path.GetFileName(Uri.UnescapeDataString(context.Request.Url.AbsolutePath.Substring(1).Replace('/', '\\')));
 
             Import.writeLog(String.Format("HTTP Request {0} {1} ({2})", context.Request.RemoteEndPoint, context.Request.HttpMethod, fileName));
 
