@@ -10,7 +10,7 @@ namespace EvriVex
     public class PowerCfg
     {
         // ネットワークからのウェイクアップ許可(Admin権限必要)
-        private static bool setWakeSettings = false;
+        private static bool isWakeSettingsSet = false;
         public static void deviceWakeOnMagicPacketOnly(bool enable)
         {
             try
@@ -85,9 +85,9 @@ namespace EvriVex
 
                         // Changing wake settings needs admin rights, so it is done only on the
                         // first attempt per process.
-                        if (setWakeSettings == false)
+                        if (isWakeSettingsSet == false)
                         {
-                            setWakeSettings = true;
+                            isWakeSettingsSet = true;
                             deviceWakeOnMagicPacketOnly(true);
                             disableWake();
                         }

@@ -160,10 +160,10 @@ namespace EvriVex
             else if (frequency > 0) _frequency = frequency;
 
             // wGraphicAdapterConfigViewDlg.createDevMode와 같은 코드. 동기 요망.
-            int? rotation2 = null;
+            int? orientation = null;
             // Rotation 1 to 4 maps to 0 to 3; any other value, including null, leaves rotation
             // unchanged.
-            if (rotation >= 1 && rotation <= 4) rotation2 = rotation - 1;
+            if (rotation >= 1 && rotation <= 4) orientation = rotation - 1;
 
             DEVMODE? targetDevMode = null;
             if (_width.HasValue || _height.HasValue || _frequency.HasValue)
@@ -175,7 +175,7 @@ namespace EvriVex
                 if (targetIndex != -1) targetDevMode = monitor.devModes[targetIndex]; // 해상도별 이미 지원하는 Hz를 최신거로 선택하도록.
             }
 
-            return wDisplay.createDevMode(targetDevMode, monitor.adapter.deviceName, _width, _height, _frequency, positionX, positionY, rotation2);
+            return wDisplay.createDevMode(targetDevMode, monitor.adapter.deviceName, _width, _height, _frequency, positionX, positionY, orientation);
         }
     }
 }

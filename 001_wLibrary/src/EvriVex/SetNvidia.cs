@@ -46,7 +46,7 @@ namespace EvriVex
 
             StringBuilder builder = new StringBuilder();
             // Each getter's result is logged only when it succeeds; a failed getter leaves its out
-            // value at whatever the import returns, so later comparisons may still trigger a set.
+            // value at 0, so later comparisons may still trigger a set.
             if (Import.nvapiDriverSettingPreferredPStateGet(session, out int value_preferredPState)) builder.Append(string.Format(" (PreferredPState=0x{0:X8})", value_preferredPState));
             if (Import.nvapiDriverSettingQualityEnhancementsGet(session, out int value_qualityEnhancements)) builder.Append(string.Format(" (QualityEnhancements=0x{0:X8})", value_qualityEnhancements));
             if (Import.nvapiDriverSettingVerticalSyncGet(session, out int value_verticalSync)) builder.Append(string.Format(" (VerticalSync=0x{0:X8})", value_verticalSync));

@@ -49,11 +49,11 @@ namespace EvriVex
         {
             // Only adapters with a six-byte physical address are considered, excluding interfaces
             // without a normal MAC.
-            wNetworkInterfaceEntry[] networkInterfaceEntrys = wNetworkInterface.get(false, AddressFamily.InterNetwork, false).Where(j => j.physicalAddress?.GetAddressBytes()?.Length == 6).ToArray();
+            wNetworkInterfaceEntry[] networkInterfaceEntries = wNetworkInterface.get(false, AddressFamily.InterNetwork, false).Where(j => j.physicalAddress?.GetAddressBytes()?.Length == 6).ToArray();
 
             StringBuilder networkInterfacesStrBuilder = new StringBuilder();
             networkInterfacesStrBuilder.Append("Network interfaces...");
-            foreach (wNetworkInterfaceEntry networkInterfaceEntry in networkInterfaceEntrys)
+            foreach (wNetworkInterfaceEntry networkInterfaceEntry in networkInterfaceEntries)
             {
                 networkInterfacesStrBuilder.AppendLine();
                 networkInterfacesStrBuilder.Append(networkInterfaceEntry.ToString());
@@ -76,7 +76,7 @@ namespace EvriVex
 
             // An adapter that is up, has a non-169.254 address and a gateway counts as already
             // configured; 169.254.x.x is 0xA9FE in the top 16 bits.
-            if (networkInterfaceEntrys.Any(i => i.networkInterface.OperationalStatus == OperationalStatus.Up &&
+            if (networkInterfaceEntries.Any(i => i.networkInterface.OperationalStatus == OperationalStatus.Up &&
                 i.unicastIps.Any(j => (wCommon.ipAddressToIpUInt(j.Address) & 0xFFFF0000) != 0xA9FE0000) // 169.254로 시작하는 자동 주소가 아닌 것(기존 설정이거나 수동)을 찾음
                 && i.gatewayIps.Count > 0))
             {
@@ -105,14 +105,14 @@ namespace EvriVex
                 }
                 using (ManagementObjectSearcher objSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration"))
                 {
-                    List<Tuple<ManagementObject, wNetworkInterfaceEntry>> usedManagementObjects = new List<Tuple<ManagementObject, wNetworkInterfaceEntry>>();
+                    List<Tuple<ManagementObject, wNetworkInterfaceEntry>> unmatchedAdapters = new List<Tuple<ManagementObject, wNetworkInterfaceEntry>>();
                     foreach (ManagementObject obj in objSearcher.Get())
                     {
                         try
                         {
                             uint? interfaceIndex = obj.GetPropertyValue("InterfaceIndex") as uint?;
 
-                            wNetworkInterfaceEntry networkInterfaceEntry = networkInterfaceEntrys.FirstOrDefault(i => i.networkInterfaceIndex == interfaceIndex);
+                            wNetworkInterfaceEntry networkInterfaceEntry = networkInterfaceEntries.FirstOrDefault(i => i.networkInterfaceIndex == interfaceIndex);
                             if (networkInterfaceEntry == null) continue;
 
                             string macAddress = obj.GetPropertyValue("MACAddress") as string;
@@ -126,7 +126,7 @@ namespace EvriVex
                             // matches claim their entries first.
                             if (network == null)
                             {
-                                usedManagementObjects.Add(Tuple.Create(obj, networkInterfaceEntry));
+                                unmatchedAdapters.Add(Tuple.Create(obj, networkInterfaceEntry));
                                 continue;
                             }
 
@@ -141,10 +141,10 @@ namespace EvriVex
                         catch { }
                     }
 
-                    foreach (Tuple<ManagementObject, wNetworkInterfaceEntry> usedManagementObject in usedManagementObjects)
+                    foreach (Tuple<ManagementObject, wNetworkInterfaceEntry> unmatchedAdapter in unmatchedAdapters)
                     {
-                        ManagementObject obj = usedManagementObject.Item1;
-                        wNetworkInterfaceEntry networkInterfaceEntry = usedManagementObject.Item2;
+                        ManagementObject obj = unmatchedAdapter.Item1;
+                        wNetworkInterfaceEntry networkInterfaceEntry = unmatchedAdapter.Item2;
 
                         try
                         {

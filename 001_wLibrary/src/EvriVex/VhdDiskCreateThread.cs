@@ -177,7 +177,7 @@ namespace EvriVex
 
                 // The set is cumulative across partitions, so a later partition also tries to
                 // detach names found on earlier ones, prefixed with its own drive letter.
-                var virtualDiskPathsSet = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+                var virtualDiskFileNames = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var partition in physicalDrive.partitions)
                 {
                     var deviceId = partition.logicalDrive?.deviceId;
@@ -185,9 +185,9 @@ namespace EvriVex
                     {
                         foreach (var virtualDiskFileName in wDirFileEnumerator.get(deviceId + @"\", "*.vhd", false).Select(i => i.cFileName))
                         {
-                            virtualDiskPathsSet.Add(virtualDiskFileName);
+                            virtualDiskFileNames.Add(virtualDiskFileName);
                         }
-                        var ex = DiskLib.detachDisk(virtualDiskPathsSet.Select(i => deviceId + "\\" + i).ToArray(), () => isStopPending());
+                        var ex = DiskLib.detachDisk(virtualDiskFileNames.Select(i => deviceId + "\\" + i).ToArray(), () => isStopPending());
                         if (ex != null)
                         {
                             DiskLib.logger(message = $"가상 디스크 마운트 해제 실패! (0x{ex.HResult:X8}) {ex.GetType()} {ex.Message}");
@@ -200,7 +200,7 @@ namespace EvriVex
                 }
 
                 // The MBR disk signature is how a disk this class has already prepared is
-                // recognised; it is written at line 219 after a successful initialization, so any
+                // recognised; setDiskMbrDiskSignature writes it after a successful initialization, so any
                 // other value forces a full repartition.
                 var ex1 = DiskLib.getDiskMbrDiskSignature(physicalDrive.index, out var diskSignature);
                 if (ex1 != null)
@@ -236,7 +236,7 @@ namespace EvriVex
                     // new volumes can receive the letters the context expects.
                     DiskLib.removeMountedDevices();
 
-                    var bring = ssdVhdTransferType == ObvaZa.SsdVhdTransferType.Uefi;
+                    var isUefi = ssdVhdTransferType == ObvaZa.SsdVhdTransferType.Uefi;
 
                     DiskLib.logger(message = $"[{ssdVhdTransferType.ToString().ToUpperInvariant()}] 디스크 초기화 중...");
                     ex1 = DiskLib.initializeDisk(out context, physicalDrive.index, ssdVhdTransferType == ObvaZa.SsdVhdTransferType.Bios ? "BIOS" : "UEFI", isStopPending);
@@ -245,7 +245,7 @@ namespace EvriVex
                         DiskLib.logger(message = $"[{context.firmwareType}] 디스크 초기화 실패! (0x{ex1.HResult:X8}) {ex1.GetType()} {ex1.Message}");
                         return false;
                     }
-                    var exSignature = DiskLib.setDiskMbrDiskSignature(out var setDisk, physicalDrive.index, 0x524D534Eu);
+                    var exSignature = DiskLib.setDiskMbrDiskSignature(out var signatureChanged, physicalDrive.index, 0x524D534Eu);
                     if (exSignature != null)
                     {
                         DiskLib.logger(message = $"[{context.firmwareType}] 디스크 시그시쳐 변경 실패! (0x{exSignature.HResult:X8}) {exSignature.GetType()} {exSignature.Message}");
@@ -255,7 +255,7 @@ namespace EvriVex
                     // After a UEFI layout, or when the signature actually changed, the disk
                     // properties are refreshed so that Windows sees the new partitions before
                     // drive letters are looked up.
-                    if (bring || setDisk)
+                    if (isUefi || signatureChanged)
                     {
                         DiskLib.diskUpdateProperties(physicalDrive.index);
                     }
@@ -411,8 +411,8 @@ namespace EvriVex
                     message = $"[{context.firmwareType}]{(frontSocketIdStr == null ? "" : $" {frontSocketIdStr}로부터")} VHD 전송 중...";
 
                     VhdFileDownloadThread.WmscSendPayload wmscSendPayload = null;
-                    // For an unknown socket type the send delegate stays null. The request is
-                    // still issued, and the loop simply polls again after 100 ms.
+                    // For an unknown socket type the send delegate stays null. sendRequestVhds then
+                    // sends nothing, and the loop simply polls again after 100 ms.
                     switch (wWmscCommon.wmscIdToSocketType(frontSocketId))
                     {
                         case wWmscSocketType.Server:
@@ -424,8 +424,8 @@ namespace EvriVex
                             break;
                     }
 
-                    // Requests are re-sent every round because the source can change as the client
-                    // list changes.
+                    // sendRequestVhds is called every round because the source can change as the
+                    // client list changes.
                     vhdFileDownloadThread.sendRequestVhds(frontSocketId, wmscSendPayload);
 
                     if (diskFiles.All(i => i.isDownloaded))
@@ -457,8 +457,8 @@ namespace EvriVex
 
                 message = $"[{context.firmwareType}] 가상 디스크 마운트 중...";
                 DiskLib.logger("================ 가상 디스크 마운트 ================");
-                // Paths are de-duplicated case-insensitively, and ToDictionary throws if two
-                // entries share a file name.
+                // ToDictionary compares case-insensitively and throws if two entries share a
+                // file name.
                 var filePaths = diskFiles.ToDictionary(i => context.driveLetterForVhdPhy + @"\" + System.IO.Path.GetFileName(i.filePath), StringComparer.OrdinalIgnoreCase).Keys.ToArray();
                 // The images must form one parent-child chain. Every element after the first must
                 // have a parent, and the last one is the newest differencing disk.
@@ -516,9 +516,9 @@ namespace EvriVex
                 var virtualDisks = VhdDiskLib.getVirtualDisks();
                 // Only the first attached virtual disk is matched. Its \\?\ path is rewritten to
                 // the \\.\ form used by deviceId.
-                var physicalDrive2 = virtualDisks.Count > 0 ? physicalDrives.Find(i => i.deviceId.Equals(virtualDisks[0].physicalDiskPath.Replace(@"\\?\", @"\\.\"), StringComparison.OrdinalIgnoreCase)) : null;
+                var virtualPhysicalDrive = virtualDisks.Count > 0 ? physicalDrives.Find(i => i.deviceId.Equals(virtualDisks[0].physicalDiskPath.Replace(@"\\?\", @"\\.\"), StringComparison.OrdinalIgnoreCase)) : null;
 
-                if (!DiskLib.findDriveLetterForVhdVir(context, physicalDrive2))
+                if (!DiskLib.findDriveLetterForVhdVir(context, virtualPhysicalDrive))
                 {
                     DiskLib.detachDisk(childVhdFilePath, () => isStopPending());
                     return false;
@@ -680,14 +680,14 @@ namespace EvriVex
                 {
                     // Only adapters that are up, have a 6-byte MAC, at least one IPv4 address and
                     // a gateway are saved. Only the first address and gateway of each are kept.
-                    var wNetworkInterfaceEntrys = wNetworkInterface.get(false, System.Net.Sockets.AddressFamily.InterNetwork, false).Where(j =>
+                    var networkInterfaceEntries = wNetworkInterface.get(false, System.Net.Sockets.AddressFamily.InterNetwork, false).Where(j =>
                         j.networkInterface.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
                         j.physicalAddress?.GetAddressBytes()?.Length == 6 && j.unicastIps.Count > 0 && j.gatewayIps.Count > 0
                     ).ToArray();
                     wJson.serializeJsonToFile<Setting>(new Setting
                     {
                         hostName = App.hostName,
-                        networks = wNetworkInterfaceEntrys.Select
+                        networks = networkInterfaceEntries.Select
                         (i => new Setting.Network
                         {
                             mac = i.physicalAddressStr,
