@@ -156,11 +156,9 @@ namespace ObvaZa
     {
       get
       {
-        string format = "{0} / {1}";
-
         int onlineCount = this.store?.getDiskOnlineClientKeySet(this.key)?.Count ?? 0;
         int count = this.store?.getDiskClientKeySet(this.key)?.Count ?? 0;
-        return string.Format(format, onlineCount, count);
+        return string.Format("{0} / {1}", onlineCount, count);
       }
     }
 

@@ -46,7 +46,7 @@ namespace ObvaZa
       get
       {
         if (totalSize > 0)
-          return 1 - ((double)availableFreeSpace / (double)totalSize);
+          return 1 - ((double)availableFreeSpace / totalSize);
         else
           return 0;
       }
@@ -160,15 +160,15 @@ namespace ObvaZa
         {
           SortedDictionary<int, string> indexToInterfaceName = null;
 
-          List<char/*drive*/> used = new List<char>();
+          List<char> usedDrives = new List<char>();
 
-          foreach (var d in DriveInfo.GetDrives())
+          foreach (var driveInfo in DriveInfo.GetDrives())
           {
-            if (d.DriveType == DriveType.Fixed && d.IsReady == true)
+            if (driveInfo.DriveType == DriveType.Fixed && driveInfo.IsReady == true)
             {
-              var drive = d.Name[0];
+              var drive = driveInfo.Name[0];
 
-              used.Add(drive);
+              usedDrives.Add(drive);
 
               wDiskPerf3 diskPerf = null;
               if (map.TryGetValue(drive, out diskPerf) == false)
@@ -191,12 +191,12 @@ namespace ObvaZa
                   List<IntPtr> hFiles = new List<IntPtr>();
                   foreach (var extent in extents)
                   {
-                    string disk;
-                    indexToInterfaceName.TryGetValue(extent.DiskNumber, out disk);
+                    string diskInterfaceName;
+                    indexToInterfaceName.TryGetValue(extent.DiskNumber, out diskInterfaceName);
 
                     // An extent with an unknown disk number gets IntPtr.Zero, so the handle array
                     // stays aligned with the extents by index.
-                    IntPtr hFile = disk != null ? wDiskPerf3.openDisk(disk) : IntPtr.Zero;
+                    IntPtr hFile = diskInterfaceName != null ? wDiskPerf3.openDisk(diskInterfaceName) : IntPtr.Zero;
                     hFiles.Add(hFile);
                   }
 
@@ -221,7 +221,7 @@ namespace ObvaZa
           // and ready are dropped and their handles disposed.
           foreach (var drive in map.Keys)
           {
-            if (used.IndexOf(drive) < 0)
+            if (usedDrives.IndexOf(drive) < 0)
             {
               wDiskPerf3 value;
               if (map.TryRemove(drive, out value))

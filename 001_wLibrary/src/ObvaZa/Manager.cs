@@ -104,20 +104,20 @@ namespace ObvaZa
 			{
 				var stringBuilder = new System.Text.StringBuilder();
 
-				string _bossId = this._bossId;
+				string bossId = this._bossId;
 				// Walks up the boss chain, appending each boss's trimmed name and a space, e.g.
 				// "bossa bossb ". It stops at a null ID or an ID missing from the map. Boss links
 				// must not form a cycle, or this loop never ends.
-				while (_bossId != null)
+				while (bossId != null)
 				{
-					Manager parent = getOne(_bossId);
-					if (parent == null)
+					Manager boss = getOne(bossId);
+					if (boss == null)
 						break;
 
-					stringBuilder.Append(parent.nameTrimmed);
+					stringBuilder.Append(boss.nameTrimmed);
 					stringBuilder.Append(' ');
 
-					_bossId = parent._bossId;
+					bossId = boss._bossId;
 				}
 
 				return stringBuilder.ToString();

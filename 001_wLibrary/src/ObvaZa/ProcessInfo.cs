@@ -65,11 +65,11 @@ namespace ObvaZa
 				if (OpenProcessToken(process.Handle, 8, ref processToken) != true)
 					return null;
 
-				using (var wi = new WindowsIdentity(processToken))
+				using (var identity = new WindowsIdentity(processToken))
 				{
-					string name = wi.Name;
-					int xi = name.IndexOf("\\");
-					return (xi != -1) ? name.Substring(xi + 1) : name;
+					string name = identity.Name;
+					int backslashIndex = name.IndexOf("\\");
+					return (backslashIndex != -1) ? name.Substring(backslashIndex + 1) : name;
 				}
 			}
 			catch
