@@ -36,7 +36,7 @@ namespace wLibrary {
         /// peer set is replaced, so earlier results are lost.
         /// </summary>
         public static void find( int port, IEnumerable<FileInfo> fileInfos ) {
-            foreach( var v in fileInfos ) v.peerIpEndPointSet = new HashSet<IPEndPoint>();
+            foreach( var fileInfo in fileInfos ) fileInfo.peerIpEndPointSet = new HashSet<IPEndPoint>();
 
             // Packets are tagged with the port, so only sharers on the same port accept them.
             var sign   = Encoding.UTF8.GetBytes( string.Format( "wHttpShare{0}", port ) );
@@ -57,8 +57,8 @@ namespace wLibrary {
                 if( now - timerMs >= 500 ) break;
 
                 var detectedAll = true;
-                foreach( var v in fileInfos ) {
-                    if( v.peerIpEndPointSet.Count == 0 ) {
+                foreach( var fileInfo in fileInfos ) {
+                    if( fileInfo.peerIpEndPointSet.Count == 0 ) {
                         detectedAll = false;
                         break;
                     }
@@ -70,16 +70,16 @@ namespace wLibrary {
                     sendTime = now;
 
                     wPacket packet = null;
-                    var c = 0;
+                    var entryCount = 0;
 
-                    foreach( var v in fileInfos ) {
-                        if( c == 0 ) packet = new wPacket( sign, 2, 1 );
-                        c++;
+                    foreach( var fileInfo in fileInfos ) {
+                        if( entryCount == 0 ) packet = new wPacket( sign, 2, 1 );
+                        entryCount++;
 
                         packet.writeBool( true );
-                        packet.writeStringByteLength( v.name );
-                        packet.writeBytesByteLength( v.hash );
-                        packet.writeLongNullable( v.size );
+                        packet.writeStringByteLength( fileInfo.name );
+                        packet.writeBytesByteLength( fileInfo.hash );
+                        packet.writeLongNullable( fileInfo.size );
 
                         // Splits the list into several packets once one passes 1200 bytes, keeping
                         // each datagram small; a false flag ends each list.
@@ -87,15 +87,15 @@ namespace wLibrary {
                             packet.writeBool( false );
                             sender.sendTo( null, new IPEndPoint( findIpAddress, port ), packet.getBytes() );
 
-                            c = 0;
+                            entryCount = 0;
                         }
                     }
 
-                    if( c > 0 ) {
+                    if( entryCount > 0 ) {
                         packet.writeBool( false );
                         sender.sendTo( null, new IPEndPoint( findIpAddress, port ), packet.getBytes() );
 
-                        c = 0;
+                        entryCount = 0;
                     }
                 }
 
@@ -120,26 +120,26 @@ namespace wLibrary {
                 if( packet == null ) return;
 
                 if( packet.version >= 2 ) {
-                    var v = packet.readInt();
-                    for( var vi = 0; vi < v; vi++ ) {
-                        var h  = packet.readBytesByteLength();
-                        var fn = packet.readStringByteLength();
-                        var s  = packet.readLong();
+                    var count = packet.readInt();
+                    for( var index = 0; index < count; index++ ) {
+                        var hash     = packet.readBytesByteLength();
+                        var fileName = packet.readStringByteLength();
+                        var size     = packet.readLong();
 
                         // First throws when no name matches, so the null check never takes effect;
                         // a reply naming an unknown file ends handling of that packet.
-                        var i  = fileInfos.First( j => j.name.Equals( fn, StringComparison.InvariantCultureIgnoreCase ) );
-                        if( i != null ) {
-                            i.hash = h;
-                            i.size = s;
+                        var fileInfo = fileInfos.First( i => i.name.Equals( fileName, StringComparison.InvariantCultureIgnoreCase ) );
+                        if( fileInfo != null ) {
+                            fileInfo.hash = hash;
+                            fileInfo.size = size;
 
-                            var ipeps    = i.peerIpEndPointSet;
+                            var peerIpEndPointSet = fileInfo.peerIpEndPointSet;
                             var lockTaken = false;
                             try {
-                                Monitor.Enter( ipeps, ref lockTaken );
-                                i.peerIpEndPointSet.Add( udpContext.remoteIpEndPoint );
+                                Monitor.Enter( peerIpEndPointSet, ref lockTaken );
+                                fileInfo.peerIpEndPointSet.Add( udpContext.remoteIpEndPoint );
                             } finally {
-                                if( lockTaken ) Monitor.Exit( ipeps );
+                                if( lockTaken ) Monitor.Exit( peerIpEndPointSet );
                             }
                         }
                     }
@@ -151,13 +151,13 @@ namespace wLibrary {
                         var fileInfo = fileInfos.First( i => i.name.Equals( fileName, StringComparison.InvariantCultureIgnoreCase ) );
 
                         if( fileInfo != null ) {
-                            var ipeps = fileInfo.peerIpEndPointSet;
+                            var peerIpEndPointSet = fileInfo.peerIpEndPointSet;
                             var lockTaken = false;
                             try {
-                                Monitor.Enter( ipeps, ref lockTaken );
+                                Monitor.Enter( peerIpEndPointSet, ref lockTaken );
                                 fileInfo.peerIpEndPointSet.Add( udpContext.remoteIpEndPoint );
                             } finally {
-                                if( lockTaken ) Monitor.Exit( ipeps );
+                                if( lockTaken ) Monitor.Exit( peerIpEndPointSet );
                             }
                         }
                     }
@@ -232,10 +232,10 @@ namespace wLibrary {
                             if( !valid ) try {
                                     using( var f = File.Open( filePath, FileMode.Open, FileAccess.Read, FileShare.Read ) ) {
                                         using( var sha1 = SHA1.Create() ) {
-                                            var hashByte = sha1.ComputeHash( f );
+                                            var fileHash = sha1.ComputeHash( f );
 
                                             httpShare.fileInfoMap[ filePath ] = new FileInfo {
-                                                hash = hashByte,
+                                                hash = fileHash,
                                                 name = filePath,
                                                 size = f.Length,
                                                 time = timerMs
@@ -243,10 +243,10 @@ namespace wLibrary {
 
                                             // The fresh hash is cached even when it fails to match
                                             // the request.
-                                            valid = ( !size.HasValue || f.Length == (long)size.Value ) && ( hash == null || hashByte.SequenceEqual( hash ) );
+                                            valid = ( !size.HasValue || f.Length == (long)size.Value ) && ( hash == null || fileHash.SequenceEqual( hash ) );
                                             if( valid ) {
                                                 size = (ulong)f.Length;
-                                                hash = hashByte;
+                                                hash = fileHash;
                                             }
                                         }
                                     }
@@ -267,21 +267,21 @@ namespace wLibrary {
                         // Reply format follows the request version: version 2 sends hash, name and
                         // size per file; older peers get names only.
                         if( packet.version >= 2 ) {
-                            using( var packet1 = new wPacket( httpShare.sign, 2, 2 ) ) {
-                                packet1.writeInt( peerFileInfos.Count );
+                            using( var replyPacket = new wPacket( httpShare.sign, 2, 2 ) ) {
+                                replyPacket.writeInt( peerFileInfos.Count );
                                 foreach( var peerFileInfo in peerFileInfos ) {
-                                    packet1.writeBytesByteLength( peerFileInfo.hash );
-                                    packet1.writeStringByteLength( peerFileInfo.name );
-                                    packet1.writeLong( ( long )peerFileInfo.size.Value );
+                                    replyPacket.writeBytesByteLength( peerFileInfo.hash );
+                                    replyPacket.writeStringByteLength( peerFileInfo.name );
+                                    replyPacket.writeLong( peerFileInfo.size.Value );
                                 }
 
-                                sendTo( broadcastSocket.localIpEndPoint, udpContext.remoteIpEndPoint, packet1.getBytes() );
+                                sendTo( broadcastSocket.localIpEndPoint, udpContext.remoteIpEndPoint, replyPacket.getBytes() );
                             }
                         } else {
-                            using( var packet1 = new wPacket( httpShare.sign, 1, 2 ) ) {
-                                packet1.writeStringsByteLength( peerFileInfos.Select( i => i.name ) );
+                            using( var replyPacket = new wPacket( httpShare.sign, 1, 2 ) ) {
+                                replyPacket.writeStringsByteLength( peerFileInfos.Select( i => i.name ) );
 
-                                sendTo( broadcastSocket.localIpEndPoint, udpContext.remoteIpEndPoint, packet1.getBytes() );
+                                sendTo( broadcastSocket.localIpEndPoint, udpContext.remoteIpEndPoint, replyPacket.getBytes() );
                             }
                         }
                     }

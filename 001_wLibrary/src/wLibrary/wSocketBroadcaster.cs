@@ -133,8 +133,8 @@ namespace wLibrary {
 			for (int i = 0; i < 6; i++) {
 				buffer[i] = 0xff;
 			}
-			for (int offset = 0; offset < 16; offset++) {
-				Array.Copy(macBytes, 0, buffer, 6 + offset * 6, 6);
+			for (int copy = 0; copy < 16; copy++) {
+				Array.Copy(macBytes, 0, buffer, 6 + copy * 6, 6);
 			}
 
 			// Port 9 is the customary discard port used for wake-on-LAN.
@@ -145,7 +145,7 @@ namespace wLibrary {
 		protected override bool run() {
 			// Starts with every known address and strikes off each one still present, so whatever
 			// is left has gone and gets closed.
-			var removedBroadcastSocketMap = new HashSet<IPAddress>(this.broadcastSocketMap.Keys);
+			var removedAddressSet = new HashSet<IPAddress>(this.broadcastSocketMap.Keys);
 
 			try {
 				NetworkInterface[] networkInterfaceList = NetworkInterface.GetAllNetworkInterfaces();
@@ -156,8 +156,8 @@ namespace wLibrary {
 						continue;
 					}
 
-					IPInterfaceProperties iPInterfaceProperties = networkInterface.GetIPProperties();
-					foreach (UnicastIPAddressInformation unicastAddress in iPInterfaceProperties.UnicastAddresses) {
+					IPInterfaceProperties ipInterfaceProperties = networkInterface.GetIPProperties();
+					foreach (UnicastIPAddressInformation unicastAddress in ipInterfaceProperties.UnicastAddresses) {
 						if (unicastAddress.Address.AddressFamily != this.localIpEndPoint.AddressFamily) {
 							continue;
 						}
@@ -167,7 +167,7 @@ namespace wLibrary {
 						}
 
 						if (this.localIpEndPoint.Address.Equals(IPAddress.Any) || this.localIpEndPoint.Address.Equals(unicastAddress.Address)) {
-							removedBroadcastSocketMap.Remove(unicastAddress.Address);
+							removedAddressSet.Remove(unicastAddress.Address);
 
 							if (this.broadcastSocketMap.TryGetValue(unicastAddress.Address, out var broadcastSocket)) {
 								// A live socket is kept; an entry whose socket is null is swapped
@@ -180,9 +180,9 @@ namespace wLibrary {
 							}
 
 							broadcastSocket = new BroadcastSocket {
-								hasGateway = iPInterfaceProperties.GatewayAddresses.Any(i => i.Address.AddressFamily == this.localIpEndPoint.AddressFamily),
+								hasGateway = ipInterfaceProperties.GatewayAddresses.Any(i => i.Address.AddressFamily == this.localIpEndPoint.AddressFamily),
 
-								gatewayIpAddressSet = new HashSet<string>(iPInterfaceProperties.GatewayAddresses.Select(ip => ip.Address.ToString())),
+								gatewayIpAddressSet = new HashSet<string>(ipInterfaceProperties.GatewayAddresses.Select(ip => ip.Address.ToString())),
 
 								networkInterface = networkInterface,
 								physicalAddress = networkInterface.GetPhysicalAddress()?.GetAddressBytes(),
@@ -199,11 +199,11 @@ namespace wLibrary {
 				}
 			} catch {
 				// A scan cut short leaves unvisited addresses in the set; their sockets are kept.
-				removedBroadcastSocketMap.Clear();
+				removedAddressSet.Clear();
 			}
 
-			foreach (IPAddress removedBroadcastSocket in removedBroadcastSocketMap) {
-				if (this.broadcastSocketMap.TryRemove(removedBroadcastSocket, out var broadcastSocket)) {
+			foreach (IPAddress removedAddress in removedAddressSet) {
+				if (this.broadcastSocketMap.TryRemove(removedAddress, out var broadcastSocket)) {
 					broadcastSocket.close(true);
 				}
 			}

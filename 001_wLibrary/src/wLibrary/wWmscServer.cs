@@ -118,9 +118,9 @@ namespace wLibrary
 			}
 
 			var store = getStore();
-			foreach(var i in socketMap.Keys)
+			foreach(var socketId in socketMap.Keys)
 			{
-				assignSocketId(store, i, true);
+				assignSocketId(store, socketId, true);
 			}
 			foreach(var server in store?.servers ?? new List<Server>())
 			{
@@ -403,7 +403,7 @@ namespace wLibrary
 			}
 
 			socket.id = peerId;
-			var oldSocket = socketMap.TryGetValue(peerId, out var i) ? i : null;
+			var oldSocket = socketMap.TryGetValue(peerId, out var mappedSocket) ? mappedSocket : null;
 			socketMap[peerId] = socket;
 			oldSocket?.close();
 			assignSocketId(store, peerId, true);
@@ -474,7 +474,7 @@ namespace wLibrary
 			foreach(var server in getStore()?.servers ?? new List<Server>())
 			{
 				if(server._id == null || string.CompareOrdinal(id.key, server._id) >= 0 || getSocket(wWmscId.fromServerId(server._id)) != null) continue;
-				if(!IPAddress.TryParse(server.bindIp?.ToString(), out var address)) continue;
+				if(!IPAddress.TryParse(server.bindIp, out var address)) continue;
 				if(connectingServerIds.TryAdd(server._id, true))
 				{
 					var serverId = server._id;
