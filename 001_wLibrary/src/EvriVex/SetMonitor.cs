@@ -97,7 +97,7 @@ namespace EvriVex
 
             // 0x40000009 is passed as flags with a null device to commit the settings staged by
             // wDisplay.set.
-            if (devMode1.HasValue || devMode2.HasValue) wImport.ChangeDisplaySettingsExW2(null, IntPtr.Zero, IntPtr.Zero, 0x40000009u, IntPtr.Zero); // 재시작 없이 즉시 적용
+            if (devMode1.HasValue || devMode2.HasValue) wImport.ChangeDisplaySettingsExW(null, IntPtr.Zero, IntPtr.Zero, 0x40000009u, IntPtr.Zero); // 재시작 없이 즉시 적용
 
             if (monitor1 != null && App.monitor1Scale > 0)
             {

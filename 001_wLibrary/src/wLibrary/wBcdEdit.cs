@@ -334,7 +334,7 @@ namespace wLibrary
 				bcdObject.setStringElement((uint)ElementType.BcdLibraryString_Description, description);
 				// The SDI device and path live on the shared options object, so every entry that
 				// points at guidRamDiskOptions uses them.
-				bcdObject.setPartitionDeviceElement((uint)ElementType.BcdDeviceInteger_SdiDevice, 2, "", sdiDevice);
+				bcdObject.setPartitionDeviceElement((uint)ElementType.BcdDeviceInteger_SdiDevice, (int)DeviceType.PartitionDevice, "", sdiDevice);
 				bcdObject.setStringElement((uint)ElementType.BcdDeviceInteger_SdiPath, sdiPath);
 				// The options object must exist before this point because the application and OS
 				// devices below refer to it by GUID. newId is set by this call, so on a later
@@ -343,7 +343,7 @@ namespace wLibrary
 				bcdObject = new wBcdObject(impersonationScope, newId, storeFilePath);
 				// A leading backslash is prepended to the WIM path, so "sources\boot.wim" is
 				// stored as "\sources\boot.wim".
-				bcdObject.setFileDeviceElement((uint)ElementType.BcdLibraryDevice_ApplicationDevice, 4, guidRamDiskOptions, "\\" + wimFilePath, 2, "", volumeName);
+				bcdObject.setFileDeviceElement((uint)ElementType.BcdLibraryDevice_ApplicationDevice, (int)DeviceType.RamdiskDevice, guidRamDiskOptions, "\\" + wimFilePath, (int)DeviceType.PartitionDevice, "", volumeName);
 				// Only "BIOS" and "UEFI" match, case-sensitively; any other value leaves the
 				// application path unset.
 				switch (firmwareType)
@@ -351,7 +351,7 @@ namespace wLibrary
 					case "BIOS": bcdObject.setStringElement((uint)ElementType.BcdLibraryString_ApplicationPath, "\\windows\\system32\\boot\\winload.exe"); break;
 					case "UEFI": bcdObject.setStringElement((uint)ElementType.BcdLibraryString_ApplicationPath, "\\windows\\system32\\boot\\winload.efi"); break;
 				}
-				bcdObject.setFileDeviceElement((uint)ElementType.BcdOSLoaderDevice_OSDevice, 4, guidRamDiskOptions, "\\" + wimFilePath, 2, "", volumeName);
+				bcdObject.setFileDeviceElement((uint)ElementType.BcdOSLoaderDevice_OSDevice, (int)DeviceType.RamdiskDevice, guidRamDiskOptions, "\\" + wimFilePath, (int)DeviceType.PartitionDevice, "", volumeName);
 				bcdObject.setStringElement((uint)ElementType.BcdOSLoaderString_SystemRoot, "\\windows");
 				bcdObject.setBooleanElement((uint)ElementType.BcdOSLoaderBoolean_DetectKernelAndHal, true);
 				bcdObject.setBooleanElement((uint)ElementType.BcdOSLoaderBoolean_WinPEMode, true);
@@ -691,8 +691,8 @@ namespace wLibrary
 				var bcdObject = new wBcdObject(impersonationScope, id, storeFilePath);
 				// The same VHD location is written to both the application device and the OS
 				// device, with a leading backslash added to the file name.
-				var ok1 = bcdObject.setVhdDeviceElement((uint)wBcdEdit.ElementType.BcdLibraryDevice_ApplicationDevice, "\\" + vhdFileName, 2, "", volumeName, 0);
-				var ok2 = bcdObject.setVhdDeviceElement((uint)wBcdEdit.ElementType.BcdOSLoaderDevice_OSDevice, "\\" + vhdFileName, 2, "", volumeName, 0);
+				var ok1 = bcdObject.setVhdDeviceElement((uint)wBcdEdit.ElementType.BcdLibraryDevice_ApplicationDevice, "\\" + vhdFileName, (int)DeviceType.PartitionDevice, "", volumeName, 0);
+				var ok2 = bcdObject.setVhdDeviceElement((uint)wBcdEdit.ElementType.BcdOSLoaderDevice_OSDevice, "\\" + vhdFileName, (int)DeviceType.PartitionDevice, "", volumeName, 0);
 				// Uses non-short-circuit & so the OS device is still written when the application
 				// device write fails; the result is true only if both succeed.
 				return ok1 & ok2;
@@ -776,8 +776,8 @@ namespace wLibrary
 				object applicationDevice;
 				if (map.TryGetValue("ApplicationDevice", out applicationDevice))
 				{
-					var applicationDevice2 = applicationDevice as SortedDictionary<String, Object>;
-					if (applicationDevice2 != null && applicationDevice2.TryGetValue("Path", out var applicationDevicePath)) { return applicationDevicePath as String; }
+					var applicationDeviceMap = applicationDevice as SortedDictionary<String, Object>;
+					if (applicationDeviceMap != null && applicationDeviceMap.TryGetValue("Path", out var applicationDevicePath)) { return applicationDevicePath as String; }
 				}
 				return null;
 			}
@@ -793,15 +793,15 @@ namespace wLibrary
 				object applicationDevice;
 				if (map.TryGetValue("ApplicationDevice", out applicationDevice))
 				{
-					var applicationDevice2 = applicationDevice as SortedDictionary<String, Object>;
-					if (applicationDevice2 != null && applicationDevice2.TryGetValue("Parent", out var applicationDeviceParent))
+					var applicationDeviceMap = applicationDevice as SortedDictionary<String, Object>;
+					if (applicationDeviceMap != null && applicationDeviceMap.TryGetValue("Parent", out var applicationDeviceParent))
 					{
-						var applicationDeviceParent2 = applicationDeviceParent as SortedDictionary<String, Object>;
-						if (applicationDeviceParent2 != null && applicationDeviceParent2.TryGetValue("Path", out var applicationDeviceParentPath) && applicationDeviceParentPath is String
-							&& applicationDeviceParent2.TryGetValue("Parent", out var applicationDeviceParentParent))
+						var applicationDeviceParentMap = applicationDeviceParent as SortedDictionary<String, Object>;
+						if (applicationDeviceParentMap != null && applicationDeviceParentMap.TryGetValue("Path", out var applicationDeviceParentPath) && applicationDeviceParentPath is String
+							&& applicationDeviceParentMap.TryGetValue("Parent", out var applicationDeviceParentParent))
 						{
-							var applicationDeviceParentParent2 = applicationDeviceParentParent as SortedDictionary<String, Object>;
-							if (applicationDeviceParentParent2 != null && applicationDeviceParentParent2.TryGetValue("Path", out var applicationDeviceParentParentPath) && applicationDeviceParentParentPath is String)
+							var applicationDeviceParentParentMap = applicationDeviceParentParent as SortedDictionary<String, Object>;
+							if (applicationDeviceParentParentMap != null && applicationDeviceParentParentMap.TryGetValue("Path", out var applicationDeviceParentParentPath) && applicationDeviceParentParentPath is String)
 							{
 								volumeName = (String)applicationDeviceParentParentPath;
 								vhdFileName = (String)applicationDeviceParentPath;
@@ -820,10 +820,10 @@ namespace wLibrary
 			{
 				if (map == null) { return null; }
 				var builder = new StringBuilder();
-				var tabs = new string(' ', indent);
+				var indentation = new string(' ', indent);
 				foreach (var pair in map)
 				{
-					builder.Append(tabs);
+					builder.Append(indentation);
 					var valueString = pair.Value is SortedDictionary<String, Object> ? ("\r\n" + mapToString((SortedDictionary<String, Object>)pair.Value, indent + 4).TrimEnd()) :
 						(pair.Value is String[] ? wCommon.arrayConcatenate((String[])pair.Value, ", ") :
 						(pair.Value is UInt64[] ? wCommon.arrayConcatenate((UInt64[])pair.Value, ", ", v => ("0x" + v.ToString("X"))) :

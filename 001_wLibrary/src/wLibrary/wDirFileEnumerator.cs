@@ -117,14 +117,14 @@ namespace wLibrary
       {
         get
         {
-          return this.lastAccessUtc.ToLocalTime();
+          return this.lastAccessTimeUtc.ToLocalTime();
         }
       }
 
       /// <summary>
       /// The time the file was last accessed. For a file, the last access time is the last time the file was read from or written to.
       /// </summary>
-      public DateTime lastAccessUtc
+      public DateTime lastAccessTimeUtc
       {
         get
         {
@@ -285,13 +285,13 @@ namespace wLibrary
           StringBuilder fullPathBuilder = new StringBuilder(32768);
           GetFullPathName(this.path, fullPathBuilder.Capacity, fullPathBuilder, IntPtr.Zero);
 
-          // If path is not a path_name, just prefix path_name_prefix.
+          // Unless the full path already starts with \\ (UNC or \\?\), prefix \\?\ for long paths.
           string fullPath = fullPathBuilder.ToString();
-          string path_name = fullPath.StartsWith(@"\\") ? fullPath : (@"\\?\" + fullPath);
+          string prefixedPath = fullPath.StartsWith(@"\\") ? fullPath : (@"\\?\" + fullPath);
 
           // Open first
-          this.handle = wDirFileEnumerator.FindFirstFile(path_name + this.pattern, this.current);
-          if ( this.handle.ToInt64() == -1 )
+          this.handle = wDirFileEnumerator.FindFirstFile(prefixedPath + this.pattern, this.current);
+          if ( this.handle == wImport.INVALID_HANDLE_VALUE )
           {
             int error = Marshal.GetLastWin32Error();
             if ( error == 0x0002 )

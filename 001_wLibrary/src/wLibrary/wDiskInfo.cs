@@ -236,7 +236,7 @@ namespace wLibrary
 
       /// <summary>
       /// Volume of this partition.
-      /// When set together with partition.physicalDrive, then value of partition.physicalDrive.partitionsParsedDirectly is true (and with that knowledge is wDiskPartition.PartitionTableEntries for things like GUID, etc.). 
+      /// When set together with partition.physicalDrive, then value of partition.physicalDrive.partitionsParsedDirectly is true (and with that knowledge is wDiskPartition.partitionTableEntries for things like GUID, etc.). 
       /// </summary>
       public Volume volume;
 
@@ -564,7 +564,7 @@ namespace wLibrary
 
         // List all volumes.
         IntPtr hFindVolumeHandle = FindFirstVolumeW(volumeSb, volumeSb.Capacity);
-        if ( hFindVolumeHandle.ToInt64() != -1 )
+        if ( hFindVolumeHandle != wImport.INVALID_HANDLE_VALUE )
         {
           do
           {
@@ -602,9 +602,9 @@ namespace wLibrary
               if ( volume.volumeName.Length >= 6 && volume.volumeName.StartsWith(@"\\?\") && volume.volumeName.EndsWith(@"\") )
               {
                 string deviceName = volume.volumeName.Substring(@"\\?\".Length, volume.volumeName.Length - @"\\?\".Length - 1);
-                StringBuilder tg = new StringBuilder(260);
-                if ( QueryDosDeviceW(deviceName, tg, tg.Capacity) > 0 )
-                  volume.deviceName = tg.ToString();
+                StringBuilder targetPath = new StringBuilder(260);
+                if ( QueryDosDeviceW(deviceName, targetPath, targetPath.Capacity) > 0 )
+                  volume.deviceName = targetPath.ToString();
               }
             }
 
@@ -612,15 +612,15 @@ namespace wLibrary
             if ( volume.deviceName != null )
             {
               // Create handle for volume.
-              IntPtr hVolume = CreateFileW(volume.deviceName.Replace(@"\Device\", @"\\.\"), 0, 0, IntPtr.Zero, /*OPEN_EXISTING*/ 3, 0, IntPtr.Zero);
-              if ( hVolume.ToInt64() != -1 )
+              IntPtr hVolume = CreateFileW(volume.deviceName.Replace(@"\Device\", @"\\.\"), 0, 0, IntPtr.Zero, wImport.OPEN_EXISTING, 0, IntPtr.Zero);
+              if ( hVolume != wImport.INVALID_HANDLE_VALUE )
               {
                 // Allocate STORAGE_DEVICE_NUMBER.
                 int deviceNumberBytesLength = Marshal.SizeOf(typeof(STORAGE_DEVICE_NUMBER));
                 IntPtr deviceNumberBytes = Marshal.AllocHGlobal(deviceNumberBytesLength);
 
                 // Get physicalDriveIndex and position (partition index).
-                if ( DeviceIoControl(hVolume, /*IOCTL_STORAGE_GET_DEVICE_NUMBER*/2953344, IntPtr.Zero, 0, deviceNumberBytes, Convert.ToUInt32(deviceNumberBytesLength), out uint d2, IntPtr.Zero) )
+                if ( DeviceIoControl(hVolume, wImport.IOCTL_STORAGE_GET_DEVICE_NUMBER, IntPtr.Zero, 0, deviceNumberBytes, Convert.ToUInt32(deviceNumberBytesLength), out uint bytesReturned, IntPtr.Zero) )
                 {
                   // Do marshaling.
                   STORAGE_DEVICE_NUMBER volumeInfo = (STORAGE_DEVICE_NUMBER)Marshal.PtrToStructure(deviceNumberBytes, typeof(STORAGE_DEVICE_NUMBER));

@@ -63,7 +63,7 @@ namespace wLibrary
 			try
 			{
 				// GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING
-				using (var handle = CreateFileW(devicePath, 0x80000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero))
+				using (var handle = CreateFileW(devicePath, wImport.GENERIC_READ, wImport.FILE_SHARE_READ | wImport.FILE_SHARE_WRITE, IntPtr.Zero, wImport.OPEN_EXISTING, 0, IntPtr.Zero))
 				{
 					if (handle.IsInvalid) { return new Win32Exception().Message; }
 					// IOCTL_DISK_GET_DRIVE_GEOMETRY returns a DISK_GEOMETRY, BytesPerSector at offset 20.

@@ -111,7 +111,7 @@ namespace wLibrary {
         int index = 0;
         wImport.DISPLAY_DEVICEW dd;
         dd = new wImport.DISPLAY_DEVICEW();
-        dd.cb = (short)Marshal.SizeOf(typeof(wImport.DISPLAY_DEVICEW));
+        dd.cb = Marshal.SizeOf(typeof(wImport.DISPLAY_DEVICEW));
         while (wImport.EnumDisplayDevicesW(null, index, ref dd, 0)) {
           if (dd.StateFlags.HasFlag(wImport.DISPLAY_DEVICE_STATE_FLAG.ACTIVE)) {
             Adapter adapter = new Adapter {
@@ -127,7 +127,7 @@ namespace wLibrary {
 
             int monitorIndex = 0;
             dd = new wImport.DISPLAY_DEVICEW();
-            dd.cb = (short)Marshal.SizeOf(typeof(wImport.DISPLAY_DEVICEW));
+            dd.cb = Marshal.SizeOf(typeof(wImport.DISPLAY_DEVICEW));
             while (wImport.EnumDisplayDevicesW(adapter.deviceName, monitorIndex, ref dd, 0)) {
               Monitor monitor = new Monitor {
                 adapter = adapter,
@@ -141,8 +141,8 @@ namespace wLibrary {
               };
               adapter.monitors.Add(monitor);
 
-              int f = monitor.deviceKey.IndexOf("\\Class\\");
-              string classKey = f >= 0 ? monitor.deviceKey.Substring(f + 1) : null;
+              int classIndex = monitor.deviceKey.IndexOf("\\Class\\");
+              string classKey = classIndex >= 0 ? monitor.deviceKey.Substring(classIndex + 1) : null;
               monitor.regKey = regKeys.Find(k => k.classKey == classKey);
 
               int devModeIndex = 0;
@@ -185,12 +185,12 @@ namespace wLibrary {
               }
               monitorIndex++;
               dd = new wImport.DISPLAY_DEVICEW();
-              dd.cb = (short)Marshal.SizeOf(typeof(wImport.DISPLAY_DEVICEW));
+              dd.cb = Marshal.SizeOf(typeof(wImport.DISPLAY_DEVICEW));
             }
           }
           index++;
           dd = new wImport.DISPLAY_DEVICEW();
-          dd.cb = (short)Marshal.SizeOf(typeof(wImport.DISPLAY_DEVICEW));
+          dd.cb = Marshal.SizeOf(typeof(wImport.DISPLAY_DEVICEW));
         }
       }
 
@@ -306,9 +306,9 @@ namespace wLibrary {
       }
 
       if (orientation != null) {
-        int a = newMode.dmDisplayOrientation % 2;
-        int? b = orientation % 2;
-        if (a != b) {
+        int currentParity = newMode.dmDisplayOrientation % 2;
+        int? newParity = orientation % 2;
+        if (currentParity != newParity) {
           int tmp = newMode.dmPelsHeight;
           newMode.dmPelsHeight = newMode.dmPelsWidth;
           newMode.dmPelsWidth = tmp;

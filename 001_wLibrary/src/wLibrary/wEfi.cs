@@ -79,8 +79,8 @@ namespace wLibrary {
 
       foreach (KeyValuePair<ushort, BootInfo> kv in bootInfoMap) {
         sb.AppendLine($"Boot{kv.Key:X4}: {kv.Value.description}");
-        foreach (BootInfo.DevicePath dh in kv.Value.devicePathes) {
-          sb.AppendLine($"\t{dh}");
+        foreach (BootInfo.DevicePath devicePath in kv.Value.devicePaths) {
+          sb.AppendLine($"\t{devicePath}");
         }
       }
 
@@ -140,31 +140,31 @@ namespace wLibrary {
               bootInfo.devicePathListSize = BitConverter.ToUInt16(bootXXXX, 4);
               bootInfo.optionalDataOffset = 6 + (bootInfo.description.Length + 1) * 2 + bootInfo.devicePathListSize;
 
-              int devicePathesBeginOffset = 6 + (bootInfo.description.Length + 1) * 2;
+              int devicePathOffset = 6 + (bootInfo.description.Length + 1) * 2;
               int totalDevicePathSize = 0;
               while (totalDevicePathSize < bootInfo.devicePathListSize) {
-                byte type = bootXXXX[devicePathesBeginOffset + 0];
-                byte subType = bootXXXX[devicePathesBeginOffset + 1];
+                byte type = bootXXXX[devicePathOffset + 0];
+                byte subType = bootXXXX[devicePathOffset + 1];
                 BootInfo.DevicePath devicePath = null;
                 switch (type) {
                   case BootInfo.HARDWARE_DEVICE_PATH:
                     switch (subType) {
                       case BootInfo.PCI_DEVICE_PATH:
                         devicePath = new BootInfo.PciDevicePath {
-                          function = bootXXXX[devicePathesBeginOffset + 4],
-                          device = bootXXXX[devicePathesBeginOffset + 5]
+                          function = bootXXXX[devicePathOffset + 4],
+                          device = bootXXXX[devicePathOffset + 5]
                         };
                         break;
                       case BootInfo.MEMORY_MAPPED_DEVICE_PATH:
                         devicePath = new BootInfo.MemoryMappedDevicePath {
-                          memoryType = BitConverter.ToUInt32(bootXXXX, devicePathesBeginOffset + 4),
-                          startingAddress = BitConverter.ToUInt64(bootXXXX, devicePathesBeginOffset + 8),
-                          endingAddress = BitConverter.ToUInt64(bootXXXX, devicePathesBeginOffset + 16)
+                          memoryType = BitConverter.ToUInt32(bootXXXX, devicePathOffset + 4),
+                          startingAddress = BitConverter.ToUInt64(bootXXXX, devicePathOffset + 8),
+                          endingAddress = BitConverter.ToUInt64(bootXXXX, devicePathOffset + 16)
                         };
                         break;
                       case BootInfo.VENDOR_DEVICE_PATH:
                         devicePath = new BootInfo.HardwareVendorDevicePath {
-                          guid = bytesToGuid(bootXXXX, devicePathesBeginOffset + 4)
+                          guid = bytesToGuid(bootXXXX, devicePathOffset + 4)
                         };
                         break;
                     }
@@ -173,8 +173,8 @@ namespace wLibrary {
                   case BootInfo.ACPI_DEVICE_PATH:
                     if (subType == BootInfo.ACPI_HID_DEVICE_PATH) {
                       devicePath = new BootInfo.AcpiHidDevicePath {
-                        hid = BitConverter.ToUInt32(bootXXXX, devicePathesBeginOffset + 4),
-                        uid = BitConverter.ToUInt32(bootXXXX, devicePathesBeginOffset + 8)
+                        hid = BitConverter.ToUInt32(bootXXXX, devicePathOffset + 4),
+                        uid = BitConverter.ToUInt32(bootXXXX, devicePathOffset + 8)
                       };
                     }
 
@@ -183,40 +183,40 @@ namespace wLibrary {
                     switch (subType) {
                       case BootInfo.ATAPI_DEVICE_PATH:
                         devicePath = new BootInfo.AtapiDevicePath {
-                          primarySecondary = bootXXXX[devicePathesBeginOffset + 4],
-                          slaveMaster = bootXXXX[devicePathesBeginOffset + 5],
-                          lun = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 6)
+                          primarySecondary = bootXXXX[devicePathOffset + 4],
+                          slaveMaster = bootXXXX[devicePathOffset + 5],
+                          lun = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 6)
                         };
                         break;
                       case BootInfo.SCSI_DEVICE_PATH:
                         devicePath = new BootInfo.ScsiDevicePath {
-                          pun = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 4),
-                          lun = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 6)
+                          pun = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 4),
+                          lun = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 6)
                         };
                         break;
                       case BootInfo.MAC_ADDRESS_DEVICE_PATH:
-                        BootInfo.MacAddressDevicePath p = new BootInfo.MacAddressDevicePath();
-                        Array.Copy(bootXXXX, devicePathesBeginOffset + 4, p.macAddress, 0, 32);
-                        p.ifType = bootXXXX[devicePathesBeginOffset + 36];
-                        devicePath = p;
+                        BootInfo.MacAddressDevicePath macAddressDevicePath = new BootInfo.MacAddressDevicePath();
+                        Array.Copy(bootXXXX, devicePathOffset + 4, macAddressDevicePath.macAddress, 0, 32);
+                        macAddressDevicePath.ifType = bootXXXX[devicePathOffset + 36];
+                        devicePath = macAddressDevicePath;
                         break;
                       case BootInfo.IPV4_DEVICE_PATH:
                         devicePath = new BootInfo.IPv4DevicePath {
-                          localIpAddress = BitConverter.ToUInt32(bootXXXX, devicePathesBeginOffset + 4),
-                          remoteIpAddress = BitConverter.ToUInt32(bootXXXX, devicePathesBeginOffset + 8),
-                          localPort = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 12),
-                          remotePort = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 14),
-                          protocol = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 16),
-                          staticIpAddress = bootXXXX[devicePathesBeginOffset + 18] != 0,
-                          gatewayIpAddress = BitConverter.ToUInt32(bootXXXX, devicePathesBeginOffset + 19),
-                          subnetMask = BitConverter.ToUInt32(bootXXXX, devicePathesBeginOffset + 23)
+                          localIpAddress = BitConverter.ToUInt32(bootXXXX, devicePathOffset + 4),
+                          remoteIpAddress = BitConverter.ToUInt32(bootXXXX, devicePathOffset + 8),
+                          localPort = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 12),
+                          remotePort = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 14),
+                          protocol = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 16),
+                          staticIpAddress = bootXXXX[devicePathOffset + 18] != 0,
+                          gatewayIpAddress = BitConverter.ToUInt32(bootXXXX, devicePathOffset + 19),
+                          subnetMask = BitConverter.ToUInt32(bootXXXX, devicePathOffset + 23)
                         };
                         break;
                       case BootInfo.SATA_DEVICE_PATH:
                         devicePath = new BootInfo.SataDevicePath {
-                          hbaPortNumber = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 4),
-                          portMultiplierPortNumber = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 6),
-                          lun = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 8)
+                          hbaPortNumber = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 4),
+                          portMultiplierPortNumber = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 6),
+                          lun = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 8)
                         };
                         break;
                     }
@@ -225,23 +225,23 @@ namespace wLibrary {
                   case BootInfo.MEDIA_DEVICE_PATH:
                     switch (subType) {
                       case BootInfo.HARD_DRIVE_DEVICE_PATH:
-                        BootInfo.HardDriveDevicePath h = new BootInfo.HardDriveDevicePath();
-                        h.partitionNumber = BitConverter.ToUInt32(bootXXXX, devicePathesBeginOffset + 4);
-                        h.partitionStart = BitConverter.ToUInt64(bootXXXX, devicePathesBeginOffset + 8);
-                        h.partitionSize = BitConverter.ToUInt64(bootXXXX, devicePathesBeginOffset + 16);
-                        Array.Copy(bootXXXX, devicePathesBeginOffset + 24, h.partitionSignature, 0, 16);
-                        h.partitionType = bootXXXX[devicePathesBeginOffset + 40];
-                        h.partitionSignatureType = bootXXXX[devicePathesBeginOffset + 41];
-                        devicePath = h;
+                        BootInfo.HardDriveDevicePath hardDriveDevicePath = new BootInfo.HardDriveDevicePath();
+                        hardDriveDevicePath.partitionNumber = BitConverter.ToUInt32(bootXXXX, devicePathOffset + 4);
+                        hardDriveDevicePath.partitionStart = BitConverter.ToUInt64(bootXXXX, devicePathOffset + 8);
+                        hardDriveDevicePath.partitionSize = BitConverter.ToUInt64(bootXXXX, devicePathOffset + 16);
+                        Array.Copy(bootXXXX, devicePathOffset + 24, hardDriveDevicePath.partitionSignature, 0, 16);
+                        hardDriveDevicePath.partitionType = bootXXXX[devicePathOffset + 40];
+                        hardDriveDevicePath.partitionSignatureType = bootXXXX[devicePathOffset + 41];
+                        devicePath = hardDriveDevicePath;
                         break;
                       case BootInfo.FILE_PATH_DEVICE_PATH:
                         devicePath = new BootInfo.FilePathDevicePath {
-                          filePath = bytesToStringW(bootXXXX, devicePathesBeginOffset + 4)
+                          filePath = bytesToStringW(bootXXXX, devicePathOffset + 4)
                         };
                         break;
                       case BootInfo.PIWG_FILE_DEVICE_PATH:
-                        devicePath = new BootInfo.PigwFileDevicePath {
-                          fvFileName = bytesToGuid(bootXXXX, devicePathesBeginOffset + 4)
+                        devicePath = new BootInfo.PiwgFileDevicePath {
+                          fvFileName = bytesToGuid(bootXXXX, devicePathOffset + 4)
                         };
                         break;
                     }
@@ -250,9 +250,9 @@ namespace wLibrary {
                   case BootInfo.BIOS_BOOT_SPECIFICATION:
                     if (subType == BootInfo.BBS_101) {
                       devicePath = new BootInfo.BiosBootSpecificationDevicePath {
-                        deviceType = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 4),
-                        statusFlag = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 6),
-                        description = Encoding.ASCII.GetString(bootXXXX, devicePathesBeginOffset + 8, BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 2) - 8)
+                        deviceType = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 4),
+                        statusFlag = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 6),
+                        description = Encoding.ASCII.GetString(bootXXXX, devicePathOffset + 8, BitConverter.ToUInt16(bootXXXX, devicePathOffset + 2) - 8)
                       };
                     }
 
@@ -268,11 +268,11 @@ namespace wLibrary {
 
                 devicePath.type = type;
                 devicePath.subType = subType;
-                devicePath.length = BitConverter.ToUInt16(bootXXXX, devicePathesBeginOffset + 2);
+                devicePath.length = BitConverter.ToUInt16(bootXXXX, devicePathOffset + 2);
                 devicePath.buffer = new byte[devicePath.length];
-                Array.Copy(bootXXXX, devicePathesBeginOffset, devicePath.buffer, 0, devicePath.length);
-                bootInfo.devicePathes.Add(devicePath);
-                devicePathesBeginOffset += devicePath.length;
+                Array.Copy(bootXXXX, devicePathOffset, devicePath.buffer, 0, devicePath.length);
+                bootInfo.devicePaths.Add(devicePath);
+                devicePathOffset += devicePath.length;
                 totalDevicePathSize += devicePath.length;
 
                 if (devicePath is BootInfo.EndOfHardwareDevicePath) {
@@ -377,7 +377,7 @@ namespace wLibrary {
 
       public byte[] buffer;
 
-      public List<DevicePath> devicePathes = new List<DevicePath>();
+      public List<DevicePath> devicePaths = new List<DevicePath>();
       public string description;
       public ushort devicePathListSize;
       public int optionalDataOffset;
@@ -513,7 +513,7 @@ namespace wLibrary {
         }
       }
 
-      public class PigwFileDevicePath : DevicePath {
+      public class PiwgFileDevicePath : DevicePath {
         public Guid fvFileName;
 
         public override string ToString() {

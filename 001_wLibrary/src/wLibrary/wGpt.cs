@@ -18,8 +18,8 @@ namespace wLibrary {
             uint PARTITION_ENTRY_ARRAY_BLOCK_COUNT = 128 * 128 / blockSize;
             // Protective boot block and header block ahead of the entry array; 34 for 512-byte
             // blocks.
-            uint ALTERNATIVE_BLOCK_COUNT = 2 + PARTITION_ENTRY_ARRAY_BLOCK_COUNT;
-            uint ALTERNATIVE_2_BLOCK_COUNT = PARTITION_ENTRY_ARRAY_BLOCK_COUNT + 1;
+            uint firstBlockCount = 2 + PARTITION_ENTRY_ARRAY_BLOCK_COUNT;
+            uint lastBlockCount = PARTITION_ENTRY_ARRAY_BLOCK_COUNT + 1;
 
             Blocks blocks = new Blocks();
             // For 512-byte blocks, (2 + 32 + 1) * 512 = 17920 bytes, one block more than
@@ -27,12 +27,12 @@ namespace wLibrary {
             blocks.data = new byte[(2 + (int)PARTITION_ENTRY_ARRAY_BLOCK_COUNT + 1) * (int)blockSize];
             blocks.firstBlocks = new Block {
                 number = 0,
-                count = ALTERNATIVE_BLOCK_COUNT,
+                count = firstBlockCount,
                 data = blocks.data
             };
             blocks.lastBlocks = new Block {
-                number = ALTERNATIVE_BLOCK_COUNT + blockCount,
-                count = ALTERNATIVE_2_BLOCK_COUNT
+                number = firstBlockCount + blockCount,
+                count = lastBlockCount
             };
 
             byte[] data = blocks.firstBlocks.data;
@@ -49,8 +49,8 @@ namespace wLibrary {
             byte[] guid = new byte[16];
             wGptHeader header = new wGptHeader(data, (int)blockSize) {
                 signature = System.Text.Encoding.ASCII.GetBytes("EFI PART"), revision = 0x00010000, headerSize = 92,
-                myLBA = 1, alternateLBA = blocks.lastBlocks.number + ALTERNATIVE_2_BLOCK_COUNT - 1,
-                firstUsableLBA = ALTERNATIVE_BLOCK_COUNT, lastUsableLBA = ALTERNATIVE_BLOCK_COUNT + blockCount - 1,
+                myLBA = 1, alternateLBA = blocks.lastBlocks.number + lastBlockCount - 1,
+                firstUsableLBA = firstBlockCount, lastUsableLBA = firstBlockCount + blockCount - 1,
                 partitionEntryLBA = 2, numberOfPartitionEntries = 128, sizeOfPartitionEntry = 128
             };
             random.NextBytes(guid);

@@ -59,9 +59,9 @@ namespace wLibrary {
         /// CRC32 of the headerSize bytes with the headerCRC32 field taken as zero.
         /// </summary>
         public uint calcHeaderCRC32() {
-            byte[] b = bytes.Skip(index).Take((int)headerSize).ToArray();
-            Array.Clear(b, 0x10, 4);
-            return crc32(b, 0, b.Length);
+            byte[] headerBytes = bytes.Skip(index).Take((int)headerSize).ToArray();
+            Array.Clear(headerBytes, 0x10, 4);
+            return crc32(headerBytes, 0, headerBytes.Length);
         }
 
         /// <summary>

@@ -88,10 +88,10 @@ namespace wLibrary
                 {
                     // IconLocation has the form "path,index"; the text after the last comma is
                     // dropped, so "shell32.dll,4" gives "shell32.dll".
-                    int num = iconPath.LastIndexOf(',');
-                    if (num != -1)
+                    int commaIndex = iconPath.LastIndexOf(',');
+                    if (commaIndex != -1)
                     {
-                        iconPath = iconPath.Substring(0, num);
+                        iconPath = iconPath.Substring(0, commaIndex);
                     }
                     // When the shortcut has only an index and no file, its target is tried next.
                     if (!string.IsNullOrWhiteSpace(iconPath))
@@ -133,7 +133,7 @@ namespace wLibrary
         {
             SHFILEINFO shinfo = new SHFILEINFO();
             // first request large icon (use: SHGFI_LARGEICON)
-            _ = SHGetFileInfo(fileName, (uint)(isDirectory ? FILE_ATTRIBUTE_DIRECTORY : 0), ref shinfo, (uint)Marshal.SizeOf(shinfo), SHGFI_SYSICONINDEX | SHGFI_ICON | SHGFI_USEFILEATTRIBUTES | SHGFI_LARGEICON);
+            _ = SHGetFileInfo(fileName, isDirectory ? FILE_ATTRIBUTE_DIRECTORY : 0, ref shinfo, (uint)Marshal.SizeOf(shinfo), SHGFI_SYSICONINDEX | SHGFI_ICON | SHGFI_USEFILEATTRIBUTES | SHGFI_LARGEICON);
 
             // The returned HICON is owned by the caller and has to be destroyed after use.
             return shinfo.hIcon;
@@ -142,7 +142,7 @@ namespace wLibrary
         private static IntPtr getSmallIconHandle(string fileName, bool isDirectory)
         {
             SHFILEINFO shinfo = new SHFILEINFO();
-            _ = SHGetFileInfo(fileName, (uint)(isDirectory ? FILE_ATTRIBUTE_DIRECTORY : 0), ref shinfo, (uint)Marshal.SizeOf(shinfo), SHGFI_SYSICONINDEX | SHGFI_ICON | SHGFI_USEFILEATTRIBUTES | SHGFI_SMALLICON);
+            _ = SHGetFileInfo(fileName, isDirectory ? FILE_ATTRIBUTE_DIRECTORY : 0, ref shinfo, (uint)Marshal.SizeOf(shinfo), SHGFI_SYSICONINDEX | SHGFI_ICON | SHGFI_USEFILEATTRIBUTES | SHGFI_SMALLICON);
 
             return shinfo.hIcon;
         }

@@ -328,7 +328,7 @@ namespace wLibrary
 		/// staged in the registry.
 		/// </summary>
 		[DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "ChangeDisplaySettingsExW")]
-		public static extern int ChangeDisplaySettingsExW2(string lpszDeviceName, IntPtr lpDevMode, IntPtr hwnd, uint dwflags, IntPtr lParam);
+		public static extern int ChangeDisplaySettingsExW(string lpszDeviceName, IntPtr lpDevMode, IntPtr hwnd, uint dwflags, IntPtr lParam);
 
 		[DllImport("user32.dll")]
 		public static extern uint GetDpiForSystem();

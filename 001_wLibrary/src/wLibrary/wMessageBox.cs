@@ -15,7 +15,7 @@ namespace wLibrary
 				return MessageBox.Show(text, caption, button, icon);
 
 			if (!owner.Dispatcher.CheckAccess())
-				return (MessageBoxResult)owner.Dispatcher.Invoke(new Func<MessageBoxResult>(() => MessageBox.Show(owner, text, caption, button, icon)));
+				return owner.Dispatcher.Invoke(new Func<MessageBoxResult>(() => MessageBox.Show(owner, text, caption, button, icon)));
 
 			return MessageBox.Show(owner, text, caption, button, icon);
 		}

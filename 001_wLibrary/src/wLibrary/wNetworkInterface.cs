@@ -228,7 +228,7 @@ namespace wLibrary
 					{
 					}
 
-					entry.mibIpNetRows = mibIpNetRows.Where(i2 => i2.InterfaceIndex == entry.networkInterfaceIndex).ToList();
+					entry.mibIpNetRows = mibIpNetRows.Where(row => row.InterfaceIndex == entry.networkInterfaceIndex).ToList();
 
 					entry.unicastIps = new List<UnicastIPAddressInformation>();
 					foreach(var j in entry.ipProperties.UnicastAddresses)
@@ -371,11 +371,11 @@ namespace wLibrary
 
 			public MIB_IPNET_ROW2[] Table;
 
-			public static MIB_IPNET_TABLE2 get(IntPtr intPtr)
+			public static MIB_IPNET_TABLE2 get(IntPtr table)
 			{
 				var mibIpNetTable2 = new MIB_IPNET_TABLE2
 				{
-					NumEntries = (uint)Marshal.PtrToStructure(intPtr, typeof(uint)),
+					NumEntries = (uint)Marshal.PtrToStructure(table, typeof(uint)),
 				};
 				mibIpNetTable2.Table = new MIB_IPNET_ROW2[mibIpNetTable2.NumEntries];
 
@@ -384,7 +384,7 @@ namespace wLibrary
 				{
 					// Rows start 8 bytes after the table start, in 32-bit and 64-bit processes alike,
 					// since the count field is padded to the rows' 8-byte alignment (InterfaceLuid).
-					mibIpNetTable2.Table[i] = (MIB_IPNET_ROW2)Marshal.PtrToStructure(new IntPtr(intPtr.ToInt64() + 8 + (i * structSize)), typeof(MIB_IPNET_ROW2));
+					mibIpNetTable2.Table[i] = (MIB_IPNET_ROW2)Marshal.PtrToStructure(new IntPtr(table.ToInt64() + 8 + (i * structSize)), typeof(MIB_IPNET_ROW2));
 				}
 
 				return mibIpNetTable2;

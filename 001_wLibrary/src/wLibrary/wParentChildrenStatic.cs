@@ -41,9 +41,9 @@ namespace wLibrary
 			// Flatten parent-children items to list
 			var flattenItems = new List<T>();
 			Action<IEnumerable<T>> addItems = null; // 2 stage declaration to make recursive inner lambda
-			addItems = (items2 =>
+			addItems = (levelItems =>
 			{
-				foreach(var i in items2)
+				foreach(var i in levelItems)
 				{
 					flattenItems.Add(i);
 

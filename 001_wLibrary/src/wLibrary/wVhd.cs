@@ -25,16 +25,16 @@ namespace wLibrary {
 				vhd.fileName = childFileName;
 				// Keep the parent's id before the footer is reused for the child; the child header
 				// links back to the parent through this value.
-				byte[] uniqueId = vhd.footer.uniqueId;
+				byte[] parentUniqueId = vhd.footer.uniqueId;
 
 				vhd.footer.dataOffset = 512;
 				vhd.footer.diskType = 4; // Differencing
 				vhd.footer.timeStamp = 0; // the same timestamp (in binary format) between parent and child differencing VHDs is required to bypass the timestamp check by Windows for performance improvement
-				byte[] newParentUniqueId = new byte[16];
+				byte[] childUniqueId = new byte[16];
 				// The child gets its own unique id, so it never shares the id it records as its
 				// parent's.
-				new Random().NextBytes(newParentUniqueId);
-				vhd.footer.uniqueId = newParentUniqueId;
+				new Random().NextBytes(childUniqueId);
+				vhd.footer.uniqueId = childUniqueId;
 				// Recompute the checksum after the last footer change; any later edit to the
 				// footer bytes would make parse reject the file.
 				vhd.footer.checksum = vhd.footer.calcChecksum();
@@ -44,27 +44,27 @@ namespace wLibrary {
 				vhd.header.clearParentLocatorEntries();
 				parentFileName = parentFileName.Replace(@"\\?\", @"\Device\");
 				byte[] parentFileNameBytes = System.Text.Encoding.Unicode.GetBytes(parentFileName);
-				ParentLocatorEntry entry1 = new ParentLocatorEntry() { bytes = new byte[24] };
-				entry1.platformCode = 0x57326B75; // W2ku
+				ParentLocatorEntry absolutePathLocator = new ParentLocatorEntry() { bytes = new byte[24] };
+				absolutePathLocator.platformCode = 0x57326B75; // W2ku
 				// This is a length in bytes; UTF-16 uses 2 bytes per character, so a 40-character
 				// path gives 80.
-				entry1.platformDataLength = (uint)parentFileNameBytes.Length;
+				absolutePathLocator.platformDataLength = (uint)parentFileNameBytes.Length;
 				// Layout: footer copy at 0, header at 512 through 1535, locator data at 4096 and
 				// 8192 with 4096 bytes each, and the table at 12288. These ranges do not overlap.
-				entry1.platformDataOffset = 4096;
-				entry1.platformDataSpace = 4096;
-				vhd.header.parentLocatorEntry1 = entry1;
+				absolutePathLocator.platformDataOffset = 4096;
+				absolutePathLocator.platformDataSpace = 4096;
+				vhd.header.parentLocatorEntry1 = absolutePathLocator;
 				byte[] relativePathBytes = System.Text.Encoding.Unicode.GetBytes(@".\" + Path.GetFileName(parentFileName));
-				ParentLocatorEntry entry2 = new ParentLocatorEntry() { bytes = new byte[24] };
-				entry2.platformCode = 0x57327275; // W2ru
-				entry2.platformDataLength = (uint)relativePathBytes.Length;
-				entry2.platformDataOffset = 8192;
-				entry2.platformDataSpace = 4096;
-				vhd.header.parentLocatorEntry2 = entry2;
+				ParentLocatorEntry relativePathLocator = new ParentLocatorEntry() { bytes = new byte[24] };
+				relativePathLocator.platformCode = 0x57327275; // W2ru
+				relativePathLocator.platformDataLength = (uint)relativePathBytes.Length;
+				relativePathLocator.platformDataOffset = 8192;
+				relativePathLocator.platformDataSpace = 4096;
+				vhd.header.parentLocatorEntry2 = relativePathLocator;
 
 				vhd.header.parentTimeStamp = 0;
 				vhd.header.parentUnicodeName = parentFileName;
-				vhd.header.parentUniqueId = uniqueId;
+				vhd.header.parentUniqueId = parentUniqueId;
 				vhd.header.tableOffset = 12288; // Block Allocation Table at offset 12288
 				// Same rule as the footer: this must come after every header field is set.
 				vhd.header.checksum = vhd.header.calcChecksum();
@@ -84,11 +84,11 @@ namespace wLibrary {
 
 					// The table holds 4 bytes per entry and is padded up to a whole 4096-byte
 					// sector run; for example, 1000 entries give 4000 bytes, rounded up to 4096.
-					uint t = vhd.header.maxTableEntries * 4;
-					t = (t + 4095) / 4096 * 4096;
+					uint tableLength = vhd.header.maxTableEntries * 4;
+					tableLength = (tableLength + 4095) / 4096 * 4096;
 
-					byte[] tableBytes = new byte[t];
-					for (int n = 0; n < (long)(ulong)t; n++) {
+					byte[] tableBytes = new byte[tableLength];
+					for (int n = 0; n < tableLength; n++) {
 						// Every byte is set to 255, so each 4-byte entry reads as 0xFFFFFFFF,
 						// which marks the block as unallocated; reads then fall through to the
 						// parent.
@@ -375,12 +375,12 @@ namespace wLibrary {
 				// The name is zero-padded to 512 bytes, so trailing nulls are trimmed.
 				get => System.Text.Encoding.BigEndianUnicode.GetString(bytes.Skip(64).Take(512).ToArray()).Trim('\0');
 				set {
-					byte[] parentUnicodeName1 = System.Text.Encoding.BigEndianUnicode.GetBytes(value);
-					byte[] parentUnicodeName2 = new byte[512];
+					byte[] nameBytes = System.Text.Encoding.BigEndianUnicode.GetBytes(value);
+					byte[] paddedNameBytes = new byte[512];
 					// The buffer holds 256 UTF-16 characters; a longer name makes Array.Copy
 					// throw.
-					Array.Copy(parentUnicodeName1, parentUnicodeName2, parentUnicodeName1.Length);
-					Array.Copy(parentUnicodeName2, 0, bytes, 64, 512);
+					Array.Copy(nameBytes, paddedNameBytes, nameBytes.Length);
+					Array.Copy(paddedNameBytes, 0, bytes, 64, 512);
 				}
 			}
 
