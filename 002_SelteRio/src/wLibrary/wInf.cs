@@ -206,7 +206,7 @@ namespace wLibrary
 				// matters: a section is only read once something earlier has named it.
 				var installSectionNames = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
 				var eventLogSectionNames = new SortedDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-				var logConfigSectionNames = new SortedDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+				var serviceInstallSectionNames = new SortedDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 				var addRegSectionNames = new SortedDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
 				//---- [Manufacturer]
@@ -227,24 +227,24 @@ namespace wLibrary
 							// The empty entry stands for the undecorated models section. It is
 							// tried first, and its absence is not reported because a file may list
 							// only decorated sections.
-							var modelsSectionValues = new List<string> { "" };
-							modelsSectionValues.AddRange(manufacturer.targetOSVersions);
-							foreach (var modelsSectionValue in modelsSectionValues) {
+							var targetOSVersions = new List<string> { "" };
+							targetOSVersions.AddRange(manufacturer.targetOSVersions);
+							foreach (var targetOSVersion in targetOSVersions) {
 								string modelsSectionName;
-								if (modelsSectionValue.Length == 0) {
+								if (targetOSVersion.Length == 0) {
 									modelsSectionName = manufacturer.modelsSectionName;
 								} else {
-									modelsSectionName = manufacturer.modelsSectionName + "." + modelsSectionValue;
+									modelsSectionName = manufacturer.modelsSectionName + "." + targetOSVersion;
 								}
 								wIniParser.Section modelsSection;
 								if (!sectionMap.TryGetValue(modelsSectionName, out modelsSection)) {
-									if (modelsSectionValue.Length > 0) {
+									if (targetOSVersion.Length > 0) {
 										errors.Add("[" + modelsSectionName + "] ModelsSectionName.TargetOSVersion section does not exist.");
 									}
 									continue;
 								}
 								var modelsSectionNew = new ModelsSection();
-								modelsSectionNew.targetOSVersion = modelsSectionValue;
+								modelsSectionNew.targetOSVersion = targetOSVersion;
 
 								foreach (var kv2 in modelsSection.keyValues) {
 									foreach (string value2 in kv2.Value) {
@@ -293,11 +293,11 @@ namespace wLibrary
 
 				//---- [DDInstall], [DDInstall.nt], [DDInstall.ntx86], [DDInstall.ntia64], [DDInstall.ntamd64]
 				var ddInstallTargetOSVersions = new string[] { "", "nt", "ntx86", "ntia64", "ntamd64" };
-				foreach (var installSectioname in installSectionNames) {
+				foreach (var installSectionName in installSectionNames) {
 					foreach (var ddInstallTargetOSVersion in ddInstallTargetOSVersions) {
-						string sectionName = installSectioname;
+						string sectionName = installSectionName;
 						if (ddInstallTargetOSVersion.Length == 0) {
-							sectionName = installSectioname;
+							sectionName = installSectionName;
 						} else {
 							sectionName = sectionName + "." + ddInstallTargetOSVersion;
 						}
@@ -382,7 +382,7 @@ namespace wLibrary
 											addService.eventLogName = addServiceValues[5];
 										}
 										if (addService.installSection?.Length > 0) {
-											logConfigSectionNames[addService.installSection] = false;   // not parsed
+											serviceInstallSectionNames[addService.installSection] = false;   // not parsed
 										}
 										if (addService.eventLogInstallSection?.Length > 0) {
 											eventLogSectionNames[addService.eventLogInstallSection] = false;    // not parsed
@@ -396,8 +396,8 @@ namespace wLibrary
 					}
 				}
 
-				//----- [LogConfig]
-				foreach (var kv in logConfigSectionNames) {
+				//----- [ServiceInstall]
+				foreach (var kv in serviceInstallSectionNames) {
 					if (kv.Key.Length == 0) {
 						continue;
 					}
@@ -463,15 +463,15 @@ namespace wLibrary
 					eventLogInstall.delReg = section.getFirst("DelReg");
 					eventLogInstall.bitReg = section.getFirst("BitReg");
 					if (eventLogInstall.addReg != null) {
-						var values = eventLogInstall.addReg.Split(',').Select(x => x.Trim()).ToArray();
-						foreach (string value in values) {
-							addRegSectionNames[value] = false;	// not parsed
+						var addRegNames = eventLogInstall.addReg.Split(',').Select(x => x.Trim()).ToArray();
+						foreach (string addRegName in addRegNames) {
+							addRegSectionNames[addRegName] = false;	// not parsed
 						}
 					}
 					eventLogInstallMap.Add(kv.Key, eventLogInstall);
 				}
 
-				//---- [AddReg], [AddReg.nt], [AddReg.ntx86], [AddReg.ntia64], [AddReg.ntamd64]
+				//---- [AddReg]
 				foreach (var kv in addRegSectionNames) {
 					if (kv.Key.Length == 0) {
 						continue;
@@ -610,7 +610,7 @@ namespace wLibrary
 			stringBuilder.AppendLine(Environment.NewLine + "[-" + DRIVER_PACKAGES + "]");
 			stringBuilder.AppendLine("[" + DRIVER_PACKAGES + "]");
 			stringBuilder.AppendLine("\"Version\"=hex:" + bytesToBytesString(versionBytes));
-			stringBuilder.AppendLine("\"Provider\"=\"" + expendString(version.provider) + "\"");
+			stringBuilder.AppendLine("\"Provider\"=\"" + expandString(version.provider) + "\"");
 			if (signerScore != null) {
 				stringBuilder.AppendLine(string.Format("\"SignerScore\"=dword:{0:X8}", signerScore));
 			}
@@ -620,14 +620,14 @@ namespace wLibrary
 			stringBuilder.AppendLine("@=\"" + infFileName + "\"");
 
 			//----- [DRIVER_PACKAGES\Configurations]
-			var targetOSVersion = new string[] { "", "nt", "ntamd64" };
+			var targetOSVersions = new string[] { "", "nt", "ntamd64" };
 			var includeInfMap = new SortedDictionary<string, wInf>(StringComparer.OrdinalIgnoreCase);
-			var serviceInstMap = new SortedDictionary<string, DDInstallService>(StringComparer.OrdinalIgnoreCase);
+			var addServiceMap = new SortedDictionary<string, DDInstallService>(StringComparer.OrdinalIgnoreCase);
 			foreach (var configName in configNames) {
 				DDInstall ddInstall = null;
 				// The first install section found in the order undecorated, nt, ntamd64 is used;
 				// ntx86 and ntia64 sections are never used for the configuration.
-				foreach (var targetOS in targetOSVersion) {
+				foreach (var targetOS in targetOSVersions) {
 					if (ddInstallMap.TryGetValue(targetOS.Length == 0 ? configName : configName + "." + targetOS, out ddInstall)) {
 						break;
 					}
@@ -658,7 +658,7 @@ namespace wLibrary
 						stringBuilder.AppendLine("\"Service\"=\"" + ddInstall.services.addServices[0].name + "\"");
 					}
 					foreach (var addService in ddInstall.services.addServices) {
-						serviceInstMap[addService.name] = addService;
+						addServiceMap[addService.name] = addService;
 					}
 				}
 				if (ddInstall.hw != null) {
@@ -702,7 +702,7 @@ namespace wLibrary
 			}
 
 			//----- [SERVICES]
-			foreach (var kv in serviceInstMap) {
+			foreach (var kv in addServiceMap) {
 				if (kv.Value.installSection == null || kv.Value.installSection.Length == 0 || !serviceInstallMap.TryGetValue(kv.Value.installSection, out ServiceInstall serviceInstall)) {
 					continue;
 				}
@@ -721,7 +721,7 @@ namespace wLibrary
 				stringBuilder.AppendLine("\"ImagePath\"=hex(2):" + stringToBytesString(imagePath));
 				// DisplayName takes the form "@file.inf,%Key%;Expanded text": the raw string key
 				// followed by its expansion.
-				stringBuilder.AppendLine("\"DisplayName\"=\"@" + infFileName + "," + serviceInstall.displayName + ";" + expendString(serviceInstall.displayName) + "\"");
+				stringBuilder.AppendLine("\"DisplayName\"=\"@" + infFileName + "," + serviceInstall.displayName + ";" + expandString(serviceInstall.displayName) + "\"");
 				if (serviceInstall.loadOrderGroup?.Length > 0) {
 					stringBuilder.AppendLine("\"Group\"=\"" + serviceInstall.loadOrderGroup + "\"");
 				}
@@ -802,16 +802,16 @@ namespace wLibrary
 
 			//----- [_SyravanCloud\DDInstall]
 			var includeInfMap = new SortedDictionary<string, wInf>(StringComparer.OrdinalIgnoreCase);
-			var serviceInstMap = new SortedDictionary<string, DDInstallService>(StringComparer.OrdinalIgnoreCase);
+			var addServiceMap = new SortedDictionary<string, DDInstallService>(StringComparer.OrdinalIgnoreCase);
 
 			// Exclude values
 			var excludeKeyNames = new SortedSet<string>(StringComparer.OrdinalIgnoreCase) { "AddReg", "BitReg", "DelReg" };
 			foreach (var kv in ddInstallMap) {
 				stringBuilder.AppendLine("[" + rootKeyName + "\\DDInstall\\" + kv.Key + "]");
 				foreach (var excludeKeyName in excludeKeyNames) {
-					var values = kv.Value.keysValues.TryGetValue(excludeKeyName, out List<string> temp2) ? wCommon.arrayConcatenate(temp2, ", ") : "";
-					if (values.Length > 0) {
-						stringBuilder.AppendLine("\"" + excludeKeyName + "\"=\"" + values.Replace("\\", "\\\\") + "\"");
+					var joinedValues = kv.Value.keysValues.TryGetValue(excludeKeyName, out List<string> excludedValues) ? wCommon.arrayConcatenate(excludedValues, ", ") : "";
+					if (joinedValues.Length > 0) {
+						stringBuilder.AppendLine("\"" + excludeKeyName + "\"=\"" + joinedValues.Replace("\\", "\\\\") + "\"");
 					}
 				}
 				foreach (var keysValue in kv.Value.keysValues) {
@@ -827,9 +827,9 @@ namespace wLibrary
 				if (kv.Value.hw?.keysValues.Count > 0) {
 					stringBuilder.AppendLine("[" + rootKeyName + "\\DDInstall\\" + kv.Key + "\\HW]");
 					foreach (var excludeKeyName in excludeKeyNames) {
-						var values = kv.Value.hw.keysValues.TryGetValue(excludeKeyName, out List<string> temp) ? wCommon.arrayConcatenate(temp, ", ") : "";
-						if (values.Length > 0) {
-							stringBuilder.AppendLine("\"" + excludeKeyName + "\"=\"" + values.Replace("\\", "\\\\") + "\"");
+						var joinedValues = kv.Value.hw.keysValues.TryGetValue(excludeKeyName, out List<string> excludedValues) ? wCommon.arrayConcatenate(excludedValues, ", ") : "";
+						if (joinedValues.Length > 0) {
+							stringBuilder.AppendLine("\"" + excludeKeyName + "\"=\"" + joinedValues.Replace("\\", "\\\\") + "\"");
 						}
 					}
 					foreach (var keysValue in kv.Value.hw.keysValues) {
@@ -864,7 +864,7 @@ namespace wLibrary
 						}
 					}
 					foreach (var addService in kv.Value.services.addServices) {
-						serviceInstMap[addService.name] = addService;
+						addServiceMap[addService.name] = addService;
 					}
 				}
 			}
@@ -906,7 +906,7 @@ namespace wLibrary
 			}
 
 			//----- [SYSTEM\CurrentControlSet\Services]
-			foreach (var kv in serviceInstMap) {
+			foreach (var kv in addServiceMap) {
 				if (kv.Value.installSection == null || kv.Value.installSection.Length == 0 || !serviceInstallMap.TryGetValue(kv.Value.installSection, out ServiceInstall serviceInstall)) {
 					continue;
 				}
@@ -919,7 +919,7 @@ namespace wLibrary
 				stringBuilder.AppendLine("\"Tag\"=dword:00000000");
 				var imagePath = serviceInstall.serviceBinary.Replace("%12%", "\\SystemRoot\\System32\\Drivers").Replace("%13%", "\\SystemRoot\\System32\\Drivers");
 				stringBuilder.AppendLine("\"ImagePath\"=hex(2):" + stringToBytesString(imagePath));
-				stringBuilder.AppendLine("\"DisplayName\"=\"@" + infFileName + "," + serviceInstall.displayName + ";" + expendString(serviceInstall.displayName) + "\"");
+				stringBuilder.AppendLine("\"DisplayName\"=\"@" + infFileName + "," + serviceInstall.displayName + ";" + expandString(serviceInstall.displayName) + "\"");
 				if (serviceInstall.loadOrderGroup?.Length > 0) {
 					stringBuilder.AppendLine("\"Group\"=\"" + serviceInstall.loadOrderGroup + "\"");
 				}
@@ -983,7 +983,7 @@ namespace wLibrary
 		/// parsed are skipped. Values are grouped by key, and a later line for the same key and
 		/// name overwrites the earlier one.
 		/// </summary>
-		private void appendAddReg(StringBuilder ss, Dictionary<string, List<string>> keysValues, string rootRegKey, bool createDefaults)
+		private void appendAddReg(StringBuilder stringBuilder, Dictionary<string, List<string>> keysValues, string rootRegKey, bool createDefaults)
 		{
 			if (!keysValues.TryGetValue("AddReg", out var values)) {
 				return;
@@ -1013,7 +1013,7 @@ namespace wLibrary
 						} else {
 							continue;
 						}
-						key = expendString(addReg.valueEntryName);
+						key = expandString(addReg.valueEntryName);
 						defaultValueCheck = createDefaults && key?.Equals("default", StringComparison.InvariantCultureIgnoreCase) == true;
 
 						// Flags are matched exactly: 0 is written as a string and 0x10001 as a
@@ -1022,7 +1022,7 @@ namespace wLibrary
 						uint flags = parseNumber(addReg.flags);
 						switch (flags) {
 						case 0:
-							subvalue = "\"" + expendString(addReg.value1) + "\"";
+							subvalue = "\"" + expandString(addReg.value1) + "\"";
 							break;
 						case 0x10001:
 							subvalue = string.Format("dword:{0:X8}", parseNumber(addReg.value1));
@@ -1040,10 +1040,10 @@ namespace wLibrary
 							// subkey "A\B" with value "x" adds B="x". The first line to add a name
 							// keeps it.
 							if (defaultValueCheck) {
-								var temp = expendString(addReg.value1);
-								if (temp?.Length > 0) {
+								var defaultValue = expandString(addReg.value1);
+								if (defaultValue?.Length > 0) {
 									key = addReg.subkey.Substring(addReg.subkey.LastIndexOf('\\') + 1);
-									subvalue = "\"" + temp + "\"";
+									subvalue = "\"" + defaultValue + "\"";
 									if ((subkey?.Length > 0) && (key?.Length > 0) && (subvalue?.Length > 0)) {
 										if (!subkeys.TryGetValue(rootRegKey, out list)) {
 											subkeys[rootRegKey] = list = new SortedDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -1059,9 +1059,9 @@ namespace wLibrary
 				}
 			}
 			foreach (var kv in subkeys) {
-				ss.AppendLine(Environment.NewLine + "[" + kv.Key + "]");
+				stringBuilder.AppendLine(Environment.NewLine + "[" + kv.Key + "]");
 				foreach (var kv2 in kv.Value) {
-					ss.AppendLine("\"" + kv2.Key + "\"=" + kv2.Value);
+					stringBuilder.AppendLine("\"" + kv2.Key + "\"=" + kv2.Value);
 				}
 			}
 		}
@@ -1071,7 +1071,7 @@ namespace wLibrary
 		/// Windows INF directory once and cached in includeInfMap. Then the AddReg of each needed
 		/// section is written under deviceRegKey. Both keys must be present or nothing is done.
 		/// </summary>
-		private void appendIncludedInf(StringBuilder ss, string deviceRegKey, DDInstall ddInstall, SortedSet<string> includedInfs, SortedDictionary<string, wInf> includeInfMap)
+		private void appendIncludedInf(StringBuilder stringBuilder, string deviceRegKey, DDInstall ddInstall, SortedSet<string> includedInfs, SortedDictionary<string, wInf> includeInfMap)
 		{
 			if (ddInstall.hw == null) {
 				return;
@@ -1083,13 +1083,13 @@ namespace wLibrary
 				return;
 			}
 			foreach (var includeValue in includes) {
-				var infFileNames = includeValue.Split(',').Select(x => x.Trim()).ToArray();
-				foreach (var infFileName in infFileNames) {
-					includedInfs.Add(infFileName);
-					if (!includeInfMap.ContainsKey(infFileName)) {
+				var includeFileNames = includeValue.Split(',').Select(x => x.Trim()).ToArray();
+				foreach (var includeFileName in includeFileNames) {
+					includedInfs.Add(includeFileName);
+					if (!includeInfMap.ContainsKey(includeFileName)) {
 						var includeInf = new wInf();
-						includeInf.parse(@"C:\Windows\INF\" + infFileName);
-						includeInfMap[infFileName] = includeInf;
+						includeInf.parse(@"C:\Windows\INF\" + includeFileName);
+						includeInfMap[includeFileName] = includeInf;
 					}
 				}
 			}
@@ -1098,18 +1098,18 @@ namespace wLibrary
 				foreach (var configName in configNames) {
 					// Needs may name "Section.HW", but included install sections are keyed without
 					// that suffix, so ".HW" is removed before the lookup.
-					var configName2 = configName.EndsWith(".HW", StringComparison.InvariantCultureIgnoreCase) ? configName.Substring(0, configName.Length - 3) : configName;
+					var installSectionName = configName.EndsWith(".HW", StringComparison.InvariantCultureIgnoreCase) ? configName.Substring(0, configName.Length - 3) : configName;
 					var found = false;
 					foreach (var includeValue in includes) {
 						foreach (var includeName in includeValue.Split(',').Select(x => x.Trim())) {
 							// The first included INF that defines the needed section wins, and the
 							// search then recurses into that section's own Include and Needs.
-							if (includeInfMap.TryGetValue(includeName, out wInf includeInf) && includeInf.ddInstallMap.TryGetValue(configName2, out DDInstall includeDDInstall)) {
+							if (includeInfMap.TryGetValue(includeName, out wInf includeInf) && includeInf.ddInstallMap.TryGetValue(installSectionName, out DDInstall includeDDInstall)) {
 								found = true;
 								if (includeDDInstall.hw != null) {
-									includeInf.appendAddReg(ss, includeDDInstall.hw.keysValues, deviceRegKey, false);
+									includeInf.appendAddReg(stringBuilder, includeDDInstall.hw.keysValues, deviceRegKey, false);
 								}
-								appendIncludedInf(ss, deviceRegKey, includeDDInstall, includedInfs, includeInfMap);
+								appendIncludedInf(stringBuilder, deviceRegKey, includeDDInstall, includedInfs, includeInfMap);
 								break;
 							}
 						}
@@ -1167,7 +1167,7 @@ namespace wLibrary
 		/// expanded again. For example "%A% x" with A="y" gives "y x". An unknown key is left as it
 		/// is and the scan moves past its closing '%'.
 		/// </summary>
-		public string expendString(string str)
+		public string expandString(string str)
 		{
 			if (str == null) {
 				return null;
@@ -1248,23 +1248,23 @@ namespace wLibrary
 		/// </summary>
 		private static List<string> parseAddRegLine(string line)
 		{
-			var strs = new List<string>();
+			var fields = new List<string>();
 			int i = 0;
 			while (i < line.Length) {
 				passWhitespaces(line, ref i);
 				if (i >= line.Length) {
 					break;
 				}
-				string str = "";
-				bool flag = true;
-				while (flag && i < line.Length) {
+				string field = "";
+				bool inField = true;
+				while (inField && i < line.Length) {
 					switch (line[i]) {
 					case '\0':
-					flag = false;
+					inField = false;
 					break;
 					case ',':
 					++i;
-					flag = false;
+					inField = false;
 					break;
 					case '\'':
 					case '"':
@@ -1272,16 +1272,16 @@ namespace wLibrary
 					if (quotedString == null) {
 						return null;
 					}
-					str += quotedString;
+					field += quotedString;
 					break;
 					default:
-					str += line[i++].ToString();
+					field += line[i++].ToString();
 					break;
 					}
 				}
-				strs.Add(str.Trim());
+				fields.Add(field.Trim());
 			}
-			return strs;
+			return fields;
 		}
 
 		/// <summary>
