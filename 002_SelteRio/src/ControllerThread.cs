@@ -65,7 +65,7 @@ namespace SelteRio
 			Import.RegisterClient registerClient = (mac, clientKey, localIp) => post("/Server/ClientRegister", $"mac={HttpUtility.UrlEncode(mac)}&number={clientKey}&localIp={wCommon.ipUIntToIpAddress(localIp)}", "GetInfo");
 			Import.ResetTimeout resetTimeout = Common.resetTimeout;
 			Import.SetIsPowerSaving setIsPowerSaving = (clientKey, isPowerSaving) => DbClient.get(clientKey).isPowerSaving = isPowerSaving;
-			Import.SetParentKeys setParentKeys = str => post("/Server/SetParentKeys", "parentKeys=" + HttpUtility.UrlEncode(str), "GetInfo");
+			Import.SetParentKeys setParentKeys = parentKeys => post("/Server/SetParentKeys", "parentKeys=" + HttpUtility.UrlEncode(parentKeys), "GetInfo");
 			callbacks = new Delegate[] { clearClientRebootPending, getClientOnlineCount, isClientOnline, isClientRebootPending, isClientVhdTransfering, isServerOnline, pushMessagePost, registerClient, resetTimeout, setIsPowerSaving, setParentKeys };
 			Import.start(clearClientRebootPending, getClientOnlineCount, isClientOnline, isClientRebootPending, isClientVhdTransfering, isServerOnline, pushMessagePost, registerClient, resetTimeout, setIsPowerSaving, setParentKeys);
 

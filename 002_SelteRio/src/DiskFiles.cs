@@ -183,8 +183,8 @@ namespace SelteRio
 
 				try
 				{
-					var r = syncThread(context);
-					if (r == null)
+					var errorMessage = syncThread(context);
+					if (errorMessage == null)
 					{
 						context.message = $"VHD 파일 동기화 성공 ({Path.GetFileName(fileName)})";
 						context.isSuccess = true;
@@ -194,7 +194,7 @@ namespace SelteRio
 					}
 					else
 					{
-						context.message = $"VHD 파일 동기화 실패 ({Path.GetFileName(fileName)}) ({r})";
+						context.message = $"VHD 파일 동기화 실패 ({Path.GetFileName(fileName)}) ({errorMessage})";
 						context.isFailed = true;
 						Thread.Sleep(5000);
 					}
@@ -239,15 +239,15 @@ namespace SelteRio
 
 			foreach (var i in servers)
 			{
-				long tempTime = 0;
-				if (i.live.diskFileTimeMap?.TryGetValue(context.fileName, out tempTime) == true)
+				long fileTime = 0;
+				if (i.live.diskFileTimeMap?.TryGetValue(context.fileName, out fileTime) == true)
 				{
 					// Picks the newest timestamp; on a tie this server wins, so an equal copy held
 					// locally is never downloaded again.
-					if (syncServer == null || (syncTime < tempTime || (syncTime == tempTime && i._id == thisServerId)))
+					if (syncServer == null || (syncTime < fileTime || (syncTime == fileTime && i._id == thisServerId)))
 					{
 						syncServer = i;
-						syncTime = tempTime;
+						syncTime = fileTime;
 					}
 				}
 			}
@@ -308,16 +308,15 @@ namespace SelteRio
 				return "HTTP 오류 - 파일 크기 다름";
 			}
 
-			if (!long.TryParse(httpRequestContext.tryGetFirstResponseHeader("LastWriteTimeUtc"), out long iTime))
+			if (!long.TryParse(httpRequestContext.tryGetFirstResponseHeader("LastWriteTimeUtc"), out long lastWriteTicks))
 			{
 				try { File.Delete(httpRequestContext.downloadFileName); } catch { }
 				return "HTTP 오류 - 파일 수정 시각";
 			}
 
-			var oTime = new DateTime(iTime, DateTimeKind.Utc);
 			// The local copy takes the peer's timestamp, so the next timestamp comparison sees the
 			// two as equal and does not sync again.
-			fileInfo.lastWriteTimeUtc = oTime;
+			fileInfo.lastWriteTimeUtc = new DateTime(lastWriteTicks, DateTimeKind.Utc);
 
 			// Must reset the disk ahead of the data replacement, because it can cause serious troubles to the management server.
 			// Why? Because when the data is replaced by syncing, the disk contains invalid data for a moment.

@@ -69,8 +69,8 @@ namespace SelteRio
 						{
 							var lastOnlineTimeFromModule = client.live.lastOnlineTimeFromModule;
 							var lastOnlineTimeFromWmsc = client.live.lastOnlineTimeFromWmsc;
-							// A client counts as online when its last signal is under 2500 ms old.
-							// Up to 1000 ms in the future is tolerated to absorb timer skew
+							// A client counts as online when its last signal is under 2500 sdStream old.
+							// Up to 1000 sdStream in the future is tolerated to absorb timer skew
 							// between sources.
 							var isOnlineFromModule = lastOnlineTimeFromModule != null && now - lastOnlineTimeFromModule >= -1000 && now - lastOnlineTimeFromModule < 2500;
 							var isOnlineFromWmsc = lastOnlineTimeFromWmsc != null && now - lastOnlineTimeFromWmsc >= -1000 && now - lastOnlineTimeFromWmsc < 2500;
@@ -126,16 +126,16 @@ namespace SelteRio
 				App.wmscServer?.setSharedData("ClientLive", null);
 				return;
 			}
-			using (var ms = new wStream())
+			using (var sdStream = new wStream())
 			{
-				ms.writeInt(clients.Count);
+				sdStream.writeInt(clients.Count);
 				foreach (var client in clients)
 				{
-					ms.writeBool(client.live.isOnlineFromModule);
-					ms.writeBool(client.live.isOnlineFromWmsc);
-					ms.writeInt(client.live.number);
+					sdStream.writeBool(client.live.isOnlineFromModule);
+					sdStream.writeBool(client.live.isOnlineFromWmsc);
+					sdStream.writeInt(client.live.number);
 				}
-				App.wmscServer?.setSharedData("ClientLive", ms.getBytes());
+				App.wmscServer?.setSharedData("ClientLive", sdStream.getBytes());
 				var server = App.serverGet(App.setting._serverId);
 				App.wmscServer?.onReceivedSharedDataClientLive(server);
 			}

@@ -39,10 +39,10 @@ namespace SelteRio
 								catch { }
 								break;
 							case ObvaZa.Disk.Type.File:
-								var fi = new wFileInfo(disk.path);
+								var fileInfo = new wFileInfo(disk.path);
 								// File disks report 0 free space and the file length as the total
 								// size.
-								if (fi.existsAndIsFile) map[disk.key] = Tuple.Create(0L, fi.length);
+								if (fileInfo.existsAndIsFile) map[disk.key] = Tuple.Create(0L, fileInfo.length);
 								break;
 						}
 					}

@@ -15,8 +15,8 @@ namespace SelteRio
 		public static void get()
 		{
 			if (isGetting) return;
-			var _serverId = App.setting._serverId;
-			if (string.IsNullOrEmpty(_serverId)) return;
+			var serverId = App.setting._serverId;
+			if (string.IsNullOrEmpty(serverId)) return;
 			// Polls every 5 s until a store has arrived, then every 10 min.
 			if (!Common.isTimedout("GetInfo", App.store == null ? 5000 : 600000)) return; // not timedout yet.
 			isGetting = true;
@@ -25,27 +25,27 @@ namespace SelteRio
 				try
 				{
 					Import.writeLog("Getting the server setting...");
-					var ctx = await wHttpClient.request("http", App.domainSet, "/Server/StoreGet", null, new wHttpClientContext()
+					var context = await wHttpClient.request("http", App.domainSet, "/Server/StoreGet", null, new wHttpClientContext()
 					{
-						requestContent = string.Format("version={0}&_id={1}&revision={2}&type=DISK", "63", _serverId, App.store?.revision ?? 0),
+						requestContent = string.Format("version={0}&_id={1}&revision={2}&type=DISK", "63", serverId, App.store?.revision ?? 0),
 						requestTimeout = 10000
 					});
-					if (ctx.responseStatusCode != HttpStatusCode.OK)
+					if (context.responseStatusCode != HttpStatusCode.OK)
 					{
-						Import.writeLog(string.Format("Failed to get the server setting. ({0})", ctx.responseStatusCode));
+						Import.writeLog(string.Format("Failed to get the server setting. ({0})", context.responseStatusCode));
 						return;
 					}
 					// An empty OK body is taken to mean there is nothing new, and the current
 					// store is kept.
-					if (ctx.responseContentBytes == null || ctx.responseContentBytes.Length == 0) return;
-					var storeBytes = App.encDecHttp.decompressAndDecrypt(ctx.responseContentBytes, App.encDecPasswordHttp);
+					if (context.responseContentBytes == null || context.responseContentBytes.Length == 0) return;
+					var storeBytes = App.encDecHttp.decompressAndDecrypt(context.responseContentBytes, App.encDecPasswordHttp);
 					if (storeBytes == null) return;
 					var store = JsonConvert.DeserializeObject<ObvaZa.Store>(Encoding.UTF8.GetString(storeBytes));
 					if (store == null) return;
 					// The store is validated before it is published to App.store, so other jobs
 					// never read an unvalidated one.
 					store.validate();
-					Import.writeLog(string.Format("Received the server setting. ({0:N0} Bytes)", ctx.responseContentBytes.Length));
+					Import.writeLog(string.Format("Received the server setting. ({0:N0} Bytes)", context.responseContentBytes.Length));
 					App.store = store;
 					ControllerThread.setEvent();
 					// Disabled clients are left out of the MAC list.

@@ -29,7 +29,7 @@ namespace SelteRio
 
                 // The accept loop runs on a background thread so it never keeps the process alive
                 // after the main thread exits.
-                new Thread(new ThreadStart(run)) { IsBackground = true, Name = "HttpServer" }.Start();
+                new Thread(run) { IsBackground = true, Name = "HttpServer" }.Start();
 
                 Import.writeLog(String.Format("HTTP server is started! {0}", localIpEndPoint));
             }
@@ -61,7 +61,7 @@ namespace SelteRio
 
                     // Each request is handled on the thread pool so a long file download does not
                     // block accepting the next client.
-                    Task.Run((Action)(() =>
+                    Task.Run(() =>
                     {
                         if (!context.Request.IsWebSocketRequest)
                         {
@@ -95,7 +95,7 @@ namespace SelteRio
                                 catch { }
                             }
                         }
-                    }));
+                    });
                 }
                 catch { }
             }
@@ -176,8 +176,8 @@ namespace SelteRio
             // no such file exists.
             if (filePath.EndsWith("boot.ipxe", StringComparison.OrdinalIgnoreCase))
             {
-                var iph = wCommon.ipAddressToIpUInt(context.Request.RemoteEndPoint?.Address);
-                var client = App.store?.getClientByAddressIp(iph);
+                var clientIp = wCommon.ipAddressToIpUInt(context.Request.RemoteEndPoint?.Address);
+                var client = App.store?.getClientByAddressIp(clientIp);
 
                 responseText(context,
                     "#!ipxe\r\n" +
@@ -273,11 +273,11 @@ namespace SelteRio
             string key;
             string isFromUpdater;
 
-            var paramsX = new HttpKeyValues(context);
+            var parameters = new HttpKeyValues(context);
 
-            paramsX.TryGetValue("ver", out string ver);
-            paramsX.TryGetValue("key", out key);
-            paramsX.TryGetValue("isFromUpdater", out isFromUpdater);
+            parameters.TryGetValue("ver", out string ver);
+            parameters.TryGetValue("key", out key);
+            parameters.TryGetValue("isFromUpdater", out isFromUpdater);
 
             // isFromUpdater must be exactly one character; any value other than "0" counts as
             // true.
@@ -295,7 +295,7 @@ namespace SelteRio
             {
                 // Unknown keys are rejected before a cache entry is made, so junk keys cannot grow
                 // the map.
-                if (wHasher.@get(key) == null)
+                if (wHasher.get(key) == null)
                 {
                     context.Response.StatusCode = 400; // Bad Request
                     context.Response.Close();
@@ -307,19 +307,19 @@ namespace SelteRio
 
             // The callback returns the previous value when the hasher has vanished, so clients
             // keep the last good list.
-            var js = cache.@get(1000, old =>
+            var json = cache.get(1000, old =>
             {
-                var hasher = wHasher.@get(key);
+                var hasher = wHasher.get(key);
 
                 if (hasher == null)
                     return old;
 
-                return JsonConvert.SerializeObject(hasher.@get(isFromUpdater != "0", false));
+                return JsonConvert.SerializeObject(hasher.get(isFromUpdater != "0", false));
             });
 
             // An empty or null result means no list is available yet and is reported as 404, not
             // as empty JSON.
-            if (String.IsNullOrEmpty(js))
+            if (String.IsNullOrEmpty(json))
             {
                 context.Response.StatusCode = 404; // Not Found
                 context.Response.Close();
@@ -327,14 +327,14 @@ namespace SelteRio
             }
 
             context.Response.AddHeader("Content-Type", "application/json");
-            responseText(context, js);
+            responseText(context, json);
         }
 
         private void onAccepted_VhdFile(HttpListenerContext context)
         {
-            var paramsX = new HttpKeyValues(context);
+            var parameters = new HttpKeyValues(context);
 
-            paramsX.TryGetValue("fileName", out string fileName);
+            parameters.TryGetValue("fileName", out string fileName);
 
             if (String.IsNullOrEmpty(fileName))
             {
@@ -395,11 +395,11 @@ namespace SelteRio
 
         private void onAccepted_Writeback(HttpListenerContext context)
         {
-            var paramsX = new HttpKeyValues(context);
+            var parameters = new HttpKeyValues(context);
 
             ObvaZa.Disk disk;
 
-            if (!paramsX.TryGetValue("diskKey", out var dskkey) || !long.TryParse(dskkey, out var lngDskKey) || (disk = App.store?.getDisk(lngDskKey)) == null || disk.type != ObvaZa.Disk.Type.File)
+            if (!parameters.TryGetValue("diskKey", out var diskKeyText) || !long.TryParse(diskKeyText, out var diskKey) || (disk = App.store?.getDisk(diskKey)) == null || disk.type != ObvaZa.Disk.Type.File)
             {
                 context.Response.StatusCode = 400; // Bad Request
                 context.Response.Close();
@@ -481,14 +481,14 @@ namespace SelteRio
 
         private void responseText(HttpListenerContext context, string text)
         {
-            var textByte = Encoding.UTF8.GetBytes(text ?? "");
+            var textBytes = Encoding.UTF8.GetBytes(text ?? "");
 
             context.Response.StatusCode = 200; // OK
-            context.Response.ContentLength64 = textByte.Length;
+            context.Response.ContentLength64 = textBytes.Length;
             if (context.Response.Headers["Content-Type"] == null)
                 context.Response.AddHeader("Content-Type", "text/plain; charset=utf-8");
 
-            context.Response.OutputStream.Write(textByte, 0, textByte.Length);
+            context.Response.OutputStream.Write(textBytes, 0, textBytes.Length);
             context.Response.Close();
         }
 

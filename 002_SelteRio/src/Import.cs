@@ -185,10 +185,10 @@ namespace SelteRio
         {
             if (store == null) return;
 
-            string _serverId = App.setting._serverId;
+            string serverId = App.setting._serverId;
             // Without a server id no settings are sent at all, because the module receives
             // serverId as part of the same document.
-            if (string.IsNullOrEmpty(_serverId)) return;
+            if (string.IsNullOrEmpty(serverId)) return;
 
             // A missing auto-restart time is sent as -1 instead of null, so the module always
             // receives a number.
@@ -247,29 +247,20 @@ namespace SelteRio
                 pxeType = i.pxeType,
             });
 
-            var clientSsdResetSize = store.clientSsdResetSize;
 
-            var dhcpDiscoverResponseCount = store.dhcpDiscoverResponseCount;
 
             var disks = store.disks?.Select(i => new { filePath = i.filePath, key = i.key, logicalDrive = i.logicalDrive, parentKey = i.parentKey, physicalDrive = i.physicalDrive, type = i.type });
 
-            var isDhcpDisabled = store.isDhcpDisabled;
 
-            var isPxeInputDisabled = store.isPxeInputDisabled;
 
-            var linkSpeedAutoReboot = store.linkSpeedAutoReboot;
 
-            var mtu = store.mtu;
 
-            var permanentWritebackPath = store.permanentWritebackPath;
 
-            var personalPath = store.personalPath;
 
-            var revision = store.revision;
 
-            // Server ids are sent as uppercase strings, presumably so they compare equal to the
-            // module's own serverId form.
-            var servers = store.servers?.Select(i => new { bindIp = i.bindIp, id = i._id.ToString().ToUpperInvariant(), isDisabled = i.isDisabled, name = i.name, type = i.type });
+            // Server ids are sent as uppercase strings, the form of this server's own id
+            // (Setting.load upper-cases it).
+            var servers = store.servers?.Select(i => new { bindIp = i.bindIp, id = i._id.ToUpperInvariant(), isDisabled = i.isDisabled, name = i.name, type = i.type });
 
             // The property names of the anonymous objects become the JSON keys the native module
             // reads, so renaming a member here changes the wire format.
@@ -277,17 +268,17 @@ namespace SelteRio
             {
                 autoRestartTime = autoRestartTime,
                 clients = clients,
-                clientSsdResetSize = clientSsdResetSize,
-                dhcpDiscoverResponseCount = dhcpDiscoverResponseCount,
+                clientSsdResetSize = store.clientSsdResetSize,
+                dhcpDiscoverResponseCount = store.dhcpDiscoverResponseCount,
                 disks = disks,
-                isDhcpDisabled = isDhcpDisabled,
-                isPxeInputDisabled = isPxeInputDisabled,
-                linkSpeedAutoReboot = linkSpeedAutoReboot,
-                mtu = mtu,
-                permanentWritebackPath = permanentWritebackPath,
-                personalPath = personalPath,
-                revision = revision,
-                serverId = _serverId,
+                isDhcpDisabled = store.isDhcpDisabled,
+                isPxeInputDisabled = store.isPxeInputDisabled,
+                linkSpeedAutoReboot = store.linkSpeedAutoReboot,
+                mtu = store.mtu,
+                permanentWritebackPath = store.permanentWritebackPath,
+                personalPath = store.personalPath,
+                revision = store.revision,
+                serverId = serverId,
                 servers = servers,
                 storeId = store._id,
                 useDiskSingleThread = store.useDiskSingleThread,
@@ -308,15 +299,15 @@ namespace SelteRio
         /// The server id strings are marshalled as UTF-16 pointers, valid only for the duration of
         /// the call.
         /// </summary>
-        public delegate int GetClientOnlineCount([MarshalAs(UnmanagedType.LPWStr)] string _serverId);
+        public delegate int GetClientOnlineCount([MarshalAs(UnmanagedType.LPWStr)] string serverId);
 
-        public delegate bool IsClientOnline([MarshalAs(UnmanagedType.LPWStr)] string _serverId, int clientKey);
+        public delegate bool IsClientOnline([MarshalAs(UnmanagedType.LPWStr)] string serverId, int clientKey);
 
         public delegate int IsClientRebootPending(int clientKey);
 
         public delegate bool IsClientVhdTransfering(int clientKey);
 
-        public delegate bool IsServerOnline([MarshalAs(UnmanagedType.LPWStr)] string _serverId);
+        public delegate bool IsServerOnline([MarshalAs(UnmanagedType.LPWStr)] string serverId);
 
         public delegate void PushMessagePost([MarshalAs(UnmanagedType.LPWStr)] string message);
 
@@ -326,6 +317,6 @@ namespace SelteRio
 
         public delegate void SetIsPowerSaving(int clientKey, bool isPowerSaving);
 
-        public delegate void SetParentKeys([MarshalAs(UnmanagedType.LPWStr)] string str);
+        public delegate void SetParentKeys([MarshalAs(UnmanagedType.LPWStr)] string parentKeys);
     }
 }

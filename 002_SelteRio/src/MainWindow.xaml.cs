@@ -12,7 +12,6 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using System.Windows.Markup;
 using wLibrary;
 
 namespace SelteRio
@@ -20,7 +19,7 @@ namespace SelteRio
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : Window, IComponentConnector
+    public partial class MainWindow : Window
     {
         private DispatcherTimer dispatcherTimer;
 
@@ -36,7 +35,7 @@ namespace SelteRio
 
             dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Interval = TimeSpan.FromSeconds(1);
-            dispatcherTimer.Tick += (_1, _2) => { refreshButtons(); };
+            dispatcherTimer.Tick += (_, _) => { refreshButtons(); };
             dispatcherTimer.Start();
         }
 
@@ -66,11 +65,11 @@ namespace SelteRio
 
             // The path is quoted so a location with spaces stays one argument. The "service"
             // argument is passed to the exe the service runs.
-            var _err = wService.install(App.serviceName, null, $"\"{App.ResourceAssembly.Location}\" service");
-            if (_err != 0) { showErrorMessageBox("서비스 설치 실패!", _err); return; }
+            var errorCode = wService.install(App.serviceName, null, $"\"{App.ResourceAssembly.Location}\" service");
+            if (errorCode != 0) { showErrorMessageBox("서비스 설치 실패!", errorCode); return; }
 
-            _err = wService.start(App.serviceName);
-            if (_err != 0) { showErrorMessageBox("서비스 시작 실패!", _err); return; }
+            errorCode = wService.start(App.serviceName);
+            if (errorCode != 0) { showErrorMessageBox("서비스 시작 실패!", errorCode); return; }
 
             refreshButtons();
             wMessageBox.show(this, "서비스 설치 및 시작 완료!", "확인", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -78,15 +77,15 @@ namespace SelteRio
 
         private void serviceUninstallButton_Click(object sender, RoutedEventArgs e)
         {
-            var _err = wService.stop(App.serviceName, true);
-            switch (_err)
+            var errorCode = wService.stop(App.serviceName, true);
+            switch (errorCode)
             {
                 case 0:
                 // Stop returning 1062 counts as success here, so removal still goes ahead. Any
                 // other nonzero stop code aborts before uninstall.
                 case 1062:
-                    _err = wService.uninstall(App.serviceName);
-                    if (_err != 0) { showErrorMessageBox("서비스 삭제 실패!", _err); return; }
+                    errorCode = wService.uninstall(App.serviceName);
+                    if (errorCode != 0) { showErrorMessageBox("서비스 삭제 실패!", errorCode); return; }
                     else
                     {
                         refreshButtons();
@@ -94,16 +93,16 @@ namespace SelteRio
                     }
                     break;
                 default:
-                    showErrorMessageBox("서비스 중지 실패!", _err);
+                    showErrorMessageBox("서비스 중지 실패!", errorCode);
                     break;
             }
         }
 
         private void refreshButtons()
         {
-            var _state = wService.getState(App.serviceName);
+            var state = wService.getState(App.serviceName);
             // Any state not listed leaves the buttons as they were until a later tick.
-            switch (_state)
+            switch (state)
             {
                 case wService.ServiceState.Stopped:
                 case wService.ServiceState.NotInstalled:

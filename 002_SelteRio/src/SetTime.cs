@@ -62,7 +62,7 @@ namespace SelteRio
                     {
                         // The request duration is added to the parsed time to make up for the time
                         // spent fetching the page.
-                        var elapsedTimeout = Environment.TickCount - startTickCount;
+                        var elapsedMs = Environment.TickCount - startTickCount;
 
                         var responseText = context.responseContentStringUTF8;
 
@@ -116,7 +116,7 @@ namespace SelteRio
                         // int.Parse and a zero month throw here, and the outer catch turns that
                         // into no change to the clock.
                         var utcTime = new DateTime(int.Parse(dates[2]), month, day, int.Parse(times[0]), int.Parse(times[1]), int.Parse(times[2]), DateTimeKind.Utc);
-                        utcTime = utcTime.AddMilliseconds(elapsedTimeout);
+                        utcTime = utcTime.AddMilliseconds(elapsedMs);
 
                         // wDayOfWeek is left at zero; SetSystemTime takes UTC, matching the UTC
                         // time built above.

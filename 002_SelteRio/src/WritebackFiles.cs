@@ -235,8 +235,8 @@ namespace SelteRio
 				Import.writebackLock(context.clientMacNum);
 				try
 				{
-					var msg = syncAndApplyThread(context);
-					if (msg == null)
+					var errorMessage = syncAndApplyThread(context);
+					if (errorMessage == null)
 					{
 						context.message = $"라이트백 동기화 완료 (다른 서버를 기다리는 중...)";
 						context.isSuccess = true;
@@ -287,7 +287,7 @@ namespace SelteRio
 					}
 					else
 					{
-						context.message = $"라이트백 동기화 실패 (현재 서버의 오류) {msg}";
+						context.message = $"라이트백 동기화 실패 (현재 서버의 오류) {errorMessage}";
 						context.isFailed = true;
 					}
 				}
@@ -341,18 +341,18 @@ namespace SelteRio
 
 				foreach (var i in servers)
 				{
-					var tempTime = long.MinValue;
-					var fileExists = i.live.writebackFileTimeMap?.TryGetValue(writebackFileName, out tempTime);
+					var fileTime = long.MinValue;
+					var fileExists = i.live.writebackFileTimeMap?.TryGetValue(writebackFileName, out fileTime);
 					// Logs each server's time for the file; a zero or missing time shows as
 					// NotExist.
-					Import.writeLog($"'{writebackFileName}' [{i}] {(fileExists != true || tempTime == 0 ? "NotExist" : wCommon.dateTimeToString(new DateTime(tempTime, DateTimeKind.Utc).ToLocalTime(), true))}");
+					Import.writeLog($"'{writebackFileName}' [{i}] {(fileExists != true || fileTime == 0 ? "NotExist" : wCommon.dateTimeToString(new DateTime(fileTime, DateTimeKind.Utc).ToLocalTime(), true))}");
 
 					if (fileExists == true)
 					{
-						if (syncServer == null || (syncTime < tempTime || (syncTime == tempTime && i._id == thisServerId)))
+						if (syncServer == null || (syncTime < fileTime || (syncTime == fileTime && i._id == thisServerId)))
 						{
 							syncServer = i;
-							syncTime = tempTime;
+							syncTime = fileTime;
 						}
 					}
 				}
@@ -435,7 +435,7 @@ namespace SelteRio
 					return err;
 				}
 
-				if (!long.TryParse(httpRequestContext.tryGetFirstResponseHeader("LastWriteTimeUtc"), out long iTime))
+				if (!long.TryParse(httpRequestContext.tryGetFirstResponseHeader("LastWriteTimeUtc"), out long lastWriteTicks))
 				{
 					try { File.Delete(httpRequestContext.downloadFileName); } catch { }
 
@@ -444,8 +444,7 @@ namespace SelteRio
 					return err;
 				}
 
-				var oTime = new DateTime(iTime, DateTimeKind.Utc);
-				fileInfo.lastWriteTimeUtc = oTime;
+				fileInfo.lastWriteTimeUtc = new DateTime(lastWriteTicks, DateTimeKind.Utc);
 
 				// The old file is deleted first because File.Move does not overwrite.
 				try { File.Delete(flexibleDiskFileName); } catch { }
