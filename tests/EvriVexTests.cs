@@ -9,7 +9,7 @@ using ObvaZa;
 using wLibrary;
 using Xunit;
 
-// EvriVex (E1, E10): the portable parts. Disk objects are only called directly and asserts compare
+// EvriVex: the portable parts. Disk objects are only called directly and asserts compare
 // plain values (xunit must never format a Disk under Mono).
 public class EvriVexTests : IDisposable
 {
@@ -57,11 +57,11 @@ public class EvriVexTests : IDisposable
 		}
 	}
 
-	// E10: the client before this one in the chain sends the VHDs over the link (through the
+	// The client before this one in the chain sends the VHDs over the link (through the
 	// server on 127.0.0.1); they are written into the folder, dated and marked downloaded, in more
 	// than one window, a restarted disk whole, and Dispose closes the link with that peer.
 	[Fact]
-	public void E10_VhdFileDownloadThread_writes_the_files_a_peer_sends_over_the_link()
+	public void VhdFileDownloadThread_writes_the_files_a_peer_sends_over_the_link()
 	{
 		var store = new Store()
 		{

@@ -9,7 +9,7 @@ using ObvaZa;
 using wLibrary;
 using Xunit;
 
-// The link (L11): two servers and clients on 127.0.0.1. Store objects are only called directly and
+// The link: two servers and clients on 127.0.0.1. Store objects are only called directly and
 // asserts compare plain values (xunit must never format one of them under Mono).
 public class LinkTests : IDisposable
 {
@@ -79,9 +79,9 @@ public class LinkTests : IDisposable
 
 	long diskFileTime(string name) => peerB.live.diskFileTimeMap?.TryGetValue(name, out var ticks) == true ? ticks : -1;
 
-	// L11: shared data, the peer's address, a reboot request and a payload through the link.
+	// Shared data, the peer's address, a reboot request and a payload through the link.
 	[Fact]
-	public void L11_link_carries_shared_data_requests_and_payloads()
+	public void Link_carries_shared_data_requests_and_payloads()
 	{
 		serverB.setSharedData("DiskFiles", diskFiles("win10.vhd", 638000000000000000));
 		Assert.True(waitFor(() => diskFileTime("WIN10.VHD") == 638000000000000000));
@@ -124,7 +124,7 @@ public class LinkTests : IDisposable
 		Assert.True(serverA.getSocket(storeA.clients[0].socketId) != null);
 	}
 
-	// S8: the hello of a client carries its adapter's link speed, which the server sets on the store's client.
+	// The hello of a client carries its adapter's link speed, which the server sets on the store's client.
 	[Fact]
 	public void Client_hello_gives_the_link_speed()
 	{

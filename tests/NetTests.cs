@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using wLibrary;
 using Xunit;
 
-// Sockets, HTTP share, HTTP client and folder hashes (jobs L7-L10); everything talks to 127.0.0.1 only.
+// Sockets, HTTP share, HTTP client and folder hashes; everything talks to 127.0.0.1 only.
 public class NetTests {
 	static int freePort() {
 		var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -44,9 +44,9 @@ public class NetTests {
 		return broadcaster;
 	}
 
-	// L7: a datagram goes out through the socket on 127.0.0.1 and one comes back in.
+	// A datagram goes out through the socket on 127.0.0.1 and one comes back in.
 	[Fact]
-	public void L7_broadcaster_sends_and_receives_on_loopback() {
+	public void broadcaster_sends_and_receives_on_loopback() {
 		var broadcaster = startLoopbackBroadcaster();
 		using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) {
 			peer.Client.ReceiveTimeout = 5000;
@@ -71,9 +71,9 @@ public class NetTests {
 		broadcaster.forEachSocket(i => Assert.Fail("socket left after stop"));
 	}
 
-	// L7: the Wake-on-LAN magic packet, sent to a test socket instead of the broadcast address.
+	// The Wake-on-LAN magic packet, sent to a test socket instead of the broadcast address.
 	[Fact]
-	public void L7_sendWakeOnLan_builds_the_magic_packet() {
+	public void sendWakeOnLan_builds_the_magic_packet() {
 		var broadcaster = startLoopbackBroadcaster();
 		using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) {
 			peer.Client.ReceiveTimeout = 5000;
@@ -96,9 +96,9 @@ public class NetTests {
 		Assert.False(broadcaster.sendWakeOnLan(new byte[6]));
 	}
 
-	// L8: files of a folder over HTTP, 404 for missing ones and ones outside, and find on 127.0.0.1.
+	// Files of a folder over HTTP, 404 for missing ones and ones outside, and find on 127.0.0.1.
 	[Fact]
-	public void L8_httpShare_serves_files_and_answers_find() {
+	public void httpShare_serves_files_and_answers_find() {
 		var dir = tempDir();
 		var content = Encoding.ASCII.GetBytes("shared file content");
 		File.WriteAllBytes(Path.Combine(dir, "a.bin"), content);
@@ -163,9 +163,9 @@ public class NetTests {
 		return listener;
 	}
 
-	// L9: a download to a file with progress and headers, then a 404 that leaves no file.
+	// A download to a file with progress and headers, then a 404 that leaves no file.
 	[Fact]
-	public async Task L9_httpClient_downloads_with_progress_and_headers() {
+	public async Task httpClient_downloads_with_progress_and_headers() {
 		var content = Enumerable.Range(0, 300_000).Select(i => (byte)i).ToArray();
 		var listener = serve(out var prefix, context => {
 			if (context.Request.Url.AbsolutePath == "/file") {
@@ -207,10 +207,10 @@ public class NetTests {
 		}
 	}
 
-	// L9: the domain-set form skips a domain that does not answer and posts the form to the next;
+	// The domain-set form skips a domain that does not answer and posts the form to the next;
 	// a progress callback that says false stops the download with an exception and status 0.
 	[Fact]
-	public async Task L9_httpClient_domainSet_form_post_and_failures() {
+	public async Task httpClient_domainSet_form_post_and_failures() {
 		string body = null, userAgent = null;
 		var listener = serve(out var prefix, context => {
 			body = new StreamReader(context.Request.InputStream).ReadToEnd();
@@ -243,9 +243,9 @@ public class NetTests {
 		}
 	}
 
-	// L10: a registered folder's files with sizes and SHA-1 hashes; a changed file is hashed again.
+	// A registered folder's files with sizes and SHA-1 hashes; a changed file is hashed again.
 	[Fact]
-	public void L10_hasher_lists_files_with_hashes() {
+	public void hasher_lists_files_with_hashes() {
 		var dir = tempDir();
 		try {
 			Directory.CreateDirectory(Path.Combine(dir, "sub"));

@@ -16,7 +16,7 @@ public class SelteRioTests
 {
 	static string hex(string str) => string.Join(",", str.SelectMany(c => new[] { (c & 255).ToString("X2"), (c >> 8).ToString("X2") })) + ",00,00";
 
-	// S13: a driver INF written here parses into its manufacturer, models, install, AddReg and
+	// A driver INF written here parses into its manufacturer, models, install, AddReg and
 	// service sections, and toRegistry1 writes the driver database and service keys for it. A
 	// service section without ServiceType is reported and skipped, and an AddReg line that only
 	// names a key writes no value.

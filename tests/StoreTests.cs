@@ -19,7 +19,7 @@ public class StoreTests
 		diskSettings = diskKeys.Select(i => new DiskSetting() { diskKey = i }).ToList(),
 	};
 
-	// L13: a store as GetInfo receives it answers the lookups the jobs make after validate.
+	// A store as GetInfo receives it answers the lookups the jobs make after validate.
 	[Fact]
 	public void ValidatedStoreAnswersLookups()
 	{

@@ -6,7 +6,7 @@ using Microsoft.Win32;
 using wLibrary;
 using Xunit;
 
-public class WindowsLayerBTests
+public class RegistryAndPartitionTableTests
 {
 	[Fact]
 	public void registryKeyAndSubkeysAsRegText()
